@@ -1,0 +1,21 @@
+using System;
+
+namespace ValbeVel
+{
+	public static class Utils
+	{
+        /// <summary>
+        /// The "Z" is written literally and the value is not converted, so callers must pass a UTC
+        /// time.
+        /// </summary>
+        public static string IsoDateTimeString(DateTime datetime)
+		{
+			return datetime.ToString("yyyy-MM-ddTHH:mm:ssZ");
+		}
+
+        public static DateTime ParseIsoDateTimeString(string str)
+		{
+			return DateTime.Parse(str);
+		}
+	}
+}

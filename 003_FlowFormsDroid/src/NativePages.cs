@@ -1,0 +1,51 @@
+using System;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Flow.Forms.Droid;
+using Xamarin.Forms.PortableLibrary;
+
+[assembly: Xamarin.Forms.Dependency(typeof(NativePages))]
+namespace Flow.Forms.Droid
+{
+    public class NativePages : INativePages
+    {
+        public async Task<bool> PlayYouTubeVideoInActivity(string youTubeVideoId)
+        {
+            // Subscribes before starting the activity so the result cannot arrive unobserved.
+            var listenControls = new ActivityResultListener(MainActivity.Instance);
+
+            Intent youTuveActivity = new Intent(Application.Context, typeof(YouTubeActivity));
+            youTuveActivity.PutExtra("youTubeVideoId", youTubeVideoId);
+            MainActivity.Instance.StartActivityForResult(youTuveActivity, 0);
+
+            var resultCode = await listenControls.Task;
+            // True only when YouTubeActivity returned Ok, meaning the video ended.
+            return ((int)resultCode == (int)Result.Ok);
+        }
+    }
+
+    /// <summary>
+    /// Completes with the first ActivityResult raised on MainActivity after construction, whatever
+    /// its request code, then unsubscribes.
+    /// </summary>
+    public class ActivityResultListener
+    {
+        public Task<Result> Task { get { return Complete.Task; } }
+
+        private System.Threading.Tasks.TaskCompletionSource<Result> Complete = new System.Threading.Tasks.TaskCompletionSource<Result>();
+
+        public ActivityResultListener(MainActivity activity)
+        {
+            activity.ActivityResult += OnActivityResult;
+        }
+
+        void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        {
+            var mainActivity = MainActivity.Instance;
+            mainActivity.ActivityResult -= OnActivityResult;
+            // TrySetResult does not throw if the task is already complete.
+            Complete.TrySetResult(resultCode);
+        }
+    }
+}
