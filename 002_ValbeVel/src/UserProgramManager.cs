@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Akavache;
-using ValbeVel.Utils;
 
 namespace ValbeVel
 {
