@@ -386,7 +386,8 @@ namespace ValbeVel
             // RAMP_UP_TIME ticks.
             currentSimulationTimerCount = 0;
             currentSimulationTimer = new Timer(CurrentSimulationTimerTick, 1000);
-            await currentSimulationTimer.Start();
+            // Not awaited: the timer's loop runs until Stop, and the ramp up must go on meanwhile.
+            currentSimulationTimer.Start();
         }
 
         private void CurrentSimulationTimerTick(object sender, EventArgs e)
@@ -727,6 +728,9 @@ namespace ValbeVel
             // carrying the value.
             byte[] bytes = new byte[1] { (byte)setting };
             bool written = false;
+            // The completion is registered before the request is written, since the reply may
+            // arrive during the write. This code applies no timeout while it waits for it.
+            waitForSettingReadCompletions[setting] = new TaskCompletionSource<float>();
             try
             {
                 written = await WriteCharacteristicValue(C[HeadsetCharacteristic.Settings], bytes);
@@ -738,9 +742,6 @@ namespace ValbeVel
 
             if (written)
             {
-                // The completion is registered after the request write returns. This code applies
-                // no timeout while it waits for the matching notification.
-                waitForSettingReadCompletions[setting] = new TaskCompletionSource<float>();
                 Task<float> task = waitForSettingReadCompletions[setting].Task;
                 await task;
                 value = task.Result;

@@ -136,7 +136,7 @@ namespace ValbeVel
 			}
 			else
 			{
-				roundNumber = previousResult.RoundNumber;
+				roundNumber = previousResult.RoundNumber + 1;
 			}
 
 			if (previousResult != null)

@@ -35,15 +35,19 @@ namespace ValbeVel
 			Elapsed += callback;
 		}
 
+		private int _generation;
+
 		public async Task Start()
 		{
+			// A start ends the loop of any earlier start, even one still in its delay.
+			int generation = ++_generation;
 			IsRunning = true;
-			while (IsRunning)
+			while (IsRunning && generation == _generation)
 			{
 				await Task.Delay(_waitTime);
-				// Checks again after the delay so that a Stop during the wait suppresses the
-				// pending tick.
-				if (IsRunning)
+				// Checks again after the delay so that a Stop or a new Start during the wait
+				// suppresses the pending tick.
+				if (IsRunning && generation == _generation)
 					OnTimerElapsed();
 			}
 

@@ -10,7 +10,7 @@ namespace ValbeVel
         /// </summary>
         public static string IsoDateTimeString(DateTime datetime)
 		{
-			return datetime.ToString("yyyy-MM-ddTHH:mm:ssZ");
+			return datetime.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 		}
 
         public static DateTime ParseIsoDateTimeString(string str)
