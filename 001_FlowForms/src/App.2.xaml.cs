@@ -1,4 +1,3 @@
-using Flow.Forms.Pages;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

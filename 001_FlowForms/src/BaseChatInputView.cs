@@ -1,5 +1,4 @@
 using ValbeVel;
-using ValbeVel.EntityClasses;
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;

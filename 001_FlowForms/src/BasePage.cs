@@ -1,4 +1,3 @@
-using Flow.Forms.Analytics;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 

@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using FFImageLoading.Extensions;
-using ValbeVel.BubbleEditors;
-using ValbeVel.EntityClasses;
-using ValbeVel.Enums;
-using ValbeVel.Managers;
-using ValbeVel.Pages;
 using Microsoft.AppCenter.Analytics;
 using Plugin.Multilingual;
 using SkiaSharp;

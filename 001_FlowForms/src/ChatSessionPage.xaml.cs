@@ -188,21 +188,21 @@ namespace Flow.Forms
                 switch (message.ResponseType)
                 {
                     case "free-text":
-                        currentInputView = new Views.ChatInputViews.FreeTextChatInputView();
+                        currentInputView = new FreeTextChatInputView();
                         break;
                     case "multiple-choice":
-                        currentInputView = new Views.ChatInputViews.MultipleOptionsChatInputView();
+                        currentInputView = new MultipleOptionsChatInputView();
                         break;
                     case "image":
                         currentInputView = new Views.ChatInputViews.SingleImageChatInputView();
                         break;
                     case "datetime":
-                        currentInputView = new Views.ChatInputViews.DateTimeChatInputView();
+                        currentInputView = new DateTimeChatInputView();
                         break;
                     // Any response type not listed here, including "default-options" used by the
                     // error messages below, falls back to the single-option view.
                     default:
-                        currentInputView = new Views.ChatInputViews.SingleOptionChatInputView();
+                        currentInputView = new SingleOptionChatInputView();
                         break;
                 }
                 currentInputView.NeededHeightChanged += InputView_NeededHeightChanged;
@@ -305,10 +305,10 @@ namespace Flow.Forms
                 }
                 else
                 {
-                    Flow.Forms.Views.ChatSubViews.BaseChatSubView subView;
+                    BaseChatSubView subView;
                     if (currentMessage.Media != null && currentMessage.Media.IsVideo && Device.RuntimePlatform == Device.iOS)
                     {
-                        subView = new Views.ChatSubViews.VideoChatSubView(currentMessage.Media.ProviderId);
+                        subView = new VideoChatSubView(currentMessage.Media.ProviderId);
                     }
                     else
                     {
@@ -317,7 +317,7 @@ namespace Flow.Forms
                             case "game-nback":
                             case "timed":
                                 {
-                                    subView = new Views.ChatSubViews.NotImplementedChatSubView();
+                                    subView = new NotImplementedChatSubView();
                                     break;
                                 }
                             case "madrs":
@@ -355,7 +355,7 @@ namespace Flow.Forms
                                 }
                             default:
                                 {
-                                    subView = new Views.ChatSubViews.NotImplementedChatSubView();
+                                    subView = new NotImplementedChatSubView();
                                     break;
                                 }
                         }
@@ -401,7 +401,7 @@ namespace Flow.Forms
         /// A questionnaire always starts from an empty result at index 0. Any answers already saved
         /// in madrsActivityState are not passed on.
         /// </summary>
-        static Views.ChatSubViews.BaseChatSubView CreateMadrsViewController(ValbeVel.MadrsActivityStateModel madrsActivityState)
+        static BaseChatSubView CreateMadrsViewController(ValbeVel.MadrsActivityStateModel madrsActivityState)
            => new Views.ChatSubViews.Madrs.MadrsChatSubView(madrsActivityState.QuestionTexts, new ValbeVel.MadrsResultModel(), 0);
 
 
@@ -436,10 +436,10 @@ namespace Flow.Forms
         {
             switch (state)
             {
-                case ValbeVel.TreatmentSessionControllerState.ENDING:
+                case ValbeVel.TreatmentSessionControllerState.StimulationPaused:
                     await headset.RampDown();
                     break;
-                case ValbeVel.TreatmentSessionControllerState.RUNNING:
+                case ValbeVel.TreatmentSessionControllerState.Stimulating:
                     // The ramp-up error is swallowed and only logged. The toolbar is still updated
                     // after the switch.
                     try {
@@ -450,22 +450,22 @@ namespace Flow.Forms
                         Console.WriteLine(e.Message);
                     }
                     break;
-                case ValbeVel.TreatmentSessionControllerState.FINISHED:
+                case ValbeVel.TreatmentSessionControllerState.Finished:
                     {
                         await OnSessionFinished();
                         break;
                     }
-                case ValbeVel.TreatmentSessionControllerState.STOPPED:
+                case ValbeVel.TreatmentSessionControllerState.Stopped:
                     {
                         OnSessionStopped();
                         break;
                     }
-                case ValbeVel.TreatmentSessionControllerState.CONTINUE_DIALOG:
+                case ValbeVel.TreatmentSessionControllerState.DialogueContinued:
                     {
                         await OnSessionContinueDialog();
                         break;
                     }
-                case ValbeVel.TreatmentSessionControllerState.DIALOG_ENDED:
+                case ValbeVel.TreatmentSessionControllerState.DialogueEnded:
                     {
                         await OnSessionDialogEnded();
                         break;
@@ -496,7 +496,7 @@ namespace Flow.Forms
             {
                 await Task.Delay(TimeSpan.FromSeconds(1.0));
                 
-                await SubViewContainer.PresentSubView(new Views.ChatSubViews.FinishedSessionChatSubView(false), null, SubViewTransition.Slide);
+                await SubViewContainer.PresentSubView(new FinishedSessionChatSubView(false), null, SubViewTransition.Slide);
             }
         }
 
@@ -627,18 +627,18 @@ namespace Flow.Forms
             if(headset.IsTingling) {
                 return;
             }
-            if (status == ValbeVel.HeadsetStimulationStatus.STIMULATING)
+            if (status == ValbeVel.HeadsetStimulationStatus.QuickRampDown)
             {
                 await this.SubViewContainer.ShowRampingSubView(status);
             }
-            else if (status == ValbeVel.HeadsetStimulationStatus.RAMPINGUP || status == ValbeVel.HeadsetStimulationStatus.RAMPINGDOWN)
+            else if (status == ValbeVel.HeadsetStimulationStatus.RampUp || status == ValbeVel.HeadsetStimulationStatus.RampDown)
             {
                 await this.SubViewContainer.ShowRampingSubView(status);
             }
             //Check if we should close screen because stimulation has begun!
-            else if (status == ValbeVel.HeadsetStimulationStatus.SHORT)
+            else if (status == ValbeVel.HeadsetStimulationStatus.CurrentHold)
             {
-                if (this.SubViewContainer.CurrentSubView?.GetType() == typeof(Views.ChatSubViews.RampingChatSubView) || this.SubViewContainer.CurrentSubView?.GetType() == typeof(Views.ChatSubViews.PausedStimulationChatSubView))
+                if (this.SubViewContainer.CurrentSubView?.GetType() == typeof(RampingChatSubView) || this.SubViewContainer.CurrentSubView?.GetType() == typeof(PausedStimulationChatSubView))
                 {
                     await this.SubViewContainer.DismissAllSubViews(SubViewTransition.Fade);
                 }
@@ -651,9 +651,9 @@ namespace Flow.Forms
                 }
                 if (CurrentSession.IsFinished())
                 {
-                    if (this.SubViewContainer.CurrentSubView?.GetType() != typeof(Views.ChatSubViews.FinishedSessionChatSubView))
+                    if (this.SubViewContainer.CurrentSubView?.GetType() != typeof(FinishedSessionChatSubView))
                     {
-                        var finishedSubView = new Views.ChatSubViews.FinishedSessionChatSubView(CurrentSession.HasMoreMessages);
+                        var finishedSubView = new FinishedSessionChatSubView(CurrentSession.HasMoreMessages);
                         await SubViewContainer.PresentSubView(finishedSubView, null, SubViewTransition.Slide);
                     }
 
@@ -665,16 +665,16 @@ namespace Flow.Forms
                     {
                         currentSubViewType = this.SubViewContainer.CurrentSubView.GetType();
                     }
-                    if(currentSubViewType != typeof(Views.ChatSubViews.PausedStimulationChatSubView) && currentSubViewType != typeof(Views.ChatSubViews.PrepareHeadsetChatSubView))
+                    if(currentSubViewType != typeof(PausedStimulationChatSubView) && currentSubViewType != typeof(Views.ChatSubViews.PrepareHeadsetChatSubView))
                     {
-                        var pauseView = new Views.ChatSubViews.PausedStimulationChatSubView();
+                        var pauseView = new PausedStimulationChatSubView();
                         await SubViewContainer.PresentSubView(pauseView, null, SubViewTransition.Slide);
                     }
                 }
 
                 // The error alert comes after the paused or finished screen has been presented, so
                 // it appears on top of that screen.
-                if (status == ValbeVel.HeadsetStimulationStatus.ERROR)
+                if (status == ValbeVel.HeadsetStimulationStatus.Fault)
                 {
                     await ShowStimulationErrorAlert(headset.LastError);
                 }
@@ -687,17 +687,17 @@ namespace Flow.Forms
         {
             switch (errorCode)
             {
-                case ValbeVel.HeadsetErrorCode.LOW_BATTERY:
+                case ValbeVel.HeadsetErrorCode.BatteryLow:
                     {
                         await Alert.Show(this, Lang.App_low_battery, Lang.PositionHeadsetScreen_Low_battery_message, Lang.Alert_close);
                         break;
                     }
-                case ValbeVel.HeadsetErrorCode.NO_EEG_SIGNAL:
+                case ValbeVel.HeadsetErrorCode.NoEegSignal:
                     {
                         await Alert.Show(this, Lang.PositionHeadsetScreen_Head_connection_lost, Lang.PositionHeadsetScreen_Head_connection_lost_message, Lang.Alert_close);
                         break;
                     }
-                case ValbeVel.HeadsetErrorCode.CHARGER_CONNECTED:
+                case ValbeVel.HeadsetErrorCode.ChargerConnected:
                     {
                         await Alert.Show(this, Lang.PositionHeadsetScreen_Charger_connected, Lang.PositionHeadsetScreen_Charger_connected_message, Lang.Alert_close);
                         break;
@@ -732,7 +732,7 @@ namespace Flow.Forms
             //Fallback
             else if (Device.RuntimePlatform == Device.iOS)
             {
-                await this.SubViewContainer.PresentSubView(new Views.ChatSubViews.VideoChatSubView(chatMessageViewModel.Media.ProviderId), null, SubViewTransition.Slide);
+                await this.SubViewContainer.PresentSubView(new VideoChatSubView(chatMessageViewModel.Media.ProviderId), null, SubViewTransition.Slide);
             }
 
         }

@@ -70,10 +70,10 @@ namespace Flow.Forms
                     // already exists and retrying sign-up reports the e-mail as used.
                     await LoginUser();
                     break;
-                case RegisterUserResult.EmailIsUsed:
+                case RegisterUserResult.AlreadyRegistered:
                     await DisplayAlert(Lang.SignUpScreen_Failed_to_sign_up, Lang.SignUpScreen_Email_is_used, Lang.Alert_close);
                     break;
-                case RegisterUserResult.InvalidEMailOrPassword:
+                case RegisterUserResult.Failure:
                     await DisplayAlert(Lang.SignUpScreen_Failed_to_sign_up, Lang.SignUpScreen_check_email_and_password_message, Lang.Alert_close);
                     break;
                 case RegisterUserResult.NetworkError:
@@ -100,7 +100,7 @@ namespace Flow.Forms
                     App.AppManager.MixpanelManager.TrackUserSignup(App.AppManager.UserManager.CurrentUser.Id, App.AppManager.UserManager.CurrentUser.Email);
                     App.PageController.ShowSignUpAgreementPage();
                     break;
-                case LoginUserResult.Error:
+                case LoginUserResult.Failure:
                     await DisplayAlert(Lang.Login_Failed_to_login, Lang.LoginScreen_Failed_to_login_message, Lang.Alert_close);
                     break;
                 case LoginUserResult.NetworkError:

@@ -1,7 +1,4 @@
-using FFImageLoading.Transformations;
 using ValbeVel;
-using ValbeVel.EntityClasses;
-using ValbeVel.Services;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Plugin.Multilingual;

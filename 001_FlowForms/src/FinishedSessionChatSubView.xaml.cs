@@ -1,7 +1,6 @@
 using System;
 using ValbeVel;
 using ValbeVel.Localization;
-using ValbeVel.Sessions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -85,7 +85,7 @@ namespace Flow.Forms
         /// </summary>
         async void OnHeadsetDisconnected()
         {
-            await RespondWithHeadsetError(HeadsetErrorCode.HEADSET_CONNECTION_LOST);
+            await RespondWithHeadsetError(HeadsetErrorCode.LostConnection);
         }
     }
 }

@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 namespace Flow.Forms
 {
 
-    [XamlFilePath("Pages/Overview/HelpLinesPage.xaml")]
     public partial class HelplinesPage : BasePage
     {
         /// <summary>

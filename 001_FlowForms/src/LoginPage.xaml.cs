@@ -41,10 +41,10 @@ namespace Flow.Forms
                 var res = await App.AppManager.UserManager.LoginUser(Email, Password);
                 switch (res)
                 {
-                    case LoginUserResult.ErrorFailedToLogin:
+                    case LoginUserResult.Failure:
                         await Alert.Show(this, Lang.LoginPage_Failed_to_login, Lang.LoginPage_Check_username_and_password, Lang.Alert_close);
                         break;
-                    case LoginUserResult.ErrorNetwork:
+                    case LoginUserResult.NetworkError:
                         await Alert.NetworkError(this);
                         break;
                     case LoginUserResult.Success:

@@ -1,4 +1,5 @@
 using ValbeVel;
+using Localization = ValbeVel.Localization;
 using System;
 using Xamarin.Essentials;
 using Xamarin.Forms;

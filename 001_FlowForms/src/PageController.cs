@@ -1,8 +1,5 @@
 using System.Linq;
 using System.Threading.Tasks;
-using ValbeVel.DataTransferObjects.AssessmentData;
-using ValbeVel.Entities.TreatmentPlanEntities;
-using Flow.Forms.Pages;
 using PanCardView;
 using Xamarin.Forms;
 

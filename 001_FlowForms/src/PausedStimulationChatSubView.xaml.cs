@@ -3,13 +3,13 @@ namespace Flow.Forms
     using System;
     using System.Threading.Tasks;
     using ValbeVel;
+    using Localization = ValbeVel.Localization;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
 
     /// <summary>
     /// Paused stimulation chat sub view.
     /// </summary>
-    [XamlFilePath("Views/ChatSubViews/PausedStimulationChatSubView.xaml")]
     public partial class PausedStimulationChatSubView : BaseChatSubView
     {
         /// <summary>
@@ -134,7 +134,7 @@ namespace Flow.Forms
                 this.ResumeSessionButton.IsEnabled = this.headset.IsRampUpAllowed();
 
                 // Update status text
-                this.StatusLabel.Text = this.headset.StimulationStatus == HeadsetStimulationStatus.StimPausedWaitingForElectrodes ?
+                this.StatusLabel.Text = this.headset.StimulationStatus == HeadsetStimulationStatus.WaitForElectrodes ?
                         Localization.Lang.StoppedViewController_Stimulation_paused_wait_for_electrodes :
                         Localization.Lang.StoppedViewController_paused_stimulation;
             }
@@ -161,10 +161,10 @@ namespace Flow.Forms
             // ones, still refreshes the GUI below.
             switch (status)
             {
-                case HeadsetStimulationStatus.Paused:
+                case HeadsetStimulationStatus.Idle:
                     await this.EnterWaitForElectrodes();
                     break;
-                case HeadsetStimulationStatus.StimPausedWaitingForUser:
+                case HeadsetStimulationStatus.ElectrodesDetected:
                     await this.EnterWaitForUser();
                     break;
             }

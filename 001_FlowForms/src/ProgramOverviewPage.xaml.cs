@@ -51,7 +51,7 @@ namespace Flow.Forms
       {
          if (e.Item is ProgramOverviewSessionViewModel selectedItem)
          {
-            switch (selectedItem.SessionState)
+            switch (selectedItem.CompletedState)
             {
                case SessionCompletedState.Completed:
                case SessionCompletedState.Next:
@@ -61,11 +61,11 @@ namespace Flow.Forms
                   // progress.
                   if (!isListEnabled) return;
                   isListEnabled = false;
-                  await Navigation.PushAsync(new ProgramSessionOverviewPage(selectedItem.TreatmentProgramSession));
+                  await Navigation.PushModalAsync(new SessionContentPage(selectedItem));
                   break;
                }
                default:
-                  throw new ArgumentOutOfRangeException(nameof(selectedItem.SessionState), selectedItem.SessionState, "button");
+                  throw new ArgumentOutOfRangeException(nameof(selectedItem.CompletedState), selectedItem.CompletedState, "button");
             }
          }
 

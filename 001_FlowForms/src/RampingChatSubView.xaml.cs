@@ -10,10 +10,10 @@ namespace Flow.Forms
 	public partial class RampingChatSubView : BaseChatSubView
 	{
 		/// <summary>
-		/// True only once StimulationStatus is set to RampingUp; the default below makes it false,
+		/// True only once StimulationStatus is set to RampUp; the default below makes it false,
 		/// so an unset view shows the pausing text and never auto-dismisses.
 		/// </summary>
-		public bool IsRampingUp => StimulationStatus == HeadsetStimulationStatus.RampingUp;
+		public bool IsRampingUp => StimulationStatus == HeadsetStimulationStatus.RampUp;
 		/// <summary>
 		/// Cast sentinel value, not expected to match any defined status, until the caller assigns
 		/// one.

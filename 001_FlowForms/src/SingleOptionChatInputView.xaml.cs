@@ -1,6 +1,5 @@
 using System;
 using ValbeVel;
-using ValbeVel.Messages;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
@@ -64,7 +63,7 @@ namespace Flow.Forms
                     // second tap cannot send another answer.
                     bubbleView.Tapped += () =>
                     {
-                        NotifyOptionSelected(new MessageResponseOptionModel[] { option });
+                        NotifyOptionSelected(new MessageResponseOptionModel[] { option }, null);
                         IsInputEnabled = false;
                     };
 

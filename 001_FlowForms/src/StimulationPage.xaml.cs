@@ -62,8 +62,8 @@ namespace Flow.Forms
             if (headset.IsConnected)
             {
                 // Prevent a shock during disconnect
-                if (headset.StimulationStatus == HeadsetStimulationStatus.Stimulating ||
-                    headset.StimulationStatus == HeadsetStimulationStatus.PreStimulating)
+                if (headset.StimulationStatus == HeadsetStimulationStatus.CurrentHold ||
+                    headset.StimulationStatus == HeadsetStimulationStatus.RampUp)
                 {
                     // Current is ramped down before the link is dropped so stimulation does not
                     // stop abruptly at full current.
@@ -138,16 +138,16 @@ namespace Flow.Forms
             {
                     // After a fault or a stop the headset is sent back to checking the electrodes,
                     // so a new ramp-up has to pass that check again.
-                    case HeadsetStimulationStatus.FaultStim:
+                    case HeadsetStimulationStatus.Fault:
                     Console.WriteLine("FAULT");
                     await EnterWaitForElectrodes( );
                     break;
 
-                    case HeadsetStimulationStatus.Off:
+                    case HeadsetStimulationStatus.Idle:
                     await EnterWaitForElectrodes();
                     break;
 
-                    case HeadsetStimulationStatus.WaitingForUser:
+                    case HeadsetStimulationStatus.ElectrodesDetected:
                     await EnterWaitForUser();
                     break;
             }
@@ -198,8 +198,8 @@ namespace Flow.Forms
         {
             // Pause only acts while current is flowing or about to flow; in other states the press
             // is ignored.
-            if (headset.StimulationStatus == HeadsetStimulationStatus.Stimulating ||
-                headset.StimulationStatus == HeadsetStimulationStatus.PreStimulating)
+            if (headset.StimulationStatus == HeadsetStimulationStatus.CurrentHold ||
+                headset.StimulationStatus == HeadsetStimulationStatus.RampUp)
             {
                 await headset.RampDown();
             }

@@ -63,28 +63,28 @@ namespace Flow.Forms
 
             switch (status)
             {
-                case HeadsetStimulationStatus.STIMULATION_LOST_ELECTRODE_CONTACT:
+                case HeadsetStimulationStatus.Idle:
                     await EnterWaitForElectrodes();
                     break;
-                case HeadsetStimulationStatus.STIMULATION_ACTIVE:
+                case HeadsetStimulationStatus.RampUp:
                     // Ramp direction comes from the status: true animates up while active, false
                     // animates down while ramping down, both starting from the measured current
                     // ratio.
                     await CurrentRampAnimation.StartAnimation(Headset.GetRampTimeLeft(), true, (float)Headset.GetMeasuredCurrentRatio());
                     break;
-                case HeadsetStimulationStatus.STIMULATION_RAMPING_DOWN:
+                case HeadsetStimulationStatus.RampDown:
                     await CurrentRampAnimation.StartAnimation(Headset.GetRampTimeLeft(), false, (float)Headset.GetMeasuredCurrentRatio());
                     break;
-                case HeadsetStimulationStatus.STIMULATION_PAUSED:
+                case HeadsetStimulationStatus.ElectrodesDetected:
                     await EnterWaitForUser();
                     break;
-                case HeadsetStimulationStatus.STIMULATION_INACTIVE:
+                case HeadsetStimulationStatus.WaitForUser:
                     // An inactive status while tingling means the ramp ended elsewhere, so the
                     // tingle is stopped here too.
                     if (Headset.IsTingling) // Stop tingle if active
                         await StopTingle();
                     break;
-                case HeadsetStimulationStatus.UNABLE_TO_STIMULATE:
+                case HeadsetStimulationStatus.Fault:
                     await RespondWithHeadsetError(Headset.LastError);
                     break;
             }
@@ -102,7 +102,7 @@ namespace Flow.Forms
                 }
                 catch (NoUserDetectedException)
                 {
-                    await RespondWithHeadsetError(HeadsetErrorCode.NO_USER);
+                    await RespondWithHeadsetError(HeadsetErrorCode.NoUser);
                 }
             }
         }
@@ -131,7 +131,7 @@ namespace Flow.Forms
             StartButton.IsEnabled = Headset.IsRampUpAllowed();
             // Tingle stays enabled during an active tingle so the release can still stop it, even
             // though ramp-up is then disallowed.
-            TingleButton.IsEnabled = Headset.IsRampUpAllowed() || (Headset.IsTingling && Headset.StimulationStatus == HeadsetStimulationStatus.STIMULATION_ACTIVE);
+            TingleButton.IsEnabled = Headset.IsRampUpAllowed() || (Headset.IsTingling && Headset.StimulationStatus == HeadsetStimulationStatus.RampUp);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace Flow.Forms
        private static readonly Lazy <System.Resources.ResourceManager> ResMgr =
             new Lazy <System.Resources.ResourceManager> (
                 () => new System.Resources.ResourceManager (ResourceId,
-                    typeof(LangUtils).GetTypeInfo().Assembly));
+                    typeof(Lang).GetTypeInfo().Assembly));
 
         readonly CultureInfo? ci;
         const string ResourceId = "ValbeVel.Localization.Lang";

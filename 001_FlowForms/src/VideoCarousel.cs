@@ -12,7 +12,7 @@ namespace Flow.Forms
     /// Carousel of looping instruction videos where only the card in view should be playing; paging
     /// is driven from code, not by swiping.
     /// </summary>
-    public class VideoCarousel : CarouselView
+    public class VideoCarousel : PanCardView.CarouselView
     {
         public VideoCarousel()
         {

@@ -6,7 +6,6 @@ using Octane.Xamarin.Forms.VideoPlayer;
 
 namespace Flow.Forms
 {
-    [XamlFilePath("Views/VideoCarouselItemView.xaml")]
     public partial class VideoCarouselItemView : Frame
     {
         CameraMirrorView cameraMirrorView;

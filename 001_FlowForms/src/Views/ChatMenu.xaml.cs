@@ -54,7 +54,7 @@ namespace Flow.Forms.Views
             ReadingSpeedSlider.Value = readingSpeedMultiplier;
         
             var activities = App.AppManager.SessionManager.CurrentSession.Activities.Where(activity => activity.DisplayInOverview).ToList();
-            StepsIndicatorContainer.Content = new SessionStepsIndicator(activities, 30, 6, Color.White.ToSKColor());
+            StepsIndicatorContainer.Content = new SessionStepsIndicator(activities, 30, 6, Color.White.ToSKColor(), (int)Theme.SessionOverviewItemFontSize);
         }
 
         public void AddToParent(AbsoluteLayout parent)
@@ -70,7 +70,7 @@ namespace Flow.Forms.Views
             // stimulation countdown.
             if (!App.AppManager.SessionManager.CurrentSession.HasStartedStimulation)
             {
-                var timeLeftInSeconds = Math.Round(App.AppManager.SessionManager.CurrentSession.CalculateTimeLeft() / 60);
+                var timeLeftInSeconds = Math.Round(App.AppManager.SessionManager.CurrentSession.CalculateTimeLeft() / 60.0);
                 UpdateSessionTimeLeftLabel((int)timeLeftInSeconds);
             }
 

@@ -61,7 +61,7 @@ namespace Flow.Forms.Views
 				MarkerStroke = OxyColors.White,
 				MarkerFill = Fill,
 				Color = Color,
-				Smooth = true,
+				InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline,
 			};
 
 			// X is the result's position in the list, not a date, so points are evenly spaced in

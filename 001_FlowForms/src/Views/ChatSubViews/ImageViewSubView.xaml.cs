@@ -1,7 +1,5 @@
 using System;
 
-using Flow.Forms.Resx;
-
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

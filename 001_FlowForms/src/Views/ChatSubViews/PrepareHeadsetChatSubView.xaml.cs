@@ -297,14 +297,14 @@ namespace Flow.Forms.Views.ChatSubViews
             {
                 switch (status)
                 {
-                    case HeadsetStimulationStatus.None:
+                    case HeadsetStimulationStatus.Idle:
                         // The user might have taken off the headset
                         await EnterWaitForElectrodes();
                         break;
-                    case HeadsetStimulationStatus.PowerDroppedWaiting:
+                    case HeadsetStimulationStatus.ElectrodesDetected:
                         await EnterWaitForUser();
                         break;
-                    case HeadsetStimulationStatus.Error:
+                    case HeadsetStimulationStatus.Fault:
                         await RespondWithHeadsetError(Headset.LastError);
                         break;
                 }
