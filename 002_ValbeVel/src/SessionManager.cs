@@ -33,6 +33,7 @@ namespace ValbeVel
 
             // The handler is async void, so a failure in the schedule refresh or tracking is not
             // awaited by whoever raised the state change.
+            var session = CurrentSession;
             CurrentSession.StateChanged += async (TreatmentSessionControllerState state) => 
             {
                 if (state == TreatmentSessionControllerState.Finished)
@@ -45,10 +46,9 @@ namespace ValbeVel
                     );
                 }
 
-                // This reads CurrentSession at the time of the event, so after ClearCurrentSession
-                // it is null, and after a newer session starts it reports that session's key and
-                // index.
-                MixpanelManager.TrackSessionStatusChanged(CurrentSession.UserSession.Session.Key, state.ToString(), CurrentSession.UserSession.Session.Index);
+                // Reports the session this handler belongs to, which stays set after
+                // ClearCurrentSession or a newer session during the await above.
+                MixpanelManager.TrackSessionStatusChanged(session.UserSession.Session.Key, state.ToString(), session.UserSession.Session.Index);
             };
 
             return CurrentSession;
