@@ -4,7 +4,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Flow.Forms.Droid;
 
-[assembly: ExportRenderer(typeof(CameraView), typeof(CameraViewServiceRenderer))]
+[assembly: ExportRenderer(typeof(Flow.Forms.CameraView), typeof(CameraViewServiceRenderer))]
 namespace Flow.Forms.Droid
 {
     public class CameraViewServiceRenderer : ViewRenderer<CameraView, CameraDroid>

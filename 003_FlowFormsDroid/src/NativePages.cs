@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Flow.Forms.Droid;
-using Xamarin.Forms.PortableLibrary;
 
 [assembly: Xamarin.Forms.Dependency(typeof(NativePages))]
 namespace Flow.Forms.Droid

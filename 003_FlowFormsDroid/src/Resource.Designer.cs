@@ -1,5 +1,7 @@
 #pragma warning disable 1591
 
+[assembly: global::Android.Runtime.ResourceDesignerAttribute("Flow.Forms.Droid.Resource", IsApplication=true)]
+
 namespace Flow.Forms.Droid {
     
     
@@ -799,6 +801,10 @@ namespace Flow.Forms.Droid {
             
             public const int tooltip_frame_light = 2131165585;
             
+            public const int ic_pause = 2131165586;
+            
+            public const int ic_play_arrow = 2131165587;
+            
             static Drawable() {
                 global::Android.Runtime.ResourceIdManager.UpdateIdValues();
             }
@@ -819,6 +825,55 @@ namespace Flow.Forms.Droid {
             
             private Font() {
             }
+        }
+        
+        public class Id {
+            
+            public const int btn_play_pause = 2131361792;
+            
+            public const int you_tube_player_seek = 2131361793;
+            
+            public const int you_tube_player_toolbar = 2131361794;
+            
+            public const int you_tube_player_view = 2131361795;
+            
+            static Id() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Id() {
+            }
+        }
+        
+        public class Layout {
+            
+            public const int activity_youtube = 2131492864;
+            
+            static Layout() {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Layout() {
+            }
+        }
+        
+        public partial class Styleable {
+            
+            public static int[]
+                    ActionBar, ActionBarLayout, ActionMenuItemView, ActionMenuView, ActionMode, ActivityChooserView,
+                    AlertDialog, AnimatedStateListDrawableCompat, AnimatedStateListDrawableItem, AnimatedStateListDrawableTransition, AppBarLayout, AppBarLayoutStates,
+                    AppBarLayout_Layout, AppCompatImageView, AppCompatSeekBar, AppCompatTextHelper, AppCompatTextView, AppCompatTheme,
+                    BottomAppBar, BottomNavigationView, BottomSheetBehavior_Layout, ButtonBarLayout, CardView, Chip,
+                    ChipGroup, CollapsingToolbarLayout, CollapsingToolbarLayout_Layout, ColorStateListItem, CompoundButton, com_facebook_like_view,
+                    com_facebook_login_view, com_facebook_profile_picture_view, CoordinatorLayout, CoordinatorLayout_Layout, DesignTheme, DrawerArrowToggle,
+                    FloatingActionButton, FloatingActionButton_Behavior_Layout, FlowLayout, FontFamily, FontFamilyFont, ForegroundLinearLayout,
+                    GradientColor, GradientColorItem, LinearLayoutCompat, LinearLayoutCompat_Layout, ListPopupWindow, LoadingImageView,
+                    MaterialButton, MaterialCardView, MaterialComponentsTheme, MediaRouteButton, MenuGroup, MenuItem,
+                    MenuView, NavigationView, PopupWindow, PopupWindowBackgroundState, ProgressWheel, RecycleListView,
+                    RecyclerView, ScrimInsetsFrameLayout, ScrollingViewBehavior_Layout, SearchView, SignInButton, Snackbar,
+                    SnackbarLayout, Spinner, StateListDrawable, StateListDrawableItem, SwitchCompat, TabItem,
+                    TabLayout, TextAppearance, TextInputLayout, ThemeEnforcement, Toolbar, View,
+                    ViewBackgroundHelper, ViewStubCompat;
         }
     }
 }

@@ -42,6 +42,9 @@ namespace TreatmentServer
 
         static IResult Error(int status, string detail) => Results.Json(new { detail }, statusCode: status);
 
+        // The app sends its build number (e.g. "1"), so a lone number reads as a version too.
+        static Version AsVersion(string s) => Version.TryParse(s != null && !s.Contains('.') ? s + ".0" : s, out var v) ? v : null;
+
         static string BaseUrl(HttpContext c) => $"{c.Request.Scheme}://{c.Request.Host}";
 
         static User Me(HttpContext c) => (User)c.Items["user"];
@@ -62,7 +65,7 @@ namespace TreatmentServer
             var config = app.Configuration;
             var store = new Store(config["ProgramFile"] ?? Path.Combine(Path.GetDirectoryName(typeof(Store).Assembly.Location), "program.json"),
                 (config["NoStimulationLimit"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries));
-            string latestVersion = config["LatestAppVersion"] ?? "1.0.0";
+            string latestVersion = config["LatestAppVersion"] ?? "1";
             string updateLink = config["UpdateLink"] ?? "https://example.org/app";
             bool forceUpdate = string.Equals(config["ForceUpdate"], "true", StringComparison.OrdinalIgnoreCase);
 
@@ -250,8 +253,8 @@ namespace TreatmentServer
 
             secure.MapPost("/app_instance/", (AppInstanceBody b) =>
             {
-                bool newer = Version.TryParse(latestVersion, out var latest) && Version.TryParse(b.app_version, out var current)
-                    ? latest > current : latestVersion != b.app_version;
+                Version latest = AsVersion(latestVersion), current = AsVersion(b.app_version);
+                bool newer = latest != null && current != null ? latest > current : latestVersion != b.app_version;
                 return Results.Json(new { new_version_available = newer, update_link = updateLink, force_update = newer && forceUpdate });
             });
 

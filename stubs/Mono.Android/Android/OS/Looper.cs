@@ -47,6 +47,8 @@ namespace Android.OS
 
         internal void Enqueue(Action action) => queue.Add(action);
 
+        internal bool IsIdle => queue.Count == 0;
+
         sealed class LooperSynchronizationContext : SynchronizationContext
         {
             readonly Looper looper;
