@@ -1,0 +1,254 @@
+using System;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+using Akavache;
+using Android.App;
+using Mixpanel;
+using ValbeVel;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Flow.Forms.Tests
+{
+    /// <summary>Create account, log in, forgot password, agreements, stay signed in and log out, as a
+    /// user does them: typing into the entries, tapping, reading the alerts and the page shown.</summary>
+    public class AccountTests
+    {
+        const string Password = "secret1";
+
+        static string NewEmail() => Guid.NewGuid().ToString("N") + "@example.org";
+
+        static T Find<T>(string name) => Instrumentation.RunOnMainSync(() => Phone.ShownPage().FindByName<T>(name));
+
+        static void Type(string entry, string text) => Instrumentation.RunOnMainSync(() => Find<Entry>(entry).Text = text);
+
+        static void Tap(string largeButton) => Instrumentation.RunOnMainSync(() =>
+            ((IButtonController)Find<LargeButton>(largeButton).FindByName<Button>("InnerButton")).SendClicked());
+
+        static void TapLabel(string name) => Instrumentation.RunOnMainSync(() =>
+        {
+            var view = Find<View>(name);
+            ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view);
+        });
+
+        static TPage Shows<TPage>() where TPage : Page
+        {
+            Phone.Until(() => Phone.ShownPage() is TPage);
+            return (TPage)Phone.ShownPage();
+        }
+
+        /// <summary>Runs the user's action and returns the alert it shows ("title: message").</summary>
+        static string AlertOf(Action action)
+        {
+            var before = Instrumentation.Dialogs.Count;
+            action();
+            Phone.Until(() => Instrumentation.Dialogs.Count > before);
+            var dialog = Instrumentation.Dialogs[before];
+            return dialog.Title + ": " + dialog.Message;
+        }
+
+        /// <summary>A fresh app with a registered (and signed in) user, set up through the core.</summary>
+        static async Task<string> Registered(bool signedIn = false, bool agreed = false)
+        {
+            Phone.Launch();
+            var email = NewEmail();
+            var users = App.AppManager.UserManager;
+            Assert.Equal(RegisterUserResult.Success, await Instrumentation.RunOnMainSync(() => users.RegisterUser(email, Password)));
+            if (signedIn || agreed)
+                Assert.Equal(LoginUserResult.Success, await Instrumentation.RunOnMainSync(() => users.LoginUser(email, Password)));
+            if (agreed)
+                Assert.True(await Instrumentation.RunOnMainSync(() => users.SetAgreements()));
+            return email;
+        }
+
+        static void LogIn(string email, string password = Password)
+        {
+            Type("EmailEntry", email);
+            Type("PasswordEntry", password);
+            Tap("LoginButton");
+        }
+
+        /// <summary>The app started again with the server out of reach.</summary>
+        static void LaunchOffline()
+        {
+            Instrumentation.ForceStop();
+            Config.MainApiUrl = "http://127.0.0.1:9/";
+            Instrumentation.LaunchApp();
+        }
+
+        [Fact]
+        public void CreateAccountRegistersAndOpensTheAgreements()
+        {
+            Phone.Launch();
+            Tap("CreateAccountButton");
+            Shows<CreateAccountPage>();
+            var email = NewEmail();
+            Type("EmailEntry", email);
+            Type("PasswordEntry", Password);
+            Tap("SignUpButton");
+
+            Shows<SignUpAgreementPage>();
+            var user = App.AppManager.UserManager.CurrentUser;
+            Assert.Equal(email, user.Email);
+            Assert.Contains($"track USER_SIGNUP {user.Id} {{\"user\":\"1\"}}", MixpanelClient.Sent);
+        }
+
+        [Fact]
+        public async Task CreateAccountAlerts()
+        {
+            var used = await Registered();
+            Tap("CreateAccountButton");
+            Shows<CreateAccountPage>();
+            Assert.Equal("E-mail missing: Please enter your e-mail address.", AlertOf(() => Tap("SignUpButton")));
+            Type("EmailEntry", "someone@");
+            Assert.Equal("Invalid e-mail address: The e-mail address is not valid.", AlertOf(() => Tap("SignUpButton")));
+            Type("EmailEntry", NewEmail());
+            Type("PasswordEntry", "12345");
+            Assert.Equal("Password too short: Your password must be at least 6 characters long.", AlertOf(() => Tap("SignUpButton")));
+            Type("EmailEntry", used);
+            Type("PasswordEntry", Password);
+            Assert.StartsWith("Sign-up failed: An account with this e-mail address already exists.", AlertOf(() => Tap("SignUpButton")));
+
+            LaunchOffline();
+            Tap("CreateAccountButton");
+            Shows<CreateAccountPage>();
+            Type("EmailEntry", NewEmail());
+            Type("PasswordEntry", Password);
+            Assert.StartsWith("No connection: Could not reach the server.", AlertOf(() => Tap("SignUpButton")));
+            Assert.IsType<CreateAccountPage>(Phone.ShownPage());
+        }
+
+        [Fact]
+        public async Task LoginOpensTheAgreementsOrOnceAcceptedTheOverview()
+        {
+            var email = await Registered();
+            Tap("LoginButton");
+            Shows<LoginPage>();
+            LogIn(email);
+            Shows<SignUpAgreementPage>();
+
+            Assert.True(await Instrumentation.RunOnMainSync(() => App.AppManager.UserManager.SetAgreements()));
+            Phone.Launch();
+            Tap("LoginButton");
+            Shows<LoginPage>();
+            LogIn(email);
+            Shows<OverviewRootPage>();
+            Assert.Equal(email, App.AppManager.UserManager.CurrentUser.Email);
+        }
+
+        [Fact]
+        public async Task LoginAlerts()
+        {
+            var email = await Registered();
+            Tap("LoginButton");
+            Shows<LoginPage>();
+            const string failed = "Login failed: Check your e-mail address and password and try again.";
+            Assert.Equal(failed, AlertOf(() => LogIn("someone@", Password)));
+            Assert.Equal(failed, AlertOf(() => LogIn(email, "")));
+            Assert.Equal(failed, AlertOf(() => LogIn(email, "wrong-password")));
+            Assert.IsType<LoginPage>(Phone.ShownPage());
+
+            LaunchOffline();
+            Tap("LoginButton");
+            Shows<LoginPage>();
+            Assert.StartsWith("No connection: Could not reach the server.", AlertOf(() => LogIn(email)));
+            Assert.StartsWith("No connection: Could not reach the server.", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+        }
+
+        [Fact]
+        public async Task ForgotPasswordSendsTheResetOrNamesTheMistake()
+        {
+            var email = await Registered();
+            Tap("LoginButton");
+            Shows<LoginPage>();
+            Assert.Equal("E-mail missing: Please enter your e-mail address.", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+            Type("EmailEntry", "someone@");
+            Assert.Equal("Invalid e-mail address: The e-mail address is not valid.", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+            Type("EmailEntry", NewEmail());
+            Assert.StartsWith("Something went wrong: ", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+            Type("EmailEntry", email);
+            Assert.Equal($"Reset password: We have sent instructions for resetting your password to {email}.", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+        }
+
+        [Fact]
+        public async Task AgreementsAreReadTickedAndSaved()
+        {
+            var email = await Registered(signedIn: true);
+            Phone.Launch(fresh: false);
+            var titles = new[]
+            {
+                "I have read the privacy statement and I agree to it.",
+                "None of the conditions on this page apply to me.",
+                "I have read the warnings and I will follow them.",
+            };
+            for (var i = 0; i < titles.Length; i++)
+            {
+                var page = Shows<SignUpAgreementPage>();
+                Phone.Until(() => page == Phone.ShownPage() && Find<Label>("CheckBoxLabel").Text == titles[i]);
+                Instrumentation.PressBack();
+                Instrumentation.WaitForIdleSync();
+                Assert.Same(page, Phone.ShownPage());
+                Assert.NotNull(Instrumentation.CurrentActivity);
+                Assert.False(Find<LargeButton>("NextButton").IsEnabled);
+                TapLabel("CheckBoxLabel");
+                Assert.True(Find<LargeButton>("NextButton").IsEnabled);
+                Tap("NextButton");
+                Phone.Until(() => page != Phone.ShownPage());
+            }
+
+            Shows<OverviewRootPage>();
+            var users = App.AppManager.UserManager;
+            Assert.Equal(LoginUserResult.Success, await Instrumentation.RunOnMainSync(() => users.LoginUser(email, Password)));
+            Assert.True(users.HasApprovedAgreements);
+        }
+
+        [Fact]
+        public async Task StaySignedInWithTheUsersSettings()
+        {
+            var email = await Registered(agreed: true);
+            Phone.Launch();
+            Tap("LoginButton");
+            Shows<LoginPage>();
+            LogIn(email);
+            Shows<OverviewRootPage>();
+            var id = App.AppManager.UserManager.CurrentUser.Id;
+            App.AppManager.UserManager.CurrentUserSettings.TextTimeoutMultiplier = 1.5f;
+            Instrumentation.PressHome();
+
+            Phone.Launch(fresh: false);
+            Assert.IsType<OverviewRootPage>(Phone.ShownPage());
+            Assert.Equal(id, App.AppManager.UserManager.CurrentUser.Id);
+            Assert.Equal(1.5f, App.AppManager.UserManager.CurrentUserSettings.TextTimeoutMultiplier);
+        }
+
+        [Fact]
+        public async Task LogoutFromTheMenuShowsTheStartPage()
+        {
+            await Registered(agreed: true);
+            Phone.Launch(fresh: false);
+            Shows<OverviewRootPage>();
+            Instrumentation.RunOnMainSync(() =>
+            {
+                var logout = ((OverviewRootPage)Phone.ShownPage()).Master.FindByName<View>("LogoutButton");
+                ((TapGestureRecognizer)logout.GestureRecognizers[0]).SendTapped(logout);
+            });
+            Shows<StartPage>();
+
+            Phone.Launch(fresh: false);
+            Assert.IsType<StartPage>(Phone.ShownPage());
+        }
+
+        [Fact]
+        public async Task UnauthorizedAnswerLogsOut()
+        {
+            await Registered(agreed: true);
+            // The server no longer knows the stored token.
+            await BlobCache.Secure.InsertObject("authToken", "revoked");
+            Phone.Launch(fresh: false);
+            Shows<StartPage>();
+
+            Phone.Launch(fresh: false);
+            Assert.IsType<StartPage>(Phone.ShownPage());
+        }
+    }
+}
