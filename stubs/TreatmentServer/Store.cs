@@ -35,6 +35,9 @@ namespace TreatmentServer
         public JsonNode Value;
         public int? Stl;
         public DateTimeOffset? Answered;
+        // The schedule item of a date answer has an id of its own, a UUID: the app makes the
+        // number of its notification from the first four characters.
+        public readonly string ScheduleItemId = Guid.NewGuid().ToString();
 
         public string Activity => (string)Message["activity_type"] ?? "base";
         public List<JsonNode> Options => (Message["options"] as JsonArray)?.ToList() ?? new List<JsonNode>();
@@ -327,7 +330,7 @@ namespace TreatmentServer
 
         public JsonArray Schedule(User u) => new(Planned(u).Select(p => (JsonNode)new JsonObject
         {
-            ["id"] = p.d.Id.ToString(), ["item_type"] = p.d.Activity,
+            ["id"] = p.d.ScheduleItemId, ["item_type"] = p.d.Activity,
             ["title"] = (string)p.target?["title"] ?? (string)p.d.Message["schedule_item"]?["title"],
             ["text"] = (string)p.d.Message["schedule_item"]?["text"],
             ["date_scheduled"] = p.at, ["remind"] = true,
