@@ -28,7 +28,8 @@ namespace Flow.Forms
       {
          // The loader stays up until both the cached and the loaded callbacks have had a chance to
          // run.
-         UserDialogs.Instance.Loading("", maskType: MaskType.Clear).Show();
+         var loading = UserDialogs.Instance.Loading("", maskType: MaskType.Clear);
+         loading.Show();
 
          await App.AppManager.UserProgramManager.GetUserProgram(cachedProgram =>
          {
@@ -44,7 +45,7 @@ namespace Flow.Forms
             ScrollToNextSession(true);
          });
 
-         UserDialogs.Instance.Loading().Dispose();
+         loading.Dispose();
       }
 
       private async void ProgramOverviewListItemTapped(object sender, ItemTappedEventArgs e)
