@@ -80,7 +80,7 @@ namespace Flow.Forms
 			AppManager.OnAppStarted(Device.RuntimePlatform, AppInfo.PackageName, AppInfo.BuildString);
 		}
 
-		void AppManager_NewVersionAvailable(string updateLink, bool forceUpdate)
+		async void AppManager_NewVersionAvailable(string updateLink, bool forceUpdate)
 		{
 			bool didLeavePlayStore;
 			//default is that user always has to update
@@ -94,7 +94,7 @@ namespace Flow.Forms
 			}
 			else
             {
-				didLeavePlayStore = UserDialogs.Instance.ConfirmAsync(title: Lang.App_Update_available, message: Lang.App_Update_required_message, okText: Lang.App_Update, cancelText: Lang.App_Not_now).Result;
+				didLeavePlayStore = await UserDialogs.Instance.ConfirmAsync(title: Lang.App_Update_available, message: Lang.App_Update_required_message, okText: Lang.App_Update, cancelText: Lang.App_Not_now);
 			}
 
 			if (didLeavePlayStore)
