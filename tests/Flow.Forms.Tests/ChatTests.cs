@@ -83,7 +83,7 @@ namespace Flow.Forms.Tests
         {
             // The phone's clock is kept away from midnight, so that a minute ago is still today
             // and today is still allowed (the earliest time is an hour ahead).
-            var zone = Environment.GetEnvironmentVariable("TZ");
+            var (zone, answer) = (Environment.GetEnvironmentVariable("TZ"), UserDialogs.Instance.Answer);
             Environment.SetEnvironmentVariable("TZ", DateTime.UtcNow.Hour is >= 7 and <= 11 ? "Asia/Tokyo" : "Pacific/Honolulu");
             TimeZoneInfo.ClearCachedData();
             try
@@ -94,6 +94,7 @@ namespace Flow.Forms.Tests
             {
                 Environment.SetEnvironmentVariable("TZ", zone);
                 TimeZoneInfo.ClearCachedData();
+                UserDialogs.Instance.Answer = answer;
             }
         }
 
@@ -102,18 +103,14 @@ namespace Flow.Forms.Tests
             var app = await SignIn("retry@example.org", 1, fast: true);
             var session = await Instrumentation.RunOnMainSync(() => app.SessionManager.CreateSession("UTC", "2"));
             await Instrumentation.RunOnMainSync(() => app.MainApiClient.RespondToTreatmentSessionMessage(session.UserSession.Id, session.Messages.Last().Id, new[] { "answer" }, null));
-            UserDialogs.Instance.Answer = d => d.Buttons.Contains(Lang.ResumeSessionAlert_ResumeButton_title) ? Lang.ResumeSessionAlert_ResumeButton_title : d.Cancel ?? d.Buttons[0];
+            UserDialogs.Instance.Answer = d => Lang.ResumeSessionAlert_ResumeButton_title;
             var page = StartFromOverview(2);
 
-            // The answer goes to a port where nothing listens.
+            // The session's API client points at a port where nothing listens, for one send.
             var controller = App.AppManager.SessionManager.CurrentSession;
             var apiClient = controller.MainApiClient;
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var closedPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             var property = typeof(TreatmentSessionController).GetProperty(nameof(TreatmentSessionController.MainApiClient));
-            property.SetValue(controller, new MainApiClient($"http://127.0.0.1:{closedPort}/api/") { AuthToken = apiClient.AuthToken });
+            property.SetValue(controller, new MainApiClient("http://127.0.0.1:1/api/") { AuthToken = apiClient.AuthToken });
             Phone.Until(() => Input<FreeTextChatInputView>(page) != null);
             var text = Input<FreeTextChatInputView>(page);
             Instrumentation.RunOnMainSync(() =>
