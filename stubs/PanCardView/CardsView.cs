@@ -1,7 +1,7 @@
 // Stand-in for PanCardView: a CarouselView makes one card from ItemTemplate for each item of
 // ItemsSource and shows the card at SelectedIndex; setting SelectedIndex pages to it (no swiping
 // here), raising ItemAppearing and then ItemAppeared. An IndicatorsControl among its children
-// shows one indicator per card, styled as selected or not.
+// shows one indicator per card (a Frame, as PanCardView's are), styled as selected or not.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -106,7 +106,7 @@ namespace PanCardView.Controls
             while (Children.Count > count)
                 Children.RemoveAt(Children.Count - 1);
             while (Children.Count < count)
-                Children.Add(new BoxView());
+                Children.Add(new Frame());
             for (var i = 0; i < count; i++)
                 Children[i].Style = i == selectedIndex ? SelectedIndicatorStyle : UnselectedIndicatorStyle;
         }

@@ -38,7 +38,7 @@ namespace Xamarin.Forms
                 return;
             dialogsAnswered = true;
             MessagingCenter.Subscribe<Page, AlertArguments>(dialogs, Page.AlertSignalName, async (page, args) =>
-                args.SetResult(args.Accept != null && await Instrumentation.ShowDialog(new ShownDialog(args.Title, args.Message, args.Cancel, args.Accept)) == args.Accept));
+                args.SetResult(await Instrumentation.ShowDialog(new ShownDialog(args.Title, args.Message, args.Cancel, args.Accept)) == args.Accept && args.Accept != null));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(dialogs, Page.ActionSheetSignalName, async (page, args) =>
                 args.SetResult(await Instrumentation.ShowDialog(new ShownDialog(args.Title, null, args.Cancel, new[] { args.Destruction }.Concat(args.Buttons).ToArray()))));
             // A prompt's answer is the text typed; its cancel button cancels.
