@@ -520,7 +520,7 @@ namespace Flow.Forms
         /// before navigation. Toolbar handlers are removed last, so no button can act on the
         /// cleared session after it returns.
         /// </summary>
-        async Task CloseSession()
+        internal async Task CloseSession()
         {
             Toolbar.EnablePauseButton(false);
             SubViewContainer.CleanUpSubViews();

@@ -42,11 +42,12 @@ namespace Flow.Forms
 
             // In tingle-only mode no status updates follow, so the headset is disconnected and
             // this click is the final answer; otherwise the step keeps listening via the callback.
+            // The disconnect comes after the answer, once this view has stopped listening for it.
             if (OnlyTingle)
             {
                 // When only tingle is used, we will not get updates on the current state and will simply respond here
-                Headset.Disconnect();
                 await Respond(response);
+                Headset.Disconnect();
             }
             else
             {

@@ -154,8 +154,12 @@ namespace ValbeVel
 
         private void UpdateStimulationStatus(HeadsetStimulationStatus status, int delay)
         {
+            // A status written in the meantime replaces the buffer and ends this chain.
+            byte[] statusBuffer = characteristicBuffers[C[HeadsetCharacteristic.StimulationStatus]];
             DelayAction(new Action(() =>
             {
+                if (statusBuffer != characteristicBuffers[C[HeadsetCharacteristic.StimulationStatus]])
+                    return;
                 // Writes the status byte in place, so the buffer keeps its one-byte length.
                 characteristicBuffers[C[HeadsetCharacteristic.StimulationStatus]][0] = (byte)status;
                 ProgressAndNotifyStimulationStatus();
