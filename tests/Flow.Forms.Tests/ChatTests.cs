@@ -200,6 +200,7 @@ namespace Flow.Forms.Tests
             });
             Phone.Until(() => Input<DateTimeChatInputView>(page) != null);
             TapRow(page, m => m.Media?.Provider == "link");
+            Instrumentation.WaitForIdleSync();
             Assert.Equal("https://example.org/sleep-tips", Instrumentation.HandedOnIntents.Last().Data.ToString());
             Instrumentation.RunOnMainSync(() => Click(Input<DateTimeChatInputView>(page).FindByName<LargeButton>("ConfirmButton")));
             Phone.Until(() => Chat(page).Any(m => m.Text == "Sleep well!"));
