@@ -7,6 +7,7 @@ using Mixpanel;
 using ValbeVel;
 using Xamarin.Forms;
 using Xunit;
+using static Flow.Forms.Tests.Phone;
 
 namespace Flow.Forms.Tests
 {
@@ -14,28 +15,9 @@ namespace Flow.Forms.Tests
     /// user does them: typing into the entries, tapping, reading the alerts and the page shown.</summary>
     public class AccountTests
     {
-        const string Password = "secret1";
-
         static string NewEmail() => Guid.NewGuid().ToString("N") + "@example.org";
 
-        static T Find<T>(string name) => Instrumentation.RunOnMainSync(() => Phone.ShownPage().FindByName<T>(name));
-
         static void Type(string entry, string text) => Instrumentation.RunOnMainSync(() => Find<Entry>(entry).Text = text);
-
-        static void Tap(string largeButton) => Instrumentation.RunOnMainSync(() =>
-            ((IButtonController)Find<LargeButton>(largeButton).FindByName<Button>("InnerButton")).SendClicked());
-
-        static void TapLabel(string name) => Instrumentation.RunOnMainSync(() =>
-        {
-            var view = Find<View>(name);
-            ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view);
-        });
-
-        static TPage Shows<TPage>() where TPage : Page
-        {
-            Phone.Until(() => Phone.ShownPage() is TPage);
-            return (TPage)Phone.ShownPage();
-        }
 
         /// <summary>Runs the user's action and returns the alert it shows ("title: message").</summary>
         static string AlertOf(Action action)
@@ -47,17 +29,12 @@ namespace Flow.Forms.Tests
             return dialog.Title + ": " + dialog.Message;
         }
 
-        /// <summary>A fresh app with a registered (and signed in) user, set up through the core.</summary>
-        static async Task<string> Registered(bool signedIn = false, bool agreed = false)
+        /// <summary>A fresh app with a user registered through the core.</summary>
+        static async Task<string> Registered()
         {
             Phone.Launch();
             var email = NewEmail();
-            var users = App.AppManager.UserManager;
-            Assert.Equal(RegisterUserResult.Success, await Instrumentation.RunOnMainSync(() => users.RegisterUser(email, Password)));
-            if (signedIn || agreed)
-                Assert.Equal(LoginUserResult.Success, await Instrumentation.RunOnMainSync(() => users.LoginUser(email, Password)));
-            if (agreed)
-                Assert.True(await Instrumentation.RunOnMainSync(() => users.SetAgreements()));
+            Assert.Equal(RegisterUserResult.Success, await Instrumentation.RunOnMainSync(() => App.AppManager.UserManager.RegisterUser(email, Password)));
             return email;
         }
 
@@ -66,14 +43,6 @@ namespace Flow.Forms.Tests
             Type("EmailEntry", email);
             Type("PasswordEntry", password);
             Tap("LoginButton");
-        }
-
-        /// <summary>The app started again with the server out of reach.</summary>
-        static void LaunchOffline()
-        {
-            Instrumentation.ForceStop();
-            Config.MainApiUrl = "http://127.0.0.1:9/";
-            Instrumentation.LaunchApp();
         }
 
         [Fact]
@@ -152,7 +121,7 @@ namespace Flow.Forms.Tests
             Tap("LoginButton");
             Shows<LoginPage>();
             Assert.StartsWith("No connection: Could not reach the server.", AlertOf(() => LogIn(email)));
-            Assert.StartsWith("No connection: Could not reach the server.", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+            Assert.StartsWith("No connection: Could not reach the server.", AlertOf(() => Tap("ForgotPasswordLabel")));
         }
 
         [Fact]
@@ -161,19 +130,21 @@ namespace Flow.Forms.Tests
             var email = await Registered();
             Tap("LoginButton");
             Shows<LoginPage>();
-            Assert.Equal("E-mail missing: Please enter your e-mail address.", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+            Assert.Equal("E-mail missing: Please enter your e-mail address.", AlertOf(() => Tap("ForgotPasswordLabel")));
             Type("EmailEntry", "someone@");
-            Assert.Equal("Invalid e-mail address: The e-mail address is not valid.", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+            Assert.Equal("Invalid e-mail address: The e-mail address is not valid.", AlertOf(() => Tap("ForgotPasswordLabel")));
             Type("EmailEntry", NewEmail());
-            Assert.StartsWith("Something went wrong: ", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+            Assert.StartsWith("Something went wrong: ", AlertOf(() => Tap("ForgotPasswordLabel")));
             Type("EmailEntry", email);
-            Assert.Equal($"Reset password: We have sent instructions for resetting your password to {email}.", AlertOf(() => TapLabel("ForgotPasswordLabel")));
+            Assert.Equal($"Reset password: We have sent instructions for resetting your password to {email}.", AlertOf(() => Tap("ForgotPasswordLabel")));
         }
 
         [Fact]
         public async Task AgreementsAreReadTickedAndSaved()
         {
-            var email = await Registered(signedIn: true);
+            var email = NewEmail();
+            Phone.Launch();
+            await RegisterAndLogIn(email);
             Phone.Launch(fresh: false);
             var titles = new[]
             {
@@ -190,7 +161,7 @@ namespace Flow.Forms.Tests
                 Assert.Same(page, Phone.ShownPage());
                 Assert.NotNull(Instrumentation.CurrentActivity);
                 Assert.False(Find<LargeButton>("NextButton").IsEnabled);
-                TapLabel("CheckBoxLabel");
+                Tap("CheckBoxLabel");
                 Assert.True(Find<LargeButton>("NextButton").IsEnabled);
                 Tap("NextButton");
                 Phone.Until(() => page != Phone.ShownPage());
@@ -205,7 +176,8 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task StaySignedInWithTheUsersSettings()
         {
-            var email = await Registered(agreed: true);
+            var email = NewEmail();
+            await SignIn(email, relaunch: false);
             Phone.Launch();
             Tap("LoginButton");
             Shows<LoginPage>();
@@ -224,14 +196,8 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task LogoutFromTheMenuShowsTheStartPage()
         {
-            await Registered(agreed: true);
-            Phone.Launch(fresh: false);
-            Shows<OverviewRootPage>();
-            Instrumentation.RunOnMainSync(() =>
-            {
-                var logout = ((OverviewRootPage)Phone.ShownPage()).Master.FindByName<View>("LogoutButton");
-                ((TapGestureRecognizer)logout.GestureRecognizers[0]).SendTapped(logout);
-            });
+            await SignIn(NewEmail());
+            Tap(Shows<OverviewRootPage>().Master.FindByName<View>("LogoutButton"));
             Shows<StartPage>();
 
             Phone.Launch(fresh: false);
@@ -241,7 +207,7 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task UnauthorizedAnswerLogsOut()
         {
-            await Registered(agreed: true);
+            await SignIn(NewEmail(), relaunch: false);
             // The server no longer knows the stored token.
             await BlobCache.Secure.InsertObject("authToken", "revoked");
             Phone.Launch(fresh: false);

@@ -18,6 +18,7 @@ using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
 using Xunit;
+using static Flow.Forms.Tests.Phone;
 
 namespace Flow.Forms.Tests
 {
@@ -29,17 +30,17 @@ namespace Flow.Forms.Tests
         public async Task DialoguePacesMessagesAndSendsEachInputViewsAnswer()
         {
             await SignIn("dialogue@example.org", 2);
-            var page = StartFromOverview(3);
+            var page = OpenSession(3);
             var shown = new List<string>();
             ChatViewModel scrolledTo = null;
             Instrumentation.RunOnMainSync(() =>
             {
-                ((INotifyCollectionChanged)Chat(page)).CollectionChanged += (s, e) => shown.Add(Chat(page).Last().Text);
+                ((INotifyCollectionChanged)ChatItems(page)).CollectionChanged += (s, e) => shown.Add(ChatItems(page).Last().Text);
                 page.FindByName<ListView>("ChatListView").ScrollToRequested += (s, e) => scrolledTo = (ChatViewModel)((ITemplatedItemsListScrollToRequestedEventArgs)e).Item;
             });
 
             Phone.Until(() => Input<SingleOptionChatInputView>(page) != null);
-            Instrumentation.RunOnMainSync(() => TapOption(Input<SingleOptionChatInputView>(page), "Skip it for now"));
+            TapOption(Input<SingleOptionChatInputView>(page), "Skip it for now");
             Phone.Until(() => Input<MultipleOptionsChatInputView>(page) != null);
             var choice = Input<MultipleOptionsChatInputView>(page);
             var ok = choice.FindByName<LargeButton>("ConfirmButton");
@@ -51,7 +52,7 @@ namespace Flow.Forms.Tests
                     TapOption(choice, option);
                 Assert.False(ok.IsEnabled); // four of at most three
                 TapOption(choice, "Look at screens");
-                Click(ok);
+                Tap(ok);
             });
             Phone.Until(() => Input<DateTimeChatInputView>(page) != null);
             var when = Input<DateTimeChatInputView>(page);
@@ -61,13 +62,13 @@ namespace Flow.Forms.Tests
                 Assert.Equal((DateTime.Now.AddHours(1).Date, DateTime.Now.AddHours(48).Date), (date.MinimumDate, date.MaximumDate));
                 date.Date = DateTime.Now.AddDays(3); // beyond the limit
                 when.FindByName<TimePicker>("TimePicker").Time = new TimeSpan(22, 30, 0);
-                Click(when.FindByName<LargeButton>("ConfirmButton"));
+                Tap(when.FindByName<LargeButton>("ConfirmButton"));
             });
-            Phone.Until(() => Chat(page).Any(m => m.Text == "Sleep well!"));
+            Phone.Until(() => ChatItems(page).Any(m => m.Text == "Sleep well!"));
 
             var bedtime = DateTime.Now.AddHours(48).Date.AddHours(22.5);
             Assert.Equal(new[] { "Skip it for now", "3 options selected", bedtime.ToString("dddd, d MMM, " + CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern) },
-                Instrumentation.RunOnMainSync(() => Chat(page).OfType<ChatResponseViewModel>().Select(r => r.Text).ToArray()));
+                Instrumentation.RunOnMainSync(() => ChatItems(page).OfType<ChatResponseViewModel>().Select(r => r.Text).ToArray()));
             // The messages came one at a time, the loading bubble between them, and the list followed.
             Assert.Equal(new[] { "3 options selected", "...", "Thanks. Screens and coffee keep you awake; reading and a short walk help you settle.", "...", "", "...", "When should we remind you to start winding down?" },
                 shown.SkipWhile(text => text != "3 options selected").Take(7));
@@ -100,11 +101,14 @@ namespace Flow.Forms.Tests
 
         static async Task RetryAndPastTime()
         {
-            var app = await SignIn("retry@example.org", 1, fast: true);
+            await SignIn("retry@example.org", 1, relaunch: false);
+            await ReadFastest();
+            var app = App.AppManager;
             var session = await Instrumentation.RunOnMainSync(() => app.SessionManager.CreateSession("UTC", "2"));
             await Instrumentation.RunOnMainSync(() => app.MainApiClient.RespondToTreatmentSessionMessage(session.UserSession.Id, session.Messages.Last().Id, new[] { "answer" }, null));
             UserDialogs.Instance.Answer = d => Lang.ResumeSessionAlert_ResumeButton_title;
-            var page = StartFromOverview(2);
+            Phone.Launch(fresh: false);
+            var page = OpenSession(2);
 
             // The session's API client points at a port where nothing listens, for one send.
             var controller = App.AppManager.SessionManager.CurrentSession;
@@ -116,14 +120,14 @@ namespace Flow.Forms.Tests
             Instrumentation.RunOnMainSync(() =>
             {
                 text.FindByName<Editor>("TextInput").Text = "I slept badly.";
-                Click(text.FindByName<LargeButton>("SendButton"));
+                Tap(text.FindByName<LargeButton>("SendButton"));
             });
-            Phone.Until(() => Chat(page).Last().Text == Lang.ChatNetworkError_message && Input<SingleOptionChatInputView>(page) != null);
+            Phone.Until(() => ChatItems(page).Last().Text == Lang.ChatNetworkError_message && Input<SingleOptionChatInputView>(page) != null);
             property.SetValue(controller, apiClient);
-            Instrumentation.RunOnMainSync(() => TapOption(Input<SingleOptionChatInputView>(page), Lang.ChatNetworkError_response));
+            TapOption(Input<SingleOptionChatInputView>(page), Lang.ChatNetworkError_response);
             Phone.Until(() => Input<DateTimeChatInputView>(page) != null);
             Assert.Equal(new[] { "Start the questions", "I slept badly.", Lang.ChatNetworkError_response },
-                Instrumentation.RunOnMainSync(() => Chat(page).OfType<ChatResponseViewModel>().Select(r => r.Text).ToArray()));
+                Instrumentation.RunOnMainSync(() => ChatItems(page).OfType<ChatResponseViewModel>().Select(r => r.Text).ToArray()));
             var sent = (await Instrumentation.RunOnMainSync(() => App.AppManager.MainApiClient.GetTreatmentSession(CurrentUserSession(), "UTC"))).messages;
             Assert.Equal("I slept badly.", ((FreeTextResponseValueModel)sent[3].ResponseValue).FreeText);
 
@@ -133,21 +137,21 @@ namespace Flow.Forms.Tests
             {
                 when.FindByName<DatePicker>("DatePicker").Date = past.Date;
                 when.FindByName<TimePicker>("TimePicker").Time = new TimeSpan(past.Hour, past.Minute, 0);
-                Click(when.FindByName<LargeButton>("ConfirmButton"));
+                Tap(when.FindByName<LargeButton>("ConfirmButton"));
             });
             Phone.Until(() => Instrumentation.Dialogs.Any(d => d.Message == Lang.DateTimeChatInputView_ConfirmButton_Clicked_Set_up_time_in_the_future));
             Instrumentation.WaitForIdleSync();
             Assert.True(when.IsInputEnabled);
-            Assert.Equal(3, Instrumentation.RunOnMainSync(() => Chat(page).OfType<ChatResponseViewModel>().Count()));
+            Assert.Equal(3, Instrumentation.RunOnMainSync(() => ChatItems(page).OfType<ChatResponseViewModel>().Count()));
         }
 
         [Fact]
         public async Task ChatMenuShowsTimeLeftStepsAndReadingSpeed()
         {
-            await SignIn("menu@example.org", 2);
-            var page = StartFromOverview(3);
-            var menu = Instrumentation.RunOnMainSync(() => page.FindByName<SubViewContainer>("SubViewContainer").Children.OfType<ChatMenu>().Single());
-            Instrumentation.RunOnMainSync(() => Tap(page.FindByName<Toolbar>("Toolbar").FindByName<BoxView>("ChatMenuButton")));
+            await SignIn("chat-menu@example.org", 2);
+            var page = OpenSession(3);
+            var menu = Instrumentation.RunOnMainSync(() => SubViews(page).Children.OfType<ChatMenu>().Single());
+            Tap(page.FindByName<Toolbar>("Toolbar").FindByName<BoxView>("ChatMenuButton"));
             Phone.Until(() => menu.IsVisible);
             Instrumentation.RunOnMainSync(() =>
             {
@@ -165,7 +169,7 @@ namespace Flow.Forms.Tests
 
             Phone.Until(() => Input<SingleOptionChatInputView>(page) != null);
             var answered = Stopwatch.StartNew();
-            Instrumentation.RunOnMainSync(() => TapOption(Input<SingleOptionChatInputView>(page), "Skip it for now"));
+            TapOption(Input<SingleOptionChatInputView>(page), "Skip it for now");
             Phone.Until(() => Input<MultipleOptionsChatInputView>(page) != null);
             Assert.InRange(answered.ElapsedMilliseconds, 0, 1000); // at the default speed 1500 ms
             Instrumentation.PressHome();
@@ -176,132 +180,90 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task TappedMediaPlayOpenOrShowAndAVideoOptionAnswersOnlyWhenWatched()
         {
-            await SignIn("media@example.org", 2, fast: true);
-            var page = StartFromOverview(3);
+            await SignIn("media@example.org", 2, relaunch: false);
+            await ReadFastest();
+            Phone.Launch(fresh: false);
+            var page = OpenSession(3);
             Phone.Until(() => Input<SingleOptionChatInputView>(page) != null);
             TapRow(page, m => m.Media?.Provider == "youtube");
             Phone.Until(() => Instrumentation.CurrentActivity is YouTubeActivity);
             Phone.Until(() => Instrumentation.CurrentActivity is MainActivity);
 
-            Instrumentation.RunOnMainSync(() => TapOption(Input<SingleOptionChatInputView>(page), "Watch the video"));
+            TapOption(Input<SingleOptionChatInputView>(page), "Watch the video");
             Phone.Until(() => Instrumentation.CurrentActivity is YouTubeActivity);
             Instrumentation.PressBack(); // left before the end
             Phone.Until(() => Input<SingleOptionChatInputView>(page).IsInputEnabled);
-            Assert.DoesNotContain(Chat(page), m => m is ChatResponseViewModel);
-            Instrumentation.RunOnMainSync(() => TapOption(Input<SingleOptionChatInputView>(page), "Watch the video"));
+            Assert.DoesNotContain(ChatItems(page), m => m is ChatResponseViewModel);
+            TapOption(Input<SingleOptionChatInputView>(page), "Watch the video");
             Phone.Until(() => Input<MultipleOptionsChatInputView>(page) != null);
-            Assert.Equal("Watch the video", Chat(page).OfType<ChatResponseViewModel>().Single().Text);
+            Assert.Equal("Watch the video", ChatItems(page).OfType<ChatResponseViewModel>().Single().Text);
 
             var choice = Input<MultipleOptionsChatInputView>(page);
             Instrumentation.RunOnMainSync(() =>
             {
                 TapOption(choice, "Read");
-                Click(choice.FindByName<LargeButton>("ConfirmButton"));
+                Tap(choice.FindByName<LargeButton>("ConfirmButton"));
             });
             Phone.Until(() => Input<DateTimeChatInputView>(page) != null);
             TapRow(page, m => m.Media?.Provider == "link");
             Instrumentation.WaitForIdleSync();
             Assert.Equal("https://example.org/sleep-tips", Instrumentation.HandedOnIntents.Last().Data.ToString());
-            Instrumentation.RunOnMainSync(() => Click(Input<DateTimeChatInputView>(page).FindByName<LargeButton>("ConfirmButton")));
-            Phone.Until(() => Chat(page).Any(m => m.Text == "Sleep well!"));
+            Tap(Input<DateTimeChatInputView>(page).FindByName<LargeButton>("ConfirmButton"));
+            Phone.Until(() => ChatItems(page).Any(m => m.Text == "Sleep well!"));
 
-            page = StartFromOverview(4);
+            Phone.Launch(fresh: false);
+            page = OpenSession(4);
             Phone.Until(() => Input<SingleImageChatInputView>(page) != null);
             TapRow(page, m => m.Media?.Provider == "image-store");
-            var container = page.FindByName<SubViewContainer>("SubViewContainer");
+            var container = SubViews(page);
             Phone.Until(() => container.CurrentSubView is ImageViewSubView);
             var image = (ImageViewSubView)container.CurrentSubView;
             Assert.EndsWith("/media/plate.png", ((UriImageSource)image.FindByName<Image>("Image").Source).Uri.ToString());
-            Instrumentation.RunOnMainSync(() => Tap(image.FindByName<View>("Image")));
+            Tap(image.FindByName<View>("Image"));
             Phone.Until(() => container.CurrentSubView == null);
 
-            Instrumentation.RunOnMainSync(() => Tap(Input<SingleImageChatInputView>(page).FindByName<StackLayout>("ImagesStackLayout").Children[1]));
-            Phone.Until(() => Chat(page).Any(m => m.Text.StartsWith("Good choice.")));
-            Assert.Equal("vegetables", ((ChatMediaResponseViewModel)Chat(page).Single(m => m is ChatMediaResponseViewModel)).Message.SelectedOption.key);
+            Tap(Input<SingleImageChatInputView>(page).FindByName<StackLayout>("ImagesStackLayout").Children[1]);
+            Phone.Until(() => ChatItems(page).Any(m => m.Text.StartsWith("Good choice.")));
+            Assert.Equal("vegetables", ((ChatMediaResponseViewModel)ChatItems(page).Single(m => m is ChatMediaResponseViewModel)).Message.SelectedOption.key);
         }
 
         [Fact]
         public async Task TimedAndGameActivitiesShowNotImplementedAndClose()
         {
-            await SignIn("notyet@example.org", 4, fast: true);
+            await SignIn("notyet@example.org", 4, relaunch: false);
+            await ReadFastest();
             foreach (var (session, start) in new[] { (5, "Start the timer"), (6, "Play") })
             {
-                var page = StartFromOverview(session);
+                Phone.Launch(fresh: false);
+                var page = OpenSession(session);
                 Phone.Until(() => Input<SingleOptionChatInputView>(page) != null);
-                Instrumentation.RunOnMainSync(() => TapOption(Input<SingleOptionChatInputView>(page), start));
-                var container = page.FindByName<SubViewContainer>("SubViewContainer");
+                TapOption(Input<SingleOptionChatInputView>(page), start);
+                var container = SubViews(page);
                 Phone.Until(() => container.CurrentSubView is NotImplementedChatSubView);
                 var notYet = container.CurrentSubView;
                 Assert.Contains(Lang.NotImplemented_message, Instrumentation.RunOnMainSync(() => notYet.Descendants().OfType<Label>().Select(l => l.Text).ToList()));
-                Instrumentation.RunOnMainSync(() => Click(notYet.FindByName<LargeButton>("CloseButton")));
+                Tap(notYet.FindByName<LargeButton>("CloseButton"));
                 // Closed, it leaves the question open to another answer.
                 Phone.Until(() => container.CurrentSubView == null && Input<SingleOptionChatInputView>(page).IsInputEnabled);
-                Assert.DoesNotContain(Chat(page), m => m is ChatResponseViewModel);
+                Assert.DoesNotContain(ChatItems(page), m => m is ChatResponseViewModel);
                 await Instrumentation.RunOnMainSync(() => App.AppManager.MainApiClient.PutTreatmentSessionStatus(CurrentUserSession(), "finished"));
             }
         }
 
-        /// <summary>Signs a new user in and finishes the first program sessions through the core's
-        /// API; fast, the user reads at the fastest speed.</summary>
-        static async Task<AppManager> SignIn(string email, int finishedSessions, bool fast = false)
+        /// <summary>The user reads at the fastest speed, saved in their settings.</summary>
+        static Task ReadFastest()
         {
-            Phone.Launch();
-            var app = App.AppManager;
-            await Instrumentation.RunOnMainSync(() => app.UserManager.RegisterUser(email, "secret1"));
-            await Instrumentation.RunOnMainSync(() => app.UserManager.LoginUser(email, "secret1"));
-            await Instrumentation.RunOnMainSync(() => app.UserManager.SetAgreements());
-            for (var id = 1; id <= finishedSessions; id++)
-            {
-                var session = await Instrumentation.RunOnMainSync(() => app.SessionManager.CreateSession("UTC", id.ToString()));
-                await Instrumentation.RunOnMainSync(() => app.MainApiClient.PutTreatmentSessionStatus(session.UserSession.Id, "finished"));
-            }
-            if (fast)
-            {
-                app.UserManager.CurrentUserSettings.TextTimeoutMultiplier = 0.1f;
-                await Instrumentation.RunOnMainSync(() => app.UserManager.SaveUserSettings());
-            }
-            return app;
-        }
-
-        /// <summary>Opens the app on the overview, taps the program session and its Start.</summary>
-        static ChatSessionPage StartFromOverview(int programSession)
-        {
-            Phone.Launch(fresh: false);
-            var id = programSession.ToString();
-            ListView list = null;
-            Phone.Until(() =>
-            {
-                list = ((Phone.ShownPage() as MasterDetailPage)?.Detail as NavigationPage)?.CurrentPage.FindByName<ListView>("ProgramOverviewList");
-                return list?.ItemsSource is IEnumerable<IList<ProgramOverviewSessionViewModel>> groups && groups.Any(g => g.Any(s => s.ProgramSession.Id == id));
-            });
-            Instrumentation.RunOnMainSync(() =>
-            {
-                var groups = ((IEnumerable<IList<ProgramOverviewSessionViewModel>>)list.ItemsSource).ToList();
-                var group = groups.FindIndex(g => g.Any(s => s.ProgramSession.Id == id));
-                list.NotifyRowTapped(group, groups[group].ToList().FindIndex(s => s.ProgramSession.Id == id), null);
-            });
-            Phone.Until(() => Phone.ShownPage() is SessionContentPage);
-            Instrumentation.RunOnMainSync(() => Click(Phone.ShownPage().FindByName<LargeButton>("SessionContentPageButton")));
-            Phone.Until(() => Phone.ShownPage() is ChatSessionPage);
-            return (ChatSessionPage)Phone.ShownPage();
+            App.AppManager.UserManager.CurrentUserSettings.TextTimeoutMultiplier = 0.1f;
+            return Instrumentation.RunOnMainSync(() => App.AppManager.UserManager.SaveUserSettings());
         }
 
         static string CurrentUserSession() => App.AppManager.SessionManager.CurrentSession.UserSession.Id;
 
-        static IList<ChatViewModel> Chat(ChatSessionPage page) => (IList<ChatViewModel>)page.FindByName<ListView>("ChatListView").ItemsSource;
-
         /// <summary>The input view shown: the last one added, once it has faded in.</summary>
         static T Input<T>(ChatSessionPage page) where T : BaseChatInputView =>
-            page.FindByName<Grid>("InputViewContainerLayout").Children.LastOrDefault() is T view && view.Opacity == 1 ? view : null;
-
-        static void Tap(View view) => ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view);
-
-        static void TapOption(BaseChatInputView input, string text) =>
-            Tap(input.FindByName<StackLayout>("BubbleStackLayout").Children.Cast<ChatBubbleViewContainer>().Single(c => c.Bubble.Text == text).Bubble);
+            InputViews(page).LastOrDefault() is T view && view.Opacity == 1 ? view : null;
 
         static void TapRow(ChatSessionPage page, Func<ChatMessageViewModel, bool> row) => Instrumentation.RunOnMainSync(() =>
-            page.FindByName<ListView>("ChatListView").NotifyRowTapped(Chat(page).ToList().FindIndex(m => m is ChatMessageViewModel message && row(message)), null));
-
-        static void Click(LargeButton button) => ((IButtonController)button.FindByName<Button>("InnerButton")).SendClicked();
+            page.FindByName<ListView>("ChatListView").NotifyRowTapped(ChatItems(page).ToList().FindIndex(m => m is ChatMessageViewModel message && row(message)), null));
     }
 }

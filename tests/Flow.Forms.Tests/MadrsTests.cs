@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Instrumentation = Android.App.Instrumentation;
@@ -8,7 +7,7 @@ using OxyPlot.Series;
 using ValbeVel;
 using Xamarin.Forms;
 using Xunit;
-using static Flow.Forms.Tests.Issue10Phone;
+using static Flow.Forms.Tests.Phone;
 
 namespace Flow.Forms.Tests
 {
@@ -17,27 +16,17 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task MoodQuestionsAreAnsweredOneByOneAndTheirScoresPlotted()
         {
-            Phone.Launch();
-            await SignedIn("mood@example.org", restart: false);
-            var first = await Instrumentation.RunOnMainSync(() => App.AppManager.SessionManager.CreateSession(TimeZoneInfo.Local.DisplayName, "1"));
-            await Instrumentation.RunOnMainSync(() => App.AppManager.MainApiClient.PutTreatmentSessionStatus(first.UserSession.Id, "finished"));
-            Phone.Launch(fresh: false);
+            await SignIn("mood@example.org", finishedSessions: 1);
 
             // The next session (your mood), Start, and the option that starts the questions.
-            var list = Detail().FindByName<ListView>("ProgramOverviewList");
-            Phone.Until(() => list.ItemsSource?.Cast<object>().Count() == 3);
-            Instrumentation.RunOnMainSync(() => list.NotifyRowTapped(1, 0));
-            Phone.Until(() => Phone.ShownPage() is SessionContentPage);
-            Tap(Phone.ShownPage().FindByName<LargeButton>("SessionContentPageButton"));
-            Phone.Until(() => Phone.ShownPage() is ChatSessionPage);
-            var chat = (ChatSessionPage)Phone.ShownPage();
+            var chat = OpenSession(2);
             SingleOptionChatInputView input = null;
-            Phone.Until(() => (input = chat.FindByName<Grid>("InputViewContainerLayout").Children.OfType<SingleOptionChatInputView>().LastOrDefault(v => v.Message.ActivityType == "madrs")) != null);
-            Tap(input.FindByName<StackLayout>("BubbleStackLayout").Children.Cast<ChatBubbleViewContainer>().Single().Bubble);
+            Phone.Until(() => (input = InputViews(chat).OfType<SingleOptionChatInputView>().LastOrDefault(v => v.Message.ActivityType == "madrs")) != null);
+            Tap(Options(input).Single());
 
             // Each question: its title, text and answers; a score chosen by its box or by an
             // answer's text enables Next; on the second question Back goes back to the first.
-            var subViews = chat.FindByName<SubViewContainer>("SubViewContainer");
+            var subViews = SubViews(chat);
             int[] scores = { 0, 1, 2, 3, 4, 5, 6, 3, 6 };
             for (int q = 0; q < 9; q++)
             {

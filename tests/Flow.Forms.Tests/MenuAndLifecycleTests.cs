@@ -8,7 +8,7 @@ using Flow.Forms.Droid;
 using ValbeVel;
 using Xamarin.Forms;
 using Xunit;
-using static Flow.Forms.Tests.Issue10Phone;
+using static Flow.Forms.Tests.Phone;
 
 namespace Flow.Forms.Tests
 {
@@ -17,8 +17,7 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task MenuShowsTheVersionAndOpensItsPagesAndLinks()
         {
-            Phone.Launch();
-            await SignedIn("menu@example.org");
+            await SignIn("menu@example.org");
             var root = (OverviewRootPage)Phone.ShownPage();
             var menu = (OverviewMenuPage)root.Master;
             Instrumentation.RunOnMainSync(() => root.IsPresented = true);
@@ -38,8 +37,7 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task SleepPausesTheSessionAndSavesSettingsButNotForAVideoAndResumeRereadsTheHeadset()
         {
-            Phone.Launch();
-            await SignedIn("sleep@example.org");
+            await SignIn("sleep@example.org");
             var app = App.AppManager;
             var session = await Instrumentation.RunOnMainSync(() => app.SessionManager.CreateSession(TimeZoneInfo.Local.DisplayName, "1"));
             Instrumentation.RunOnMainSync(session.StartStimulation);

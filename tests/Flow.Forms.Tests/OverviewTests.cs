@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,6 +11,7 @@ using ValbeVel;
 using ValbeVel.Localization;
 using Xamarin.Forms;
 using Xunit;
+using static Flow.Forms.Tests.Phone;
 
 namespace Flow.Forms.Tests
 {
@@ -20,64 +20,17 @@ namespace Flow.Forms.Tests
     {
         static readonly string Zone = TimeZoneInfo.Local.DisplayName;
 
-        static Task<T> Core<T>(Func<Task<T>> call) => Instrumentation.RunOnMainSync(call);
-
-        /// <summary>A new user signs up, logs in and approves the agreements through the core; then
-        /// <paramref name="setup"/> runs and the app is started again on the overview.</summary>
-        static async Task<ListView> Overview(string email, Func<Task> setup = null)
-        {
-            Phone.Launch();
-            var users = App.AppManager.UserManager;
-            await Core(() => users.RegisterUser(email, "secret1"));
-            await Core(() => users.LoginUser(email, "secret1"));
-            await Core(() => users.SetAgreements());
-            if (setup != null)
-                await Instrumentation.RunOnMainSync(setup);
-            Phone.Launch(fresh: false);
-            return Loaded();
-        }
-
         /// <summary>The overview's list once its loading dialog is gone.</summary>
         static ListView Loaded()
         {
-            var overview = ((NavigationPage)((OverviewRootPage)Phone.ShownPage()).Detail).CurrentPage;
+            var list = OverviewList();
             Phone.Until(() => !UserDialogs.Instance.Shown.Last(dialog => dialog.Buttons.Length == 0).IsShowing);
-            return overview.FindByName<ListView>("ProgramOverviewList");
-        }
-
-        /// <summary>Finishes program sessions 1 to <paramref name="count"/> through the core.</summary>
-        static async Task Finish(int count)
-        {
-            for (var id = 1; id <= count; id++)
-            {
-                var session = await App.AppManager.SessionManager.CreateSession(Zone, id.ToString());
-                await App.AppManager.MainApiClient.PutTreatmentSessionStatus(session.UserSession.Id, "finished");
-            }
-        }
-
-        /// <summary>Taps a row the way the platform does and returns the page it shows modally.</summary>
-        static SessionContentPage Tap(ListView list, int group, int row)
-        {
-            Instrumentation.RunOnMainSync(() => list.NotifyRowTapped(group, row, null));
-            Phone.Until(() => Phone.ShownPage() is SessionContentPage);
-            return (SessionContentPage)Phone.ShownPage();
+            return list;
         }
 
         static LargeButton Button(Page page) => page.FindByName<LargeButton>("SessionContentPageButton");
 
-        static void Press(Page page) =>
-            Instrumentation.RunOnMainSync(() => ((IButtonController)Button(page).FindByName<Button>("InnerButton")).SendClicked());
-
-        /// <summary>Taps the page's button and returns the chat page it opens.</summary>
-        static ChatSessionPage Click(Page page)
-        {
-            Press(page);
-            Phone.Until(() => Phone.ShownPage() is ChatSessionPage);
-            return (ChatSessionPage)Phone.ShownPage();
-        }
-
-        static string[] Chat(ChatSessionPage page) => Instrumentation.RunOnMainSync(() =>
-            ((IEnumerable<ChatViewModel>)page.FindByName<ListView>("ChatListView").ItemsSource).OfType<ChatMessageViewModel>().Select(m => m.Text).ToArray());
+        static string[] Messages(ChatSessionPage page) => Instrumentation.RunOnMainSync(() => ChatItems(page).OfType<ChatMessageViewModel>().Select(m => m.Text).ToArray());
 
         static string Text(Page page, string label) => Instrumentation.RunOnMainSync(() => page.FindByName<Label>(label).Text);
 
@@ -85,7 +38,8 @@ namespace Flow.Forms.Tests
         public async Task OverviewShowsTheProgramNumberedInOrder()
         {
             var dialogs = UserDialogs.Instance.Shown.Count;
-            var list = await Overview("overview@example.org", () => Finish(1));
+            await SignIn("overview@example.org", finishedSessions: 1);
+            var list = Loaded();
 
             var items = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
             var groups = Instrumentation.RunOnMainSync(() => Enumerable.Range(0, items.Count).Select(items.GetGroup)
@@ -111,9 +65,9 @@ namespace Flow.Forms.Tests
             try
             {
                 // Program session 2 is answered up to its schedule-session message through the core.
-                await Overview("reminders@example.org", async () =>
+                await SignIn("reminders@example.org", finishedSessions: 1, relaunch: false);
+                await Instrumentation.RunOnMainSync(async () =>
                 {
-                    await Finish(1);
                     var api = App.AppManager.MainApiClient;
                     var session = await App.AppManager.SessionManager.CreateSession(Zone, "2");
                     var id = session.UserSession.Id;
@@ -122,6 +76,8 @@ namespace Flow.Forms.Tests
                     var plan = (await api.RespondToTreatmentSessionMessage(id, thoughts.Id, null, new FreeTextResponseValueModel { FreeText = "Fine" })).messages.Last();
                     await api.RespondToTreatmentSessionMessage(id, plan.Id, null, new DatetimeResponseValueModel { Datetime = at });
                 });
+                Phone.Launch(fresh: false);
+                Loaded();
 
                 // The user is asked and allows reminders: the notification is scheduled.
                 Phone.Until(() => NotificationCenter.Current.Scheduled.Count > notifications);
@@ -147,26 +103,23 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task SessionDetailsStartResumeRestartReviewAndClose()
         {
-            var list = await Overview("details@example.org");
+            await SignIn("details@example.org");
+            var list = Loaded();
 
             // An upcoming session has no button; Close closes its details.
-            var upcoming = Tap(list, 1, 0);
+            var upcoming = OpenDetails(list, 1, 0);
             Assert.Equal("2. Your mood", Text(upcoming, "SessionTitleLabel"));
             Assert.False(Button(upcoming).IsVisible);
-            Instrumentation.RunOnMainSync(() =>
-            {
-                var close = upcoming.FindByName<Label>("CloseButton");
-                ((TapGestureRecognizer)close.GestureRecognizers[0]).SendTapped(close);
-            });
-            Phone.Until(() => Phone.ShownPage() is OverviewRootPage);
+            Tap(upcoming.FindByName<Label>("CloseButton"));
+            Shows<OverviewRootPage>();
             Thread.Sleep(200); // the list takes taps again 100 ms after a push
 
             // Start creates the session and the chat opens with its first message.
-            var next = Tap(list, 0, 0);
+            var next = OpenDetails(list, 0, 0);
             Assert.Equal(("1. Getting started", Lang.ProgramOverviewSessionViewModel_Today, Lang.ProgramOverviewSessionViewModel_ProgramOverviewSessionViewModel_Do_this_session_today, Lang.SessionContentPage_Start),
                 (Text(next, "SessionTitleLabel"), Text(next, "ScheduledTimeLabel"), Text(next, "SessionStatusLabel"), Button(next).Text));
-            var chat = Click(next);
-            Phone.Until(() => Chat(chat).FirstOrDefault() == "Welcome! This first session is short. We will test the headset and then start your first stimulation.");
+            var chat = OpenChat(next);
+            Phone.Until(() => Messages(chat).FirstOrDefault() == "Welcome! This first session is short. We will test the headset and then start your first stimulation.");
             var started = App.AppManager.SessionManager.CurrentSession.UserSession.Id;
 
             // Started again, the session can be resumed (the same one, its messages shown) or restarted.
@@ -174,13 +127,13 @@ namespace Flow.Forms.Tests
             {
                 Phone.Launch(fresh: false);
                 UserDialogs.Instance.Answer = d => Lang.ResumeSessionAlert_ResumeButton_title;
-                chat = Click(Tap(Loaded(), 0, 0));
+                chat = OpenChat(OpenDetails(Loaded(), 0, 0));
                 Assert.Equal(started, App.AppManager.SessionManager.CurrentSession.UserSession.Id);
-                Phone.Until(() => Chat(chat).Length == 2);
+                Phone.Until(() => Messages(chat).Length == 2);
 
                 Phone.Launch(fresh: false);
                 UserDialogs.Instance.Answer = d => Lang.ResumeSessionAlert_RestartButton_title;
-                Click(Tap(Loaded(), 0, 0));
+                OpenChat(OpenDetails(Loaded(), 0, 0));
                 Assert.NotEqual(started, App.AppManager.SessionManager.CurrentSession.UserSession.Id);
             }
             finally
@@ -189,37 +142,38 @@ namespace Flow.Forms.Tests
             }
 
             // A completed session is reviewed read-only.
-            await Core(() => App.AppManager.MainApiClient.PutTreatmentSessionStatus(App.AppManager.SessionManager.CurrentSession.UserSession.Id, "finished"));
+            await Instrumentation.RunOnMainSync(() => App.AppManager.MainApiClient.PutTreatmentSessionStatus(App.AppManager.SessionManager.CurrentSession.UserSession.Id, "finished"));
             Phone.Launch(fresh: false);
-            var completed = Tap(Loaded(), 0, 0);
+            var completed = OpenDetails(Loaded(), 0, 0);
             Assert.Equal(Lang.SessionContentPage_Review, Button(completed).Text);
-            chat = Click(completed);
+            chat = OpenChat(completed);
             Assert.True(App.AppManager.SessionManager.CurrentSession.CompletedSessionLoaded);
-            Phone.Until(() => Chat(chat).Length == 2);
+            Phone.Until(() => Messages(chat).Length == 2);
         }
 
         [Fact]
         public async Task StimulationLimitAndNetworkErrorShowTheirAlerts()
         {
             // A stimulation today, stored through the core and synced to the server.
-            var list = await Overview("limit@example.org", async () =>
+            await SignIn("limit@example.org", relaunch: false);
+            await Instrumentation.RunOnMainSync(async () =>
             {
                 await App.AppManager.EventLogManager.StoreEvent("stimulation", 1800, "headset-1");
                 while (await App.AppManager.MainApiClient.GetStimulationAllowed("headset-2", Zone))
                     await Task.Delay(50);
             });
+            Phone.Launch(fresh: false);
+            var list = Loaded();
             var dialogs = Instrumentation.Dialogs.Count;
 
-            var details = Tap(list, 0, 0);
-            Press(details);
+            var details = OpenDetails(list, 0, 0);
+            Tap(Button(details));
             Phone.Until(() => Instrumentation.Dialogs.Skip(dialogs).Any(d => d.Title == Lang.SessionContentPage_Too_much_stimulation));
 
             // Offline, the overview comes from the cache and starting fails with a network error.
-            Instrumentation.ForceStop();
-            Config.MainApiUrl = "http://127.0.0.1:1/";
-            Instrumentation.LaunchApp();
-            details = Tap(Loaded(), 0, 0);
-            Press(details);
+            LaunchOffline();
+            details = OpenDetails(Loaded(), 0, 0);
+            Tap(Button(details));
             Phone.Until(() => Instrumentation.Dialogs.Skip(dialogs).Any(d => d.Title == Lang.NetworkErrorAlert_title));
             Assert.IsType<SessionContentPage>(Phone.ShownPage());
         }

@@ -6,7 +6,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
-using static Flow.Forms.Tests.Issue10Phone;
+using static Flow.Forms.Tests.Phone;
 
 namespace Flow.Forms.Tests
 {
@@ -16,7 +16,7 @@ namespace Flow.Forms.Tests
         public void ButtonTextKeepsItsCase()
         {
             Phone.Launch();
-            var button = Phone.ShownPage().FindByName<LargeButton>("LoginButton").FindByName<Button>("InnerButton");
+            var button = Find<LargeButton>("LoginButton").FindByName<Button>("InnerButton");
 
             var renderer = (LargeButtonRenderer)Instrumentation.RunOnMainSync(() => Platform.GetRenderer(button));
             Assert.Equal((button.Text, false), (renderer.Control.Text, renderer.Control.IsAllCaps));
@@ -25,9 +25,8 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task ListRowsGetNoTapHighlight()
         {
-            Phone.Launch();
-            await SignedIn("rows@example.org");
-            var list = Detail().FindByName<ListView>("ProgramOverviewList");
+            await SignIn("rows@example.org");
+            var list = OverviewList();
             Cell row = null;
             var rows = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
             Phone.Until(() => (row = rows.Count > 0 ? rows.GetGroup(0).FirstOrDefault() : null) != null);

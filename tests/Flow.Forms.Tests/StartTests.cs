@@ -19,9 +19,7 @@ namespace Flow.Forms.Tests
             Phone.Launch();
             Assert.IsType<StartPage>(Phone.ShownPage());
 
-            var users = App.AppManager.UserManager;
-            Assert.Equal(RegisterUserResult.Success, await Instrumentation.RunOnMainSync(() => users.RegisterUser("start@example.org", "secret1")));
-            Assert.Equal(LoginUserResult.Success, await Instrumentation.RunOnMainSync(() => users.LoginUser("start@example.org", "secret1")));
+            await Phone.RegisterAndLogIn("start@example.org");
             Phone.Launch(fresh: false);
             Assert.IsType<SignUpAgreementPage>(Phone.ShownPage());
 

@@ -2,7 +2,7 @@ using Instrumentation = Android.App.Instrumentation;
 using ValbeVel;
 using Xamarin.Forms;
 using Xunit;
-using static Flow.Forms.Tests.Issue10Phone;
+using static Flow.Forms.Tests.Phone;
 
 namespace Flow.Forms.Tests
 {

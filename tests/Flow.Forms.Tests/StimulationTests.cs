@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,6 +12,7 @@ using ValbeVel.Localization;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
+using static Flow.Forms.Tests.Phone;
 
 namespace Flow.Forms.Tests
 {
@@ -26,7 +26,8 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task HeadsetIsPreparedConnectedAndTingled()
         {
-            var chat = await OpenSession("prepare@example.org", "1");
+            await SignIn("prepare@example.org");
+            var chat = OpenSession(1);
             var headset = App.AppManager.Headset;
             var session = App.AppManager.SessionManager.CurrentSession;
             var permissions = CrossPermissions.Current;
@@ -36,17 +37,16 @@ namespace Flow.Forms.Tests
             permissions.RequestAnswer = PermissionStatus.Denied;
             try
             {
-                TapOption(chat, "Try the tingle");
+                Tap(Option(chat, "Try the tingle"));
                 var prepare = SubView<PrepareHeadsetChatSubView>(chat);
                 var carousel = Instrumentation.RunOnMainSync(() => prepare.FindByName<VideoCarousel>("Carousel"));
-                Click(prepare, "NextButton");
-                Click(prepare, "BackButton");
-                Click(prepare, "NextButton");
-                Click(prepare, "NextButton");
+                TapEnabled(prepare, "NextButton");
+                TapEnabled(prepare, "BackButton");
+                TapEnabled(prepare, "NextButton");
+                TapEnabled(prepare, "NextButton");
                 Phone.Until(() => carousel.SelectedIndex == 2 && prepare.FindByName<LargeButton>("NextButton").Text == Lang.ConnectionFlow_NextButton_connect);
-                Click(prepare, "NextButton");
-                Phone.Until(() => Phone.ShownPage() is HeadsetConnectModal);
-                Click(Phone.ShownPage(), "CancelButton");
+                TapEnabled(prepare, "NextButton");
+                TapEnabled(Shows<HeadsetConnectModal>(), "CancelButton");
             }
             finally
             {
@@ -57,7 +57,7 @@ namespace Flow.Forms.Tests
             // Asked again, the user connects, waits through the steps and sees the front camera.
             permissions.Statuses[Permission.Camera] = PermissionStatus.Unknown;
             permissions.Requested.Clear();
-            TapOption(chat, "Try the tingle");
+            Tap(Option(chat, "Try the tingle"));
             var tingle = Prepare(chat);
             Assert.Contains(Permission.Camera, permissions.Requested);
             Assert.Equal("1", Instrumentation.PreviewingCameraId);
@@ -75,7 +75,7 @@ namespace Flow.Forms.Tests
             Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, (pressed.AddSeconds(32) - DateTime.Now).TotalSeconds)));
             Assert.Equal(HeadsetStimulationStatus.UserDetected, headset.StimulationStatus);
 
-            Click(tingle, "StartButton");
+            TapEnabled(tingle, "StartButton");
             Option(chat, "Start the stimulation");
             var answers = (await App.AppManager.MainApiClient.GetTreatmentSession(session.UserSession.Id, Tz)).messages
                 .Where(m => m.ActivityType == "tingle").Select(m => (JObject)m._responseValue).ToList();
@@ -91,28 +91,29 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task StimulationPausesResumesAndFinishes()
         {
-            var chat = await OpenSession("stimulation@example.org", "1");
+            await SignIn("stimulation@example.org");
+            var chat = OpenSession(1);
             var headset = App.AppManager.Headset;
             var session = App.AppManager.SessionManager.CurrentSession;
-            var container = Container(chat);
+            var container = SubViews(chat);
             var toolbar = Instrumentation.RunOnMainSync(() => chat.FindByName<Views.Toolbar>("Toolbar"));
-            TapOption(chat, "Try the tingle");
-            Click(Prepare(chat), "StartButton");
-            TapOption(chat, "Start the stimulation");
-            Click(Prepare(chat), "StartButton");
+            Tap(Option(chat, "Try the tingle"));
+            TapEnabled(Prepare(chat), "StartButton");
+            Tap(Option(chat, "Start the stimulation"));
+            TapEnabled(Prepare(chat), "StartButton");
 
             Assert.True(SubView<RampingChatSubView>(chat).IsRampingUp);
             Assert.True(session.IsStimulating());
             Phone.Until(() => session.SecondsLeft <= TreatmentSessionController.STIMULATION_LENGTH - 2);
-            Tap(toolbar, "ChatMenuButton");
+            TapEnabled(toolbar, "ChatMenuButton");
             var menu = Instrumentation.RunOnMainSync(() => container.Children.OfType<Views.ChatMenu>().Single());
             var menuTimeLeft = Instrumentation.RunOnMainSync(() => menu.FindByName<Label>("TimeLeft"));
             Phone.Until(() => menuTimeLeft.Text == string.Format(Lang.ChatMenu_StimulationTimeLeft, (int)(session.SecondsLeft / 60), (int)(session.SecondsLeft % 60))
                 && toolbar.FindByName<ProgressBar>("StimulationTimeProgressBar").Progress == session.PercentDone && session.PercentDone > 0);
-            Tap(menu, "EmptySpace");
+            TapEnabled(menu, "EmptySpace");
 
             // The toolbar's pause ramps the headset down; the ramp down is logged and synced.
-            Tap(toolbar, "StimulationPauseButton");
+            TapEnabled(toolbar, "StimulationPauseButton");
             Assert.Equal(TreatmentSessionControllerState.StimulationPaused, session.State);
             var paused = Within(20, () => container.CurrentSubView is PausedStimulationChatSubView && Enabled(container.CurrentSubView, "ResumeSessionButton"));
             Assert.Contains(Mixpanel.MixpanelClient.Sent, line => line.StartsWith("track STIMULATION ") && line.Contains($"\"device\":\"{MockHeadset.DEVICE_SERIAL_NUMBER}\""));
@@ -121,7 +122,7 @@ namespace Flow.Forms.Tests
                 Assert.True(tries < 50, "The stimulation event did not reach the server");
                 await Task.Delay(100);
             }
-            Click(paused, "ResumeSessionButton");
+            TapEnabled(paused, "ResumeSessionButton");
             Phone.Until(() => session.IsStimulating() && headset.StimulationStatus == HeadsetStimulationStatus.RampUp);
 
             // A headset fault pauses with the alert for its error code.
@@ -129,7 +130,7 @@ namespace Flow.Forms.Tests
             Phone.Until(() => Instrumentation.Dialogs.Any(d => d.Title == Lang.App_Headset_error));
             Assert.Equal(TreatmentSessionControllerState.StimulationPaused, session.State);
             paused = Within(20, () => container.CurrentSubView is PausedStimulationChatSubView && Enabled(container.CurrentSubView, "ResumeSessionButton"));
-            Click(paused, "ResumeSessionButton");
+            TapEnabled(paused, "ResumeSessionButton");
             Phone.Until(() => session.IsStimulating() && headset.StimulationStatus == HeadsetStimulationStatus.RampUp);
 
             // A lost headset pauses; the paused view offers Reconnect.
@@ -137,11 +138,11 @@ namespace Flow.Forms.Tests
             paused = SubView<PausedStimulationChatSubView>(chat);
             Assert.Equal(TreatmentSessionControllerState.StimulationPaused, session.State);
             Phone.Until(() => paused.FindByName<LargeButton>("ResumeSessionButton").Text == Lang.PausedStimulationChatSubView_Reconnect);
-            Click(paused, "ResumeSessionButton");
+            TapEnabled(paused, "ResumeSessionButton");
             paused = Within(20, () => container.CurrentSubView is PausedStimulationChatSubView && Enabled(container.CurrentSubView, "ResumeSessionButton")
                 && container.CurrentSubView.FindByName<LargeButton>("ResumeSessionButton").Text == Lang.StoppedViewController_Resume);
             session.StimulationTimer.WaitTime = 1;
-            Click(paused, "ResumeSessionButton");
+            TapEnabled(paused, "ResumeSessionButton");
 
             // At zero the session finishes, the headset ramps down and "finished" is saved.
             Within(60, () => container.CurrentSubView is FinishedSessionChatSubView);
@@ -149,8 +150,8 @@ namespace Flow.Forms.Tests
             Assert.Equal("finished", session.UserSession.Status);
 
             // Close ends the session: to the overview, headset released, screen no longer kept on.
-            Click(container.CurrentSubView, "CloseSessionButton");
-            Phone.Until(() => Phone.ShownPage() is OverviewRootPage);
+            TapEnabled(container.CurrentSubView, "CloseSessionButton");
+            Shows<OverviewRootPage>();
             Assert.Null(App.AppManager.SessionManager.CurrentSession);
             Assert.False(headset.IsConnected);
             Assert.False(DeviceDisplay.KeepScreenOn);
@@ -159,39 +160,40 @@ namespace Flow.Forms.Tests
         [Fact]
         public async Task SessionIsEndedOrContinuedToItsEnd()
         {
-            var chat = await OpenSession("end@example.org", "1");
+            await SignIn("end@example.org");
+            var chat = OpenSession(1);
             var session = App.AppManager.SessionManager.CurrentSession;
-            var container = Container(chat);
+            var container = SubViews(chat);
             var toolbar = Instrumentation.RunOnMainSync(() => chat.FindByName<Views.Toolbar>("Toolbar"));
-            TapOption(chat, "Try the tingle");
-            Click(Prepare(chat), "StartButton");
-            TapOption(chat, "Start the stimulation");
-            Click(Prepare(chat), "StartButton");
+            Tap(Option(chat, "Try the tingle"));
+            TapEnabled(Prepare(chat), "StartButton");
+            Tap(Option(chat, "Start the stimulation"));
+            TapEnabled(Prepare(chat), "StartButton");
             Within(15, () => container.CurrentSubView == null);
 
             // While stimulating, back is refused and End session only pauses, with no question.
             var asked = Acr.UserDialogs.UserDialogs.Instance.Shown.Count;
             Instrumentation.PressBack();
             Assert.Equal(TreatmentSessionControllerState.Stimulating, session.State);
-            Tap(toolbar, "ChatMenuButton");
-            Click(container.Children.OfType<Views.ChatMenu>().Single(), "EndSessionButton");
+            TapEnabled(toolbar, "ChatMenuButton");
+            TapEnabled(container.Children.OfType<Views.ChatMenu>().Single(), "EndSessionButton");
             Phone.Until(() => session.State == TreatmentSessionControllerState.StimulationPaused);
             Assert.Equal(asked, Acr.UserDialogs.UserDialogs.Instance.Shown.Count);
             var paused = Within(20, () => container.CurrentSubView is PausedStimulationChatSubView && Enabled(container.CurrentSubView, "ResumeSessionButton"));
             session.StimulationTimer.WaitTime = 1;
-            Click(paused, "ResumeSessionButton");
+            TapEnabled(paused, "ResumeSessionButton");
 
             // Finished: Continue goes on with the dialogue, and its end returns to the overview.
             var finished = Within(60, () => container.CurrentSubView is FinishedSessionChatSubView);
-            Click(finished, "ContinueButton");
+            TapEnabled(finished, "ContinueButton");
             Phone.Until(() => container.CurrentSubView == null);
-            TapOption(chat, "Good");
+            Tap(Option(chat, "Good"));
             Within(15, () => Phone.ShownPage() is OverviewRootPage);
             Assert.Contains(Instrumentation.Dialogs, d => d.Title == Lang.ChatSessionPage_OnSessionDialogEnded_Session_finished);
             Assert.Null(App.AppManager.SessionManager.CurrentSession);
 
             // The next session is ended from the menu: asked, "stopped" saved, back to the overview.
-            chat = await OpenSession(null, "2");
+            chat = OpenSession(2);
             session = App.AppManager.SessionManager.CurrentSession;
             Instrumentation.PressBack();
             Phone.Until(() => Acr.UserDialogs.UserDialogs.Instance.Shown.Any(d => d.Message == Lang.EndSessionAlert_resumable_text && d.Answer != null));
@@ -200,39 +202,14 @@ namespace Flow.Forms.Tests
             Acr.UserDialogs.UserDialogs.Instance.Answer = d => d.Message == Lang.EndSessionAlert_resumable_text ? Lang.EndSessionAlert_EndButton_title : answer(d);
             try
             {
-                Tap(Instrumentation.RunOnMainSync(() => chat.FindByName<Views.Toolbar>("Toolbar")), "ChatMenuButton");
-                Click(Container(chat).Children.OfType<Views.ChatMenu>().Single(), "EndSessionButton");
+                TapEnabled(Instrumentation.RunOnMainSync(() => chat.FindByName<Views.Toolbar>("Toolbar")), "ChatMenuButton");
+                TapEnabled(SubViews(chat).Children.OfType<Views.ChatMenu>().Single(), "EndSessionButton");
                 Phone.Until(() => Phone.ShownPage() is OverviewRootPage && session.UserSession.Status == "stopped");
             }
             finally
             {
                 Acr.UserDialogs.UserDialogs.Instance.Answer = answer;
             }
-        }
-
-        /// <summary>Signs a new user up (email given) and opens program session id from the
-        /// overview as the user would.</summary>
-        static async Task<ChatSessionPage> OpenSession(string email, string id)
-        {
-            if (email != null)
-            {
-                Phone.Launch();
-                var users = App.AppManager.UserManager;
-                Assert.Equal(RegisterUserResult.Success, await Instrumentation.RunOnMainSync(() => users.RegisterUser(email, "secret1")));
-                Assert.Equal(LoginUserResult.Success, await Instrumentation.RunOnMainSync(() => users.LoginUser(email, "secret1")));
-                Assert.True(await Instrumentation.RunOnMainSync(() => users.SetAgreements()));
-                Phone.Launch(fresh: false);
-            }
-            var root = (OverviewRootPage)Phone.ShownPage();
-            var list = Instrumentation.RunOnMainSync(() => ((NavigationPage)root.Detail).CurrentPage.FindByName<ListView>("ProgramOverviewList"));
-            var group = -1;
-            Phone.Until(() => (group = ((IList)list.ItemsSource ?? new object[0]).Cast<IEnumerable>().ToList().FindIndex(g => g.Cast<ProgramOverviewSessionViewModel>()
-                .Any(s => s.CompletedState == SessionCompletedState.Next && s.ProgramSession.Id == id))) >= 0);
-            Instrumentation.RunOnMainSync(() => list.NotifyRowTapped(group, 0, null));
-            Phone.Until(() => Phone.ShownPage() is SessionContentPage);
-            Click(Phone.ShownPage(), "SessionContentPageButton");
-            Phone.Until(() => Phone.ShownPage() is ChatSessionPage);
-            return (ChatSessionPage)Phone.ShownPage();
         }
 
         /// <summary>Walks the preparation steps (connecting at the battery step) to the tingle view,
@@ -248,7 +225,7 @@ namespace Flow.Forms.Tests
                     Assert.True(App.AppManager.Headset.AreElectrodesDetected());
                 if (step >= 6)
                     Assert.True(App.AppManager.Headset.IsRampUpAllowed());
-                Click(prepare, "NextButton");
+                TapEnabled(prepare, "NextButton");
                 if (step < 8)
                     Phone.Until(() => carousel.SelectedIndex == step);
             }
@@ -257,57 +234,29 @@ namespace Flow.Forms.Tests
             return tingle;
         }
 
-        static SubViewContainer Container(ChatSessionPage chat) => Instrumentation.RunOnMainSync(() => chat.FindByName<SubViewContainer>("SubViewContainer"));
-
         static T SubView<T>(ChatSessionPage chat) where T : BaseChatSubView
         {
-            var container = Container(chat);
+            var container = SubViews(chat);
             Phone.Until(() => container.CurrentSubView is T);
             return (T)Instrumentation.RunOnMainSync(() => container.CurrentSubView);
         }
 
         static bool Enabled(Element view, string name) => view.FindByName<LargeButton>(name).IsEnabled;
 
-        static void Click(Element view, string name) => Instrumentation.RunOnMainSync(() =>
-        {
-            var button = view.FindByName<LargeButton>(name);
-            Assert.True(button.IsVisible && button.IsEnabled, name);
-            ((IButtonController)button.FindByName<Button>("InnerButton")).SendClicked();
-        });
-
-        /// <summary>Taps a shown, enabled view through its tap gesture.</summary>
-        static void Tap(Element scope, string name) => Instrumentation.RunOnMainSync(() =>
-        {
-            var view = scope.FindByName<View>(name);
-            Assert.True(view.IsVisible && view.IsEnabled, name);
-            view.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(view);
-        });
-
         /// <summary>Waits for the option bubble with the text, ready for a tap.</summary>
         static ChatBubbleView Option(ChatSessionPage chat, string text)
         {
             ChatBubbleView bubble = null;
-            Phone.Until(() => (bubble = chat.FindByName<Grid>("InputViewContainerLayout").Children.OfType<SingleOptionChatInputView>().LastOrDefault()?
-                .FindByName<StackLayout>("BubbleStackLayout").Children.Cast<ChatBubbleViewContainer>().Select(c => c.Bubble)
-                .FirstOrDefault(b => b.Text == text && b.Enabled)) != null);
+            Phone.Until(() => (bubble = InputViews(chat).OfType<SingleOptionChatInputView>().LastOrDefault() is View input
+                ? Options(input).FirstOrDefault(b => b.Text == text && b.Enabled) : null) != null);
             return bubble;
-        }
-
-        static void TapOption(ChatSessionPage chat, string text)
-        {
-            var bubble = Option(chat, text);
-            Instrumentation.RunOnMainSync(() => bubble.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(bubble));
         }
 
         /// <summary>As Phone.Until, for waits that outlast a ramp; returns the current sub view.</summary>
         static BaseChatSubView Within(int seconds, Func<bool> condition)
         {
-            for (var waited = 0; !Instrumentation.RunOnMainSync(condition); waited += 100)
-            {
-                Assert.True(waited < seconds * 1000, "Timed out");
-                Thread.Sleep(100);
-            }
-            return Instrumentation.RunOnMainSync(() => (Phone.ShownPage() as ChatSessionPage)?.FindByName<SubViewContainer>("SubViewContainer").CurrentSubView);
+            Phone.Until(condition, seconds);
+            return Instrumentation.RunOnMainSync(() => Phone.ShownPage() is ChatSessionPage chat ? SubViews(chat).CurrentSubView : null);
         }
     }
 }

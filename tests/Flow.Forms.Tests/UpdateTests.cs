@@ -1,12 +1,12 @@
 using System;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Android.App;
 using TreatmentServer;
 using ValbeVel.Localization;
 using Xunit;
+using static Flow.Forms.Tests.Phone;
 
 namespace Flow.Forms.Tests
 {
@@ -31,25 +31,6 @@ namespace Flow.Forms.Tests
             Instrumentation.LaunchApp();
         }
 
-        /// <summary>Waits off the main thread, which a dialog's answer may block.</summary>
-        static void Within(Func<bool> condition)
-        {
-            for (var waited = 0; !condition(); waited += 50)
-            {
-                Assert.True(waited < 10000, "Timed out");
-                Thread.Sleep(50);
-            }
-        }
-
-        /// <summary>Only registers and logs in: with a dialog's answer blocking the main thread, no
-        /// later step could run.</summary>
-        static async Task SignIn(string email)
-        {
-            var users = App.AppManager.UserManager;
-            await Instrumentation.RunOnMainSync(() => users.RegisterUser(email, "secret1"));
-            await Instrumentation.RunOnMainSync(() => users.LoginUser(email, "secret1"));
-        }
-
         static int Opened(string link) => Instrumentation.HandedOnIntents.Count(i => i.Data?.ToString() == link);
 
         static int Shown(string title, string answer) => UserDialogs.Instance.Shown.Count(d => d.Title == title && d.Answer == answer);
@@ -62,23 +43,25 @@ namespace Flow.Forms.Tests
             try
             {
                 // Optional: signing in registers the app with the token the phone handed at launch;
-                // "Not now" opens nothing, "Update" at the next start's token opens the link.
+                // "Not now" opens nothing, "Update" at the next start's token opens the link. Only
+                // registered and logged in: with a dialog's answer blocking the main thread, no later
+                // step could run.
                 await using (await LaunchOffering("https://example.org/optional", force: false))
                 {
-                    await SignIn("optional@example.org");
-                    Within(() => Shown(Lang.App_Update_available, Lang.App_Not_now) == 1);
+                    await RegisterAndLogIn("optional@example.org");
+                    UntilOffMainThread(() => Shown(Lang.App_Update_available, Lang.App_Not_now) == 1);
                     dialogs.Answer = d => Lang.App_Update;
                     Relaunch();
-                    Within(() => Shown(Lang.App_Update_available, Lang.App_Update) == 1 && Opened("https://example.org/optional") == 1);
+                    UntilOffMainThread(() => Shown(Lang.App_Update_available, Lang.App_Update) == 1 && Opened("https://example.org/optional") == 1);
                 }
 
                 // Forced: the alert is shown and the link opened at once.
                 dialogs.Answer = cancel;
                 await using (await LaunchOffering("https://example.org/forced", force: true))
                 {
-                    await SignIn("forced@example.org");
+                    await RegisterAndLogIn("forced@example.org");
                     Relaunch();
-                    Within(() => Shown(Lang.App_Update_required, Lang.App_Update) == 2 && Opened("https://example.org/forced") == 2);
+                    UntilOffMainThread(() => Shown(Lang.App_Update_required, Lang.App_Update) == 2 && Opened("https://example.org/forced") == 2);
                 }
             }
             finally
