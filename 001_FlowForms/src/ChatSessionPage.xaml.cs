@@ -546,7 +546,7 @@ namespace Flow.Forms
 
         /// <summary>
         /// An already-completed session is closed directly. Otherwise the session is stopped only
-        /// after the user confirms, and the page itself is closed through the STOPPED state change.
+        /// after the user confirms, and the page itself is closed through the Stopped state change.
         /// </summary>
         async void ChatMenu_EndSessionClicked()
         {
