@@ -123,13 +123,11 @@ namespace Flow.Forms
         private void PasswordEntry_Completed(object sender, EventArgs e) => LoginButton_Clicked(null, null);
 
 
-        /// <summary>
-        /// The pattern is case sensitive, so an address with capital letters does not match.
-        /// </summary>
         public static bool IsEmailValid(string email) =>
             !string.IsNullOrWhiteSpace(email) &&
             Regex.IsMatch(
                 email,
-                @"^(?("")("".+?(?<!\\)""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-\w]*[0-9a-z]*\.)+[a-z0-9][\-a-z0-9]{0,22}[a-z0-9]))$");
+                @"^(?("")("".+?(?<!\\)""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-\w]*[0-9a-z]*\.)+[a-z0-9][\-a-z0-9]{0,22}[a-z0-9]))$",
+                RegexOptions.IgnoreCase);
     }
 }

@@ -100,7 +100,7 @@ namespace Flow.Forms.Tests
             Phone.Launch();
             Tap("LoginButton");
             Shows<LoginPage>();
-            LogIn(email);
+            LogIn(email.ToUpperInvariant());
             Shows<OverviewRootPage>();
             Assert.Equal(email, App.AppManager.UserManager.CurrentUser.Email);
         }
