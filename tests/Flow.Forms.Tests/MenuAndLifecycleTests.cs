@@ -39,7 +39,7 @@ namespace Flow.Forms.Tests
         {
             await SignIn("sleep@example.org");
             var app = App.AppManager;
-            var session = await Instrumentation.RunOnMainSync(() => app.SessionManager.CreateSession(TimeZoneInfo.Local.DisplayName, "1"));
+            var session = await Instrumentation.RunOnMainSync(() => app.SessionManager.CreateSession(Tz, "1"));
             Instrumentation.RunOnMainSync(session.StartStimulation);
             app.UserManager.CurrentUserSettings.TextTimeoutMultiplier = 2; // the reading speed, as the chat menu sets it
 

@@ -18,8 +18,6 @@ namespace Flow.Forms.Tests
     /// <summary>The treatment overview, its reminders and a session's details, run from MainActivity.</summary>
     public class OverviewTests
     {
-        static readonly string Zone = TimeZoneInfo.Local.DisplayName;
-
         /// <summary>The overview's list once its loading dialog is gone.</summary>
         static ListView Loaded()
         {
@@ -69,7 +67,7 @@ namespace Flow.Forms.Tests
                 await Instrumentation.RunOnMainSync(async () =>
                 {
                     var api = App.AppManager.MainApiClient;
-                    var session = await App.AppManager.SessionManager.CreateSession(Zone, "2");
+                    var session = await App.AppManager.SessionManager.CreateSession(Tz, "2");
                     var id = session.UserSession.Id;
                     var questions = session.Messages.Last();
                     var thoughts = (await api.RespondToTreatmentSessionMessage(id, questions.Id, new[] { "answer" }, null)).messages.Last();
@@ -159,7 +157,7 @@ namespace Flow.Forms.Tests
             await Instrumentation.RunOnMainSync(async () =>
             {
                 await App.AppManager.EventLogManager.StoreEvent("stimulation", 1800, "headset-1");
-                while (await App.AppManager.MainApiClient.GetStimulationAllowed("headset-2", Zone))
+                while (await App.AppManager.MainApiClient.GetStimulationAllowed("headset-2", Tz))
                     await Task.Delay(50);
             });
             Phone.Launch(fresh: false);

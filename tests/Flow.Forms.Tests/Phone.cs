@@ -22,6 +22,9 @@ namespace Flow.Forms.Tests
     {
         public const string Password = "secret1";
 
+        /// <summary>The time zone the app sends with a session, as SessionContentPage does.</summary>
+        public static string Tz => TimeZoneInfo.Local.DisplayName;
+
         static readonly Lazy<string> server = new Lazy<string>(() =>
         {
             // The app reports its version code (1) as its version: no newer one to prompt for.
@@ -127,7 +130,7 @@ namespace Flow.Forms.Tests
             Assert.True(await Instrumentation.RunOnMainSync(() => app.UserManager.SetAgreements()));
             for (var id = 1; id <= finishedSessions; id++)
             {
-                var session = await Instrumentation.RunOnMainSync(() => app.SessionManager.CreateSession(TimeZoneInfo.Local.DisplayName, id.ToString()));
+                var session = await Instrumentation.RunOnMainSync(() => app.SessionManager.CreateSession(Tz, id.ToString()));
                 await Instrumentation.RunOnMainSync(() => app.MainApiClient.PutTreatmentSessionStatus(session.UserSession.Id, "finished"));
             }
             if (relaunch)

@@ -21,8 +21,6 @@ namespace Flow.Forms.Tests
     /// through the stimulation timer's WaitTime.</summary>
     public class StimulationTests
     {
-        static readonly string Tz = TimeZoneInfo.Local.DisplayName;
-
         [Fact]
         public async Task HeadsetIsPreparedConnectedAndTingled()
         {
