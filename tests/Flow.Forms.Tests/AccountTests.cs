@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Akavache;
@@ -59,7 +60,7 @@ namespace Flow.Forms.Tests
             Shows<SignUpAgreementPage>();
             var user = App.AppManager.UserManager.CurrentUser;
             Assert.Equal(email, user.Email);
-            Assert.Contains($"track USER_SIGNUP {user.Id} {{\"user\":\"1\"}}", MixpanelClient.Sent);
+            Phone.UntilOffMainThread(() => MixpanelClient.Sent.Contains($"track USER_SIGNUP {user.Id} {{\"user\":\"1\"}}"));
         }
 
         [Fact]

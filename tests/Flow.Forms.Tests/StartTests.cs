@@ -46,7 +46,7 @@ namespace Flow.Forms.Tests
             var sent = MixpanelClient.Sent.Count;
 
             Phone.Launch(fresh: false);
-            Assert.Contains(MixpanelClient.Sent.Skip(sent), line => line.StartsWith("track APP_START"));
+            Phone.UntilOffMainThread(() => MixpanelClient.Sent.Skip(sent).Any(line => line.StartsWith("track APP_START")));
             for (var waited = 0; await App.AppManager.MainApiClient.GetStimulationAllowed("queued-device", "UTC"); waited += 50)
             {
                 Assert.True(waited < 5000, "Queued event not synced");

@@ -68,7 +68,7 @@ namespace Flow.Forms.Tests
             Thread.Sleep(1000);
             Instrumentation.RunOnMainSync(tingleButton.SendReleased);
             Within(20, () => headset.StimulationStatus == HeadsetStimulationStatus.UserDetected);
-            Assert.Contains(Mixpanel.MixpanelClient.Sent, line => line.StartsWith("track TINGLE ") && line.Contains($"\"device\":\"{MockHeadset.DEVICE_SERIAL_NUMBER}\""));
+            UntilOffMainThread(() => Mixpanel.MixpanelClient.Sent.Any(line => line.StartsWith("track TINGLE ") && line.Contains($"\"device\":\"{MockHeadset.DEVICE_SERIAL_NUMBER}\"")));
             // The ramp up's end, due 30 s after the press, does not start a stimulation of its own.
             Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, (pressed.AddSeconds(32) - DateTime.Now).TotalSeconds)));
             Assert.Equal(HeadsetStimulationStatus.UserDetected, headset.StimulationStatus);
@@ -114,7 +114,7 @@ namespace Flow.Forms.Tests
             TapEnabled(toolbar, "StimulationPauseButton");
             Assert.Equal(TreatmentSessionControllerState.StimulationPaused, session.State);
             var paused = Within(20, () => container.CurrentSubView is PausedStimulationChatSubView && Enabled(container.CurrentSubView, "ResumeSessionButton"));
-            Assert.Contains(Mixpanel.MixpanelClient.Sent, line => line.StartsWith("track STIMULATION ") && line.Contains($"\"device\":\"{MockHeadset.DEVICE_SERIAL_NUMBER}\""));
+            UntilOffMainThread(() => Mixpanel.MixpanelClient.Sent.Any(line => line.StartsWith("track STIMULATION ") && line.Contains($"\"device\":\"{MockHeadset.DEVICE_SERIAL_NUMBER}\"")));
             for (var tries = 0; await App.AppManager.MainApiClient.GetStimulationAllowed(MockHeadset.DEVICE_SERIAL_NUMBER, Tz); tries++)
             {
                 Assert.True(tries < 50, "The stimulation event did not reach the server");
@@ -124,8 +124,9 @@ namespace Flow.Forms.Tests
             Phone.Until(() => session.IsStimulating() && headset.StimulationStatus == HeadsetStimulationStatus.RampUp);
 
             // A headset fault pauses with the alert for its error code.
+            var dialogs = Instrumentation.Dialogs.Count;
             await headset.WriteStimulationStatus(HeadsetStimulationStatus.Fault);
-            Phone.Until(() => Instrumentation.Dialogs.Any(d => d.Title == Lang.App_Headset_error));
+            Phone.Until(() => Instrumentation.Dialogs.Skip(dialogs).Any(d => d.Title == Lang.App_Headset_error));
             Assert.Equal(TreatmentSessionControllerState.StimulationPaused, session.State);
             paused = Within(20, () => container.CurrentSubView is PausedStimulationChatSubView && Enabled(container.CurrentSubView, "ResumeSessionButton"));
             TapEnabled(paused, "ResumeSessionButton");
