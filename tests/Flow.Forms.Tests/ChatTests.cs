@@ -72,7 +72,7 @@ namespace Flow.Forms.Tests
             // The messages came one at a time, the loading bubble between them, and the list followed.
             Assert.Equal(new[] { "3 options selected", "...", "Thanks. Screens and coffee keep you awake; reading and a short walk help you settle.", "...", "", "...", "When should we remind you to start winding down?" },
                 shown.SkipWhile(text => text != "3 options selected").Take(7));
-            Assert.Equal("Sleep well!", scrolledTo?.Text);
+            Phone.Until(() => scrolledTo?.Text == "Sleep well!"); // the list scrolls 10 ms after an item is added
             var sent = (await Instrumentation.RunOnMainSync(() => App.AppManager.MainApiClient.GetTreatmentSession(CurrentUserSession(), "UTC"))).messages;
             Assert.Equal("skip", sent[1].SelectedOption.key);
             Assert.Equal(new[] { "read", "walk", "other" }, sent[2].SelectedOptions.Select(o => o.key));
