@@ -56,6 +56,12 @@ namespace Flow.Forms.Droid
             youTubePlayerView.Initialize("YOUR_YOUTUBE_API_KEY", this);
         }
 
+        protected override void OnDestroy()
+        {
+            timer?.Dispose();
+            base.OnDestroy();
+        }
+
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
@@ -72,6 +78,9 @@ namespace Flow.Forms.Droid
         public void OnInitializationFailure(IYouTubePlayerProvider p0, YouTubeInitializationResult p1)
         {
             System.Console.WriteLine("YT OnInitializationFailure " + p1);
+            // Nothing can play, so the activity ends and the caller gets Canceled, the result
+            // unless the video ends.
+            Finish();
         }
 
         public void OnInitializationSuccess(IYouTubePlayerProvider provider, IYouTubePlayer player, bool wasRestored)
@@ -132,10 +141,12 @@ namespace Flow.Forms.Droid
 
         public void OnPlaying()
         {
-            // Polls every 100 ms. Elapsed fires on a thread-pool thread, not the UI thread. The
-            // timer is disposed on pause and on stop.
+            // Polls every 100 ms. Elapsed fires on a thread-pool thread, so the tick runs on the UI
+            // thread. The timer of an earlier play is replaced, and the timer is disposed on pause,
+            // on stop and at destroy.
+            timer?.Dispose();
             timer = new Timer(100);
-            timer.Elapsed += DisplayCurrentTimeOnSeekBar;
+            timer.Elapsed += (sender, e) => RunOnUiThread(() => DisplayCurrentTimeOnSeekBar(sender, e));
             timer.Enabled = true;
         }
 

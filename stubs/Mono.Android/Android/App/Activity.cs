@@ -107,6 +107,14 @@ namespace Android.App
 
         public void Finish() => ActivityManager.Finish(this);
 
+        public void RunOnUiThread(Action action)
+        {
+            if (Looper.MyLooper() == Looper.MainLooper)
+                action();
+            else
+                new Handler(Looper.MainLooper).Post(action);
+        }
+
         public void SetContentView(int layoutResID) =>
             contentView = LayoutInflater.Inflate(this, Package.Installed.FileOf(layoutResID, "layout"));
 
