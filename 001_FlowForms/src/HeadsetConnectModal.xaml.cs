@@ -12,6 +12,7 @@ namespace Flow.Forms
 	public partial class HeadsetConnectModal : BasePage
 	{
 		private Timer checkBluetoothTimer;
+		private bool isDismissed;
 
 		ValbeVel.BaseHeadset headset = App.AppManager.Headset;
 
@@ -150,10 +151,16 @@ namespace Flow.Forms
 
 		/// <summary>
 		/// Scanning stops before the pop so that no discovery fires while the modal closes.
-		/// Dismissed throws if nobody subscribed.
+		/// Dismissed throws if nobody subscribed. Only the first call closes the modal, so a
+		/// connect that ends after Cancel neither pops again nor reports a second result.
 		/// </summary>
 		private async Task Dismiss(bool connected)
 		{
+			if(isDismissed)
+			{
+				return;
+			}
+			isDismissed = true;
 			await headset.StopScanForPeripherals();
 			await Navigation.PopModalAsync(true);
 			Dismissed(connected);

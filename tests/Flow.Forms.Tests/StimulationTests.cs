@@ -37,20 +37,26 @@ namespace Flow.Forms.Tests
             {
                 Tap(Option(chat, "Try the tingle"));
                 var prepare = SubView<PrepareHeadsetChatSubView>(chat);
-                var carousel = Instrumentation.RunOnMainSync(() => prepare.FindByName<VideoCarousel>("Carousel"));
                 TapEnabled(prepare, "NextButton");
                 TapEnabled(prepare, "BackButton");
-                TapEnabled(prepare, "NextButton");
-                TapEnabled(prepare, "NextButton");
-                Phone.Until(() => carousel.SelectedIndex == 2 && prepare.FindByName<LargeButton>("NextButton").Text == Lang.ConnectionFlow_NextButton_connect);
-                TapEnabled(prepare, "NextButton");
-                TapEnabled(Shows<HeadsetConnectModal>(), "CancelButton");
+                TapEnabled(ToConnect(prepare), "CancelButton");
             }
             finally
             {
                 permissions.Statuses[Permission.LocationWhenInUse] = PermissionStatus.Granted;
                 permissions.RequestAnswer = PermissionStatus.Granted;
             }
+
+            // Cancelled while it connects, the modal closes and answers once: when the connect
+            // ends, the preparation it came from stays where it was.
+            Tap(Option(chat, "Try the tingle"));
+            var cancelled = SubView<PrepareHeadsetChatSubView>(chat);
+            var modal = ToConnect(cancelled);
+            Phone.Until(() => modal.FindByName<Label>("StatusLabel").Text == Lang.HeadsetConnectModal_Headset_PeripheralDiscovered_Connecting);
+            TapEnabled(modal, "CancelButton");
+            Phone.Until(() => modal.FindByName<Label>("StatusLabel").Text == Lang.HeadsetConnectModal_Headset_PeripheralDiscovered_Connected);
+            Assert.Equal(2, Instrumentation.RunOnMainSync(() => cancelled.FindByName<VideoCarousel>("Carousel").SelectedIndex));
+            Instrumentation.RunOnMainSync(headset.Disconnect); // switched off again
 
             // Asked again, the user connects, waits through the steps and sees the front camera.
             permissions.Statuses[Permission.Camera] = PermissionStatus.Unknown;
@@ -77,12 +83,11 @@ namespace Flow.Forms.Tests
             Option(chat, "Start the stimulation");
             var answers = (await App.AppManager.MainApiClient.GetTreatmentSession(session.UserSession.Id, Tz)).messages
                 .Where(m => m.ActivityType == "tingle").Select(m => (JObject)m._responseValue).ToList();
-            Assert.Equal(2, answers.Count);
-            Assert.False((bool)answers[0]["connected"]);
-            Assert.Equal(0, (int)answers[0]["error_code"]);
-            Assert.True((bool)answers[1]["connected"]);
-            Assert.Equal(MockHeadset.DEVICE_SERIAL_NUMBER, (string)answers[1]["device_id"]);
-            Assert.Equal(50, (int)answers[1]["battery_level"]);
+            Assert.Equal(3, answers.Count);
+            Assert.All(answers.Take(2), answer => Assert.Equal((false, 0), ((bool)answer["connected"], (int)answer["error_code"])));
+            Assert.True((bool)answers[2]["connected"]);
+            Assert.Equal(MockHeadset.DEVICE_SERIAL_NUMBER, (string)answers[2]["device_id"]);
+            Assert.Equal(50, (int)answers[2]["battery_level"]);
             Assert.False(headset.IsConnected);
         }
 
@@ -209,6 +214,18 @@ namespace Flow.Forms.Tests
             {
                 Acr.UserDialogs.UserDialogs.Instance.Answer = answer;
             }
+        }
+
+        /// <summary>Goes from the first preparation step to the connect step, taps Connect and
+        /// returns the connect modal it shows.</summary>
+        static HeadsetConnectModal ToConnect(PrepareHeadsetChatSubView prepare)
+        {
+            var carousel = Instrumentation.RunOnMainSync(() => prepare.FindByName<VideoCarousel>("Carousel"));
+            TapEnabled(prepare, "NextButton");
+            TapEnabled(prepare, "NextButton");
+            Phone.Until(() => carousel.SelectedIndex == 2 && prepare.FindByName<LargeButton>("NextButton").Text == Lang.ConnectionFlow_NextButton_connect);
+            TapEnabled(prepare, "NextButton");
+            return Shows<HeadsetConnectModal>();
         }
 
         /// <summary>Walks the preparation steps (connecting at the battery step) to the tingle view,
