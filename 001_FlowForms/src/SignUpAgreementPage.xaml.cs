@@ -57,8 +57,16 @@ namespace Flow.Forms
 				else
 				{
 					NextButton.IsActivityIndicatorVisible = true;
-					await App.AppManager.UserManager.SetAgreements();
-					App.PageController.ShowTreatmentOverviewPage();
+					// A failed save keeps the user here, told so, to tap Next again.
+					if (await App.AppManager.UserManager.SetAgreements())
+					{
+						App.PageController.ShowTreatmentOverviewPage();
+					}
+					else
+					{
+						NextButton.IsActivityIndicatorVisible = false;
+						await Alert.UnexpectedError(this);
+					}
 				}
 			}
 		}

@@ -146,6 +146,23 @@ namespace Flow.Forms.Tests
             var email = NewEmail();
             Phone.Launch();
             await RegisterAndLogIn(email);
+
+            // Offline, the last page's save fails: the user is told and stays there to try again.
+            LaunchOffline();
+            for (var i = 0; i < 3; i++)
+            {
+                var page = Shows<SignUpAgreementPage>();
+                Tap("CheckBoxLabel");
+                if (i < 2)
+                {
+                    Tap("NextButton");
+                    Phone.Until(() => page != Phone.ShownPage());
+                }
+            }
+            Assert.StartsWith("Something went wrong: ", AlertOf(() => Tap("NextButton")));
+            Assert.IsType<SignUpAgreementPage>(Phone.ShownPage());
+            Assert.True(Find<LargeButton>("NextButton").IsEnabled);
+
             Phone.Launch(fresh: false);
             var titles = new[]
             {
