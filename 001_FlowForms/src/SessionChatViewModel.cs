@@ -269,16 +269,16 @@ namespace Flow.Forms
             // Don't show it if there's already a loading indicator
             if (!(mostRecentMessageViewModel is ChatLoadingViewModel))
             {
-                // The timer fires on a background thread, and the collection is changed from that
-                // callback.
-                System.Reactive.Linq.Observable.Timer(TimeSpan.FromMilliseconds(GetLoadingIndicatorTimeout())).Subscribe(_ =>
+                // The timer fires on a background thread, so the collection, which the list and
+                // the pacing use on the main thread, is read and changed on the main thread.
+                System.Reactive.Linq.Observable.Timer(TimeSpan.FromMilliseconds(GetLoadingIndicatorTimeout())).Subscribe(_ => MainThread.BeginInvokeOnMainThread(() =>
                 {
                     // If the most recent message is still the same (no results arrived) => show loading indicator 
                     if (mostRecentMessageViewModel == MessageViewModels[MessageViewModels.Count - 1])
                     {
                         MessageViewModels.Add(new ChatLoadingViewModel());
                     }
-                });
+                }));
             }
         }
 

@@ -32,10 +32,15 @@ namespace Flow.Forms.Tests
             await SignIn("dialogue@example.org", 2);
             var page = OpenSession(3);
             var shown = new List<string>();
+            var changedOffMain = false;
             ChatViewModel scrolledTo = null;
             Instrumentation.RunOnMainSync(() =>
             {
-                ((INotifyCollectionChanged)ChatItems(page)).CollectionChanged += (s, e) => shown.Add(ChatItems(page).Last().Text);
+                ((INotifyCollectionChanged)ChatItems(page)).CollectionChanged += (s, e) =>
+                {
+                    changedOffMain |= !Xamarin.Essentials.MainThread.IsMainThread;
+                    shown.Add(ChatItems(page).Last().Text);
+                };
                 page.FindByName<ListView>("ChatListView").ScrollToRequested += (s, e) => scrolledTo = (ChatViewModel)((ITemplatedItemsListScrollToRequestedEventArgs)e).Item;
             });
 
@@ -69,7 +74,9 @@ namespace Flow.Forms.Tests
             var bedtime = DateTime.Now.AddHours(48).Date.AddHours(22.5);
             Assert.Equal(new[] { "Skip it for now", "3 options selected", bedtime.ToString("dddd, d MMM, " + CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern) },
                 Instrumentation.RunOnMainSync(() => ChatItems(page).OfType<ChatResponseViewModel>().Select(r => r.Text).ToArray()));
-            // The messages came one at a time, the loading bubble between them, and the list followed.
+            // The messages came one at a time, the loading bubble between them, all on the main
+            // thread, and the list followed.
+            Assert.False(changedOffMain);
             Assert.Equal(new[] { "3 options selected", "...", "Thanks. Screens and coffee keep you awake; reading and a short walk help you settle.", "...", "", "...", "When should we remind you to start winding down?" },
                 shown.SkipWhile(text => text != "3 options selected").Take(7));
             Phone.Until(() => scrolledTo?.Text == "Sleep well!"); // the list scrolls 10 ms after an item is added
