@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 
@@ -150,8 +151,8 @@ namespace Flow.Forms
 				{
 					try
 					{
-						//Notification ids have to be ints, so convert the network id to int
-						int notificationId = BitConverter.ToInt32(System.Text.Encoding.ASCII.GetBytes(scheduleItem.id), 0);
+						//Notification ids have to be ints, so hash the whole network id to one, the same in every run
+						int notificationId = scheduleItem.id.Aggregate(17, (hash, c) => unchecked(hash * 31 + c));
 						var notification = new NotificationRequest
 						{
 							NotificationId = notificationId,

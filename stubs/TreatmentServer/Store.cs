@@ -36,7 +36,7 @@ namespace TreatmentServer
         public int? Stl;
         public DateTimeOffset? Answered;
         // The schedule item of a date answer has an id of its own, a UUID: the app makes the
-        // number of its notification from the first four characters.
+        // number of its notification from the whole id.
         public readonly string ScheduleItemId = Guid.NewGuid().ToString();
 
         public string Activity => (string)Message["activity_type"] ?? "base";
