@@ -102,8 +102,8 @@ namespace Flow.Forms {
         public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(ChatBubbleView), string.Empty, BindingMode.OneWay, null, TextPropertyChanged);
 
         public string Text {
-            // Relies on the value never being null; setting Text to null would throw here.
-            get => GetValue(TextProperty).ToString();
+            // Cast rather than ToString, so a null text reads back as null.
+            get => (string)GetValue(TextProperty);
             set => SetValue(TextProperty, value);
         }
 
