@@ -11,10 +11,10 @@ namespace Flow.Forms
     {
         private bool isVideoPlaying;
         /// <summary>
-        /// Static, so every new instance replaces the timer; handlers on an old timer keep pointing
-        /// at their own view.
+        /// Each view has its own timer, so one view's play, pause and drag never start or stop
+        /// another's.
         /// </summary>
-        private static ValbeVel.Timer VideoTimer { get; set; }
+        private ValbeVel.Timer VideoTimer { get; set; }
 
         public VideoChatSubView(string mediaProviderId)
         {
@@ -97,6 +97,13 @@ namespace Flow.Forms
         private void VideoSlider_OnDragStarted(object sender, EventArgs e)
         {
             // Stops ticks so the timer doesn't move the thumb while it is dragged.
+            VideoTimer.Stop();
+        }
+
+        public override void OnRemoved()
+        {
+            // Stops ticks once the view is gone (dismissed, or after the video finished), so none
+            // touches its player or slider.
             VideoTimer.Stop();
         }
     }
