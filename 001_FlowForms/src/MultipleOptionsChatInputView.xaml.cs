@@ -49,8 +49,10 @@ namespace Flow.Forms
         
         public override void OnMessageSet()
         {
-            // Release old stuff
+            // Release old stuff, the previous message's selection included
             BubbleStackLayout.Children.Clear();
+            selectedOptions.Clear();
+            ConfirmButton.IsEnabled = false;
             
             // setup instruction
             SetInstructionLabel();
