@@ -22,6 +22,7 @@ namespace Flow.Forms
 
             if (vm == null)
             {
+                base.OnBindingContextChanged();
                 return;
             }
 
