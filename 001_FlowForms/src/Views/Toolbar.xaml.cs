@@ -51,9 +51,10 @@ namespace Flow.Forms.Views
                 if(headset.IsRamping == true)
                 {
                     ToolbarCurrentRampAnimation.IsVisible = true;
-                    // Awaited last, so the toolbar state is already set before the ramp animation
-                    // runs; being async void, callers cannot await it and exceptions are not
-                    // returned to them.
+                    StimulationPauseButtonImage.Opacity = StimulationPauseButton.IsEnabled ? 1 : 0.5;
+                    // Awaited last, so the toolbar state, the icon's opacity included, is already set
+                    // before the ramp animation runs; being async void, callers cannot await it and
+                    // exceptions are not returned to them.
                     await ToolbarCurrentRampAnimation.StartAnimation(headset.GetRampTimeLeft(), !headset.IsRampingDown, (float)headset.GetMeasuredCurrentRatio());
                 }
             }
