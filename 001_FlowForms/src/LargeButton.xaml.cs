@@ -76,8 +76,9 @@ namespace Flow.Forms
                     // Creates the indicator on first use, so it can be dereferenced below.
                     HasActivityIndicator = true;
                     // The label is saved and blanked so it does not draw over the spinner. It is
-                    // restored when the spinner is hidden.
-                    savedText = Text;
+                    // restored when the spinner is hidden; a spinner already shown keeps the saved one.
+                    if (!ActivityIndicator.IsRunning)
+                        savedText = Text;
                     Text = "";
                     IsEnabled = false;
                     ActivityIndicator.IsRunning = true;
