@@ -71,11 +71,11 @@ namespace Flow.Forms.Views
             // The first circle must not be clipped at the top, so the start offset is the larger
             // of the circle radius and half the bold text's cap height.
             CircleStartingCoordinateY = GetMax(startedActivityTextPaint.FontMetrics.CapHeight / 2, StepIndicatorCircleRadius);
-            // The distance term uses the unscaled argument while CircleStartingCoordinateY is
-            // divided back by the scaling factor, so the whole request is in device-independent
-            // units; with one activity only the padding term is left.
+            // The distance term uses the unscaled argument while CircleStartingCoordinateY and the
+            // font's bottom are divided back by the scaling factor, so the whole request is in
+            // device-independent units; with one activity only the padding term is left.
             HeightRequest = ((stepsIndicatorCirclesDistance * (ActivitiesCount - 1)) +
-                             (CircleStartingCoordinateY / Device.info.ScalingFactor * 4 + fontToUseForHeight));
+                             (CircleStartingCoordinateY * 4 + fontToUseForHeight) / Device.info.ScalingFactor);
         }
 
         protected override void OnPaintSurface(SKPaintSurfaceEventArgs e)
