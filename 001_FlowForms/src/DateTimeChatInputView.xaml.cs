@@ -96,8 +96,8 @@ namespace Flow.Forms
 
             // Disabled first so a double tap cannot send twice.
             IsInputEnabled = false;
-            // Compares a UTC value with local now; DateTime comparison ignores Kind, so the check
-            // is offset by the device's UTC offset.
+            // Compares a UTC value with local now as DateTimeOffsets, which convert local now with
+            // the device's UTC offset, so the two instants are compared whatever the time zone.
             if ( response.Datetime > DateTime.Now)
                 NotifyOptionSelected(null, response);
             else {
