@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reactive.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Akavache;
 
@@ -8,7 +9,7 @@ namespace ValbeVel
 {
     /// <summary>
     /// Queues usage events in the local machine cache under a single key and pushes the whole list
-    /// to the API, removing it only after a successful upload.
+    /// to the API, removing the uploaded events only after a successful upload.
     /// </summary>
     public class EventLogManager
     {
@@ -20,6 +21,9 @@ namespace ValbeVel
         private readonly UserManager userManager;
 
         private bool isSyncing = false;
+
+        // One change of the queued list at a time, for every manager, since they share the key.
+        private static readonly SemaphoreSlim cacheLock = new SemaphoreSlim(1);
 
         public EventLogManager(MainApiClient mainApiClient, UserManager userManager)
         {
@@ -51,7 +55,7 @@ namespace ValbeVel
 
         /// <summary>
         /// Requires a logged-in user, since CurrentUser.Id is read. The read-append-insert sequence
-        /// is not atomic, so concurrent calls can lose an event.
+        /// holds the cache lock, so concurrent calls and a sync's removal lose no event.
         /// </summary>
         public async Task StoreEvent(string type, float value, string device)
         {
@@ -71,38 +75,45 @@ namespace ValbeVel
             // Retrieve cached events or create new list
             List<EventModel> unsyncedEvents;
 
-            // A missing key means nothing is queued yet, so the list starts empty.
+            await cacheLock.WaitAsync();
             try
             {
-                unsyncedEvents = await cache.GetObject<List<EventModel>>(cacheKey);
+                // A missing key means nothing is queued yet, so the list starts empty.
+                try
+                {
+                    unsyncedEvents = await cache.GetObject<List<EventModel>>(cacheKey);
+                }
+                catch (System.Collections.Generic.KeyNotFoundException)
+                {
+                    unsyncedEvents = new List<EventModel>();
+                }
+
+                // Add event to list
+                unsyncedEvents.Add(eventModel);
+
+                // Cache the new list
+                await cache.InsertObject(cacheKey, unsyncedEvents);
             }
-            catch (System.Collections.Generic.KeyNotFoundException)
+            finally
             {
-                unsyncedEvents = new List<EventModel>();
+                cacheLock.Release();
             }
-
-            // Add event to list
-            unsyncedEvents.Add(eventModel);
-
-            // Cache the new list
-            await cache.InsertObject(cacheKey, unsyncedEvents);
 
             // Start/continue syncing
             SyncEvents();
         }
 
         /// <summary>
-        /// Fire-and-forget: returns at once. isSyncing is set inside the task, so two quick calls
-        /// can both start a sync.
+        /// Fire-and-forget: returns at once. isSyncing is set before the task starts, so a second
+        /// call meanwhile starts no second sync.
         /// </summary>
         public void SyncEvents()
         {
             if (!isSyncing)
             {
+                isSyncing = true;
                 Task.Run(async () =>
                 {
-                    isSyncing = true;
-
                     List<EventModel> unsyncedEvents = null;
 
                     string cacheKey = GetEventLogCacheKey();
@@ -116,17 +127,31 @@ namespace ValbeVel
                     if (unsyncedEvents != null)
                     {
                         // On ApiClientException the list stays cached and is retried on the next
-                        // sync. Events stored between the read and Invalidate are dropped along
-                        // with the uploaded ones.
+                        // sync. Events stored during the upload stay queued for the next sync.
                         try
                         {
                             // Attempt to put events to api
                             LogEventResponseModel response = await mainApiClient.PutEvents(unsyncedEvents);
 
-                            // If successful, invalidate cache
-                            await cache.Invalidate(cacheKey);
+                            // If successful, remove the uploaded events, and the key once none is left
+                            await cacheLock.WaitAsync();
+                            try
+                            {
+                                List<EventModel> queuedEvents = await cache.GetObject<List<EventModel>>(cacheKey);
+                                queuedEvents.RemoveAll(e => unsyncedEvents.Exists(u => u.event_id == e.event_id));
+                                if (queuedEvents.Count > 0)
+                                    await cache.InsertObject(cacheKey, queuedEvents);
+                                else
+                                    await cache.Invalidate(cacheKey);
+                            }
+                            finally
+                            {
+                                cacheLock.Release();
+                            }
                         }
                         catch (ApiClientException) { }
+                        // Another manager's sync of the same events emptied the key meanwhile.
+                        catch (System.Collections.Generic.KeyNotFoundException) { }
                     }
 
                     // Reached even on failure, because ApiClientException is caught. Other

@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reactive.Linq;
+using System.Text;
 using System.Threading.Tasks;
+using Akavache;
 using Android.OS;
 using Microsoft.AspNetCore.Builder;
 using Mixpanel;
@@ -217,6 +223,34 @@ namespace ValbeVel.Tests
             await Assert.ThrowsAsync<StimulationLimitExceededException>(() => app.SessionManager.CreateSession(Tz, "1"));
             await Assert.ThrowsAsync<StimulationLimitExceededException>(() => app.SessionManager.ResumeSession(earlier.UserSession.Id, Tz));
             headset.Disconnect();
+        }
+
+        [Fact]
+        public async Task EventStoredDuringAnUploadStaysQueued()
+        {
+            var app = await SignedIn();
+            // A server that answers the upload only when the test says so.
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var events = new EventLogManager(new MainApiClient($"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/api/"), app.UserManager);
+
+            await events.StoreEvent("stimulation", 60, "first");
+            using (var upload = await server.AcceptTcpClientAsync())
+            {
+                await events.StoreEvent("stimulation", 30, "second");
+                var stream = upload.GetStream();
+                await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: 2\r\n\r\n{}"));
+                while (await stream.ReadAsync(new byte[4096]) > 0) { }
+            }
+            server.Stop();
+
+            async Task<List<EventModel>> Queued()
+            {
+                try { return await BlobCache.LocalMachine.GetObject<List<EventModel>>("event-log-unsynced"); }
+                catch (KeyNotFoundException) { return new List<EventModel>(); }
+            }
+            Assert.True(await Until(async () => !(await Queued()).Exists(e => e.device == "first")));
+            Assert.Contains(await Queued(), e => e.device == "second");
         }
 
         [Fact]
