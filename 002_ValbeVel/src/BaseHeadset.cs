@@ -889,11 +889,14 @@ namespace ValbeVel
                 headsetStimulationStatus = await ReadStimulationStatus();
                 if (headsetStimulationStatus == HeadsetStimulationStatus.Idle)
                 {
+                    // The wait starts before the write, since the device may report the written
+                    // status during the write.
+                    Task<HeadsetStimulationStatus> statusChange = WaitForStatusChange();
                     await WriteStimulationStatus(HeadsetStimulationStatus.SelfDiagnostic);
 
                     // The first change seen may be SelfDiagnostic itself, so one more change is
                     // awaited to get the diagnostic's result.
-                    headsetStimulationStatus = await WaitForStatusChange();
+                    headsetStimulationStatus = await statusChange;
 
                     if (headsetStimulationStatus == HeadsetStimulationStatus.SelfDiagnostic)
                     {
@@ -955,10 +958,12 @@ namespace ValbeVel
                 headsetStimulationStatus = await ReadStimulationStatus();
                 if (headsetStimulationStatus == HeadsetStimulationStatus.ElectrodesDetected)
                 {
+                    // Started before the write, as in StartWaitingForElectrodes.
+                    Task<HeadsetStimulationStatus> statusChange = WaitForStatusChange();
                     await WriteStimulationStatus(HeadsetStimulationStatus.WaitForUser);
                     // The returned status is overwritten by the read below. This wait only paces
                     // the flow until the device reacts.
-                    headsetStimulationStatus = await WaitForStatusChange();
+                    headsetStimulationStatus = await statusChange;
                 }
                 else if (headsetStimulationStatus == HeadsetStimulationStatus.Fault && LastError == HeadsetErrorCode.ChargerConnected)
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -66,6 +67,37 @@ namespace ValbeVel.Tests
             Assert.True(await Within(started.Task));
             Assert.Equal(HeadsetStimulationStatus.RampUp, headset.StimulationStatus);
             headset.Disconnect();
+        }
+
+        /// <summary>A headset that reports a written status during the write, as a quick one does, and holds it.</summary>
+        class HoldingHeadset : BaseHeadset
+        {
+            readonly Dictionary<string, byte[]> values = new Dictionary<string, byte[]>();
+            public HoldingHeadset(HeadsetStimulationStatus status) => values[C[HeadsetCharacteristic.StimulationStatus]] = new[] { (byte)status };
+            public override bool IsBluetoothAvailable() => true;
+            protected override bool IsPeripheralConnected() => true;
+            public override Task<bool> Connect(BasePeripheral peripheral) => Task.FromResult(true);
+            public override void CancelConnect() { }
+            public override void Disconnect() { }
+            public override Task ScanForPeripherals() => Task.CompletedTask;
+            public override Task StopScanForPeripherals() => Task.CompletedTask;
+            public override Task<bool> SetCharacteristicNotify(string characteristic, bool notify) => Task.FromResult(true);
+            protected override Task<byte[]> ReadCharacteristicValue(string characteristic) => Task.FromResult(values[characteristic]);
+            protected override async Task<bool> WriteCharacteristicValue(string characteristic, byte[] value)
+            {
+                values[characteristic] = value;
+                await OnUpdatedCharacteristicValue(characteristic, value);
+                return true;
+            }
+        }
+
+        [Fact]
+        public async Task WaitingForUserEndsWhenTheHeadsetReportsItDuringTheWrite()
+        {
+            var headset = new HoldingHeadset(HeadsetStimulationStatus.ElectrodesDetected);
+            var waiting = headset.StartWaitingForUser();
+            Assert.Same(waiting, await Task.WhenAny(waiting, Task.Delay(TimeSpan.FromSeconds(5))));
+            Assert.Equal(HeadsetStimulationStatus.WaitForUser, headset.StimulationStatus);
         }
 
         [Fact]
