@@ -382,8 +382,10 @@ namespace ValbeVel
 
         private async Task InitCurrentSimulationTimer()
         {
-            // The count restarts at each RampUp, so the simulated ramp always runs for up to
-            // RAMP_UP_TIME ticks.
+            // A timer left running by a stimulation that ended without a ramp down is stopped
+            // first. The count restarts at each RampUp, so the simulated ramp always runs for up
+            // to RAMP_UP_TIME ticks.
+            currentSimulationTimer?.Stop();
             currentSimulationTimerCount = 0;
             currentSimulationTimer = new Timer(CurrentSimulationTimerTick, 1000);
             // Not awaited: the timer's loop runs until Stop, and the ramp up must go on meanwhile.
@@ -403,15 +405,17 @@ namespace ValbeVel
                     MeasuredCurrent += 16;
                 }
             }
-            else if (StimulationStatus == HeadsetStimulationStatus.RampDown)
+            else if (IsRampingDown)
             {
-                if (currentSimulationTimerCount <= RAMP_DOWN_TIME)
+                int rampDownTime = StimulationStatus == HeadsetStimulationStatus.QuickRampDown ? QUICK_RAMP_DOWN_TIME : RAMP_DOWN_TIME;
+                if (currentSimulationTimerCount <= rampDownTime)
                 {
                     if (MeasuredCurrent > 0)
                     {
-                        // Simulated ramp down removes 166 µA per tick. Twelve ticks remove 1992,
-                        // and the clamp below stops the value going negative.
-                        MeasuredCurrent -= 166;
+                        // Simulated ramp down removes 166 µA per tick, 332 in a quick one. Twelve
+                        // or six ticks remove 1992, and the clamp below stops the value going
+                        // negative.
+                        MeasuredCurrent -= (short)(1992 / rampDownTime);
                     }
                 }
                 if (MeasuredCurrent < 0)

@@ -30,6 +30,13 @@ namespace ValbeVel.Tests
             return headset;
         }
 
+        static Task<short> NextCurrent(BaseHeadset headset)
+        {
+            var current = new TaskCompletionSource<short>();
+            headset.CurrentChanged += value => current.TrySetResult(value);
+            return current.Task;
+        }
+
         [Fact]
         public async Task MockHeadsetConnectsAndDetectsTheUser()
         {
@@ -98,6 +105,20 @@ namespace ValbeVel.Tests
             var waiting = headset.StartWaitingForUser();
             Assert.Same(waiting, await Task.WhenAny(waiting, Task.Delay(TimeSpan.FromSeconds(5))));
             Assert.Equal(HeadsetStimulationStatus.WaitForUser, headset.StimulationStatus);
+        }
+
+        [Fact]
+        public async Task ZeroModeQuickRampDownLowersTheSimulatedCurrent()
+        {
+            var headset = await ConnectedUntilUserDetected(HeadsetStimulationModes.Zero);
+            await headset.RampUp();
+            Assert.Equal(16, await Within(NextCurrent(headset)));
+
+            // The headset reports a quick ramp down of its own.
+            await headset.WriteStimulationStatus(HeadsetStimulationStatus.QuickRampDown);
+            Assert.Equal(0, await Within(NextCurrent(headset)));
+            Assert.Equal(0, headset.GetRampTimeLeft());
+            headset.Disconnect();
         }
 
         [Fact]
