@@ -235,10 +235,15 @@ namespace ValbeVel
             catch (Exception)
             {
                 // A device that connected but failed during discovery is not yet stored here, so
-                // this only disconnects an earlier connection.
+                // its link is dropped through the adapter, whose disconnect event unhooks the
+                // characteristics found so far.
                 if (connectedDevice != null)
                 {
                     Disconnect();
+                }
+                else if (device.State == Plugin.BLE.Abstractions.DeviceState.Connected)
+                {
+                    adapter.DisconnectDeviceAsync(device);
                 }
                 return false;
             }
