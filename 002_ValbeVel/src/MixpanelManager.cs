@@ -53,8 +53,8 @@ namespace ValbeVel
         }
 
         /// <summary>
-        /// The logout event is queued while UserId is still set. The task reads UserId when it
-        /// runs, so clearing it straight after may send the event anonymously.
+        /// The logout event is queued while UserId is still set, and SendEvent reads UserId when
+        /// it is called, so clearing it straight after still sends the event for the user.
         /// </summary>
         public void TrackUserLogout(string userId)
         {
@@ -154,16 +154,17 @@ namespace ValbeVel
         }
 
         /// <summary>
-        /// UserId is read when the task runs, not when this is called, so a later login or logout
-        /// can change which identity is attached.
+        /// UserId is read when this is called, not when the task runs, so a later login or logout
+        /// does not change which identity is attached.
         /// </summary>
         public void SendEvent(string eventId, object data)
         {
+            string userId = UserId;
             Task.Run(() =>
             {
-                if (UserId != null)
+                if (userId != null)
                 {
-                    mixpanelClient.Track(eventId, UserId, data);
+                    mixpanelClient.Track(eventId, userId, data);
                 }
                 else
                 {
@@ -173,15 +174,17 @@ namespace ValbeVel
         }
 
         /// <summary>
-        /// People properties need an identity, so this does nothing while no user is set.
+        /// People properties need an identity, so this does nothing while no user is set. The
+        /// identity is the one set when this is called.
         /// </summary>
         public void UserSet(object data)
         {
-            if (UserId != null)
+            string userId = UserId;
+            if (userId != null)
             {
                 Task.Run(() =>
                 {
-                    mixpanelClient.PeopleSet(UserId, data);
+                    mixpanelClient.PeopleSet(userId, data);
                 });
             }
         }
