@@ -173,6 +173,10 @@ namespace ValbeVel
 				Datetime = DateTime.UtcNow,
 				RoundNumber = roundNumber
 			};
+			// A round starts with no symbols, so its first answers are not scored against the
+			// previous round's.
+			symbolHistory.Clear();
+			lastSymbol = -1;
 			timer.Start();
 		}
 
