@@ -13,9 +13,12 @@ namespace ValbeVel
 			return datetime.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 		}
 
+        /// <summary>
+        /// A trailing "Z" gives a UTC time, so a string from IsoDateTimeString reads back unshifted.
+        /// </summary>
         public static DateTime ParseIsoDateTimeString(string str)
 		{
-			return DateTime.Parse(str);
+			return DateTime.Parse(str, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
 		}
 	}
 }
