@@ -185,7 +185,9 @@ namespace ValbeVel
                 {
                     switch(ProgramSession.DaysOffset)
                     {
-                        case 0:
+                        // An overdue session (offset below zero) is for today too, as its offset
+                        // text shows.
+                        case <= 0:
                             StatusFormatted = Lang.ProgramOverviewSessionViewModel_ProgramOverviewSessionViewModel_Do_this_session_today;
                             break;
                         case 1:
