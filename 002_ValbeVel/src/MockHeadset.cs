@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
@@ -16,7 +17,8 @@ namespace ValbeVel
         public const string DEVICE_SERIAL_NUMBER = "000000";
         bool isPeripheralConnected = false;
         Dictionary<string, byte[]> characteristicBuffers = new Dictionary<string, byte[]>();
-        Dictionary<string, bool> notifyCharacteristics = new Dictionary<string, bool>();
+        // Set by callers while the notification timer reads it on its own thread.
+        ConcurrentDictionary<string, bool> notifyCharacteristics = new ConcurrentDictionary<string, bool>();
         Dictionary<HeadsetSetting, float> settingsValues = new Dictionary<HeadsetSetting, float>();
 
         public MockHeadset()
@@ -30,7 +32,7 @@ namespace ValbeVel
                     string uuid = string.Format(CHARACTERISTIC_ID_FORMAT, (int)chr);
                     int chrSize = CHARATERISTIC_SIZES[chr];
                     characteristicBuffers.Add(uuid, new byte[chrSize]);
-                    notifyCharacteristics.Add(uuid, false);
+                    notifyCharacteristics.TryAdd(uuid, false);
                 }
             }
             // Status starts at 0, battery at 50, resistance at 4000 as a 4-byte int.
@@ -85,8 +87,10 @@ namespace ValbeVel
         public override void Disconnect()
         {
             DiscoveredPeripherals.Clear();
-            // Zeroes the measured current so a new connection does not report the old value.
+            // Zeroes the measured current and the status so a new connection does not report the
+            // old values; the new status buffer also ends a pending status step.
             MeasuredCurrentBuffer = 0;
+            characteristicBuffers[C[HeadsetCharacteristic.StimulationStatus]] = new byte[1];
             isPeripheralConnected = false;
             OnDisconnect();
         }
