@@ -15,7 +15,7 @@ namespace ValbeVel
     {
         public delegate void UserLogOutEventHandler(UserModel userModel);
 
-        public delegate void UserUserLogInEventHandler(UserModel userModel);
+        public delegate void UserLogInEventHandler(UserModel userModel);
 
         private const string USER_KEY = "user";
         private const string AUTH_TOKEN_KEY = "authToken";
@@ -25,7 +25,7 @@ namespace ValbeVel
 
         public event UserManager.UserLogOutEventHandler UserLogOut;
 
-        public event UserManager.UserUserLogInEventHandler UserLogin;
+        public event UserManager.UserLogInEventHandler UserLogin;
 
         public UserModel CurrentUser { get; private set; }
         public string AuthToken { get; private set; }
