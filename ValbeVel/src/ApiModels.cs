@@ -552,7 +552,7 @@ namespace ValbeVel
         public bool TermsOfUseApproved { get; set; }
 
         [JsonProperty("no_stimulation_limit")]
-        public bool NoSimulationLimit { get; set; }
+        public bool NoStimulationLimit { get; set; }
 
         /// <summary>
         /// The default applies when the JSON omits stimulation_mode.
