@@ -558,7 +558,7 @@ namespace ValbeVel
         /// The default applies when the JSON omits stimulation_mode.
         /// </summary>
         [JsonProperty("stimulation_mode")]
-        public string StimulationMode { get; set; } = "active";
+        public string StimulationMode { get; set; } = UserStimulationModes.ACTIVE;
 
         public bool ShouldStimulate
         {

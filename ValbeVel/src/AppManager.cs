@@ -263,13 +263,13 @@ namespace ValbeVel
             // local clock, or the result shifts by the UTC offset.
             float duration = (float)DateTime.Now.Subtract(Headset.StimulationStartedDateTime).TotalSeconds;
 
-            string eventType = "stimulation";
+            string eventType = EventModel.EventTypes.STIMULATION;
 
             // A tingle is logged as a separate event type with its own analytics event, not as a
             // stimulation.
             if (Headset.IsTingling)
             {
-                eventType = "tingle";
+                eventType = EventModel.EventTypes.TINGLE;
                 // Mixpanel track tingle event
                 MixpanelManager.TrackTingle(Headset.DeviceSerialNumber, duration);
             }

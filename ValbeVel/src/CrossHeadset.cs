@@ -66,7 +66,7 @@ namespace ValbeVel
         {
             
             // Ignores discoveries during a connect attempt and weak signals at -90 dBm or below.
-            if (!IsConnecting && e.Device.Rssi > -90)
+            if (!IsConnecting && e.Device.Rssi > RSSI_LIMIT)
             {
                 BlePeripheral peripheral = new BlePeripheral()
                 {
