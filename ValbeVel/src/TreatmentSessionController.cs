@@ -255,19 +255,19 @@ namespace ValbeVel
 
 
                 HasMoreMessages = (response.messages != null && response.messages.Count > 0);
-                bool hasResponse = false;
+                bool noResponseNeeded = false;
                 if (HasMoreMessages)
                 {
                     AddMessages(response.messages);
 
-                    var lastResponse = response.messages[response.messages.Count - 1];
+                    var lastMessage = response.messages[response.messages.Count - 1];
                     // A last message that needs no reply means the dialogue has reached its end.
-                    hasResponse = !lastResponse.NeedsResponse;
+                    noResponseNeeded = !lastMessage.NeedsResponse;
                 }
 
                 // When the server sends nothing more, or nothing awaiting a reply, the dialogue is
                 // treated as done.
-                if (HasMoreMessages == false || hasResponse == true)
+                if (HasMoreMessages == false || noResponseNeeded == true)
                 {
 					HasMoreMessages = false;
 
