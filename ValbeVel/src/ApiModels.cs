@@ -278,38 +278,38 @@ namespace ValbeVel
             {
                 try
                 {
-                    JObject obj;
+                    JObject stateJson;
 
                     if (_activity_state is string)
                     {
-                        obj = JsonConvert.DeserializeObject<JObject>((string)_activity_state);
+                        stateJson = JsonConvert.DeserializeObject<JObject>((string)_activity_state);
                     }
                     else
                     {
-                        obj = (JObject)_activity_state;
+                        stateJson = (JObject)_activity_state;
                     }
 
                     // Three activity types share the schedule state shape. Any other type leaves
                     // ActivityState null.
                     if (ActivityType == "schedule-session" || ActivityType == "schedule-exercise" || ActivityType == "reminder")
                     {
-                        ActivityState = obj.ToObject<ScheduleActivityState>();
+                        ActivityState = stateJson.ToObject<ScheduleActivityState>();
                     }
                     else if (ActivityType == "game-nback")
                     {
-                        ActivityState = obj.ToObject<GameActivityState>();
+                        ActivityState = stateJson.ToObject<GameActivityState>();
                     } 
                     else if (ActivityType == "timed")
                     {
-                        ActivityState = obj.ToObject<TimedActivityState>();
+                        ActivityState = stateJson.ToObject<TimedActivityState>();
                     } 
                     else if (ActivityType == "madrs")
                     {
-                        ActivityState = obj.ToObject<MadrsActivityStateModel>();
+                        ActivityState = stateJson.ToObject<MadrsActivityStateModel>();
                     } 
                     else if (ActivityType == "madrs-feedback")
                     {
-                        ActivityState = obj.ToObject<MadrsFeedbackActivityState>();
+                        ActivityState = stateJson.ToObject<MadrsFeedbackActivityState>();
                     }
 
                 }
@@ -330,26 +330,26 @@ namespace ValbeVel
             {
                 try
                 {
-                    JObject obj;
+                    JObject valueJson;
 
                     if (_responseValue is string)
                     {
-                        obj = JsonConvert.DeserializeObject<JObject>((string)_responseValue);
+                        valueJson = JsonConvert.DeserializeObject<JObject>((string)_responseValue);
                     }
                     else
                     {
-                        obj = (JObject)_responseValue;
+                        valueJson = (JObject)_responseValue;
                     }
 
                     // Only datetime and free-text are mapped. Other response types leave
                     // ResponseValue null, which makes HasResponse depend on SelectedOptions alone.
                     if (ResponseType == "datetime")
                     {
-                        ResponseValue = obj.ToObject<DatetimeResponseValueModel>();
+                        ResponseValue = valueJson.ToObject<DatetimeResponseValueModel>();
                     }
                     else if (ResponseType == "free-text")
                     {
-                        ResponseValue = obj.ToObject<FreeTextResponseValueModel>();
+                        ResponseValue = valueJson.ToObject<FreeTextResponseValueModel>();
                     }
 
                 }
