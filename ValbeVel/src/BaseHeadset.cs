@@ -746,9 +746,7 @@ namespace ValbeVel
 
             if (written)
             {
-                Task<float> task = waitForSettingReadCompletions[setting].Task;
-                await task;
-                value = task.Result;
+                value = await waitForSettingReadCompletions[setting].Task;
             }
             else
             {
@@ -852,9 +850,7 @@ namespace ValbeVel
             // Each call replaces the previous completion, so an earlier waiter that has not
             // finished is no longer signalled.
             waitForStatusChangeCompletion = new TaskCompletionSource<HeadsetStimulationStatus>();
-            Task< HeadsetStimulationStatus > task = waitForStatusChangeCompletion.Task;
-            await task;
-            return task.Result;
+            return await waitForStatusChangeCompletion.Task;
         }
 
         //// Reads the stimulation status, clears a fault, runs the self-diagnostic when idle

@@ -73,8 +73,7 @@ namespace ValbeVel
         public async Task<string> GetResumableSession(string sessionId)
         {
             // Returns the user session id that ResumeSession expects, not a controller.
-            string userSessionId = await mainApiClient.GetResumableTreatmentSession(sessionId);
-            return userSessionId;
+            return await mainApiClient.GetResumableTreatmentSession(sessionId);
         }
 
         public async Task<TreatmentSessionController> ResumeSession(string userSessionId, string timezoneName)

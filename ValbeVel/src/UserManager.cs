@@ -98,8 +98,7 @@ namespace ValbeVel
                 try
                 {
                     // Any read failure, not only a missing key, falls back to default settings.
-                    var userSettings = await cache.GetObject<UserSettings>(GetCurrentUserSettingsKey());
-                    CurrentUserSettings = userSettings;
+                    CurrentUserSettings = await cache.GetObject<UserSettings>(GetCurrentUserSettingsKey());
                 }
                 catch (Exception)
                 {

@@ -76,8 +76,7 @@ namespace ValbeVel
 
                 try
                 {
-                    var result = await cache.GetObject<GetUserTreatmentProgramModel>(cacheKey);
-                    cachedUserProgramResponses = result;
+                    cachedUserProgramResponses = await cache.GetObject<GetUserTreatmentProgramModel>(cacheKey);
                 }
                 catch (KeyNotFoundException)
                 {
