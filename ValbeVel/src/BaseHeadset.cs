@@ -1076,7 +1076,7 @@ namespace ValbeVel
             if (written && wait)
             {
                 // Duration is taken as milliseconds, so the next sound starts after this one ends.
-                await Task.Delay((int)sound.Duration);
+                await Task.Delay(sound.Duration);
             }
 
             return written;

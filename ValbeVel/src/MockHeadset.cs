@@ -160,14 +160,14 @@ namespace ValbeVel
         {
             // A status written in the meantime replaces the buffer and ends this chain.
             byte[] statusBuffer = characteristicBuffers[C[HeadsetCharacteristic.StimulationStatus]];
-            DelayAction(new Action(() =>
+            DelayAction(() =>
             {
                 if (statusBuffer != characteristicBuffers[C[HeadsetCharacteristic.StimulationStatus]])
                     return;
                 // Writes the status byte in place, so the buffer keeps its one-byte length.
                 characteristicBuffers[C[HeadsetCharacteristic.StimulationStatus]][0] = (byte)status;
                 ProgressAndNotifyStimulationStatus();
-            }), delay);
+            }, delay);
         }
 
         protected async override Task<bool> WriteCharacteristicValue(string characteristic, byte[] value)

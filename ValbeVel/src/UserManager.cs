@@ -23,9 +23,9 @@ namespace ValbeVel
         private readonly IBlobCache cache;
         private readonly MainApiClient mainApiClient;
 
-        public event UserManager.UserLogOutEventHandler UserLogOut;
+        public event UserLogOutEventHandler UserLogOut;
 
-        public event UserManager.UserLogInEventHandler UserLogin;
+        public event UserLogInEventHandler UserLogin;
 
         public UserModel CurrentUser { get; private set; }
         public string AuthToken { get; private set; }
@@ -43,7 +43,7 @@ namespace ValbeVel
             cache = BlobCache.Secure;
             this.mainApiClient = mainApiClient;
 
-            mainApiClient.UnauthorizedError += new ApiClient.UnauthorizedErrorEventHandler(OnUnauthorizedError);
+            mainApiClient.UnauthorizedError += OnUnauthorizedError;
         }
 
         public async Task<bool> Init()
