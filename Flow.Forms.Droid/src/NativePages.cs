@@ -12,13 +12,13 @@ namespace Flow.Forms.Droid
         public async Task<bool> PlayYouTubeVideoInActivity(string youTubeVideoId)
         {
             // Subscribes before starting the activity so the result cannot arrive unobserved.
-            var listenControls = new ActivityResultListener(MainActivity.Instance);
+            var resultListener = new ActivityResultListener(MainActivity.Instance);
 
-            Intent youTuveActivity = new Intent(Application.Context, typeof(YouTubeActivity));
-            youTuveActivity.PutExtra("youTubeVideoId", youTubeVideoId);
-            MainActivity.Instance.StartActivityForResult(youTuveActivity, 0);
+            Intent youTubeIntent = new Intent(Application.Context, typeof(YouTubeActivity));
+            youTubeIntent.PutExtra("youTubeVideoId", youTubeVideoId);
+            MainActivity.Instance.StartActivityForResult(youTubeIntent, 0);
 
-            var resultCode = await listenControls.Task;
+            var resultCode = await resultListener.Task;
             // True only when YouTubeActivity returned Ok, meaning the video ended.
             return ((int)resultCode == (int)Result.Ok);
         }
