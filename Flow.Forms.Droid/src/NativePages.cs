@@ -20,7 +20,7 @@ namespace Flow.Forms.Droid
 
             var resultCode = await resultListener.Task;
             // True only when YouTubeActivity returned Ok, meaning the video ended.
-            return ((int)resultCode == (int)Result.Ok);
+            return resultCode == Result.Ok;
         }
     }
 

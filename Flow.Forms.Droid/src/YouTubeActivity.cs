@@ -197,7 +197,7 @@ namespace Flow.Forms.Droid
                 // Converts a percentage back to milliseconds. For example, progress 40 of a 200000
                 // ms video seeks to 80000 ms.
                 var seekToMillis = (youTubePlayer.DurationMillis * progress) / 100;
-                youTubePlayer.SeekToMillis((int)seekToMillis);
+                youTubePlayer.SeekToMillis(seekToMillis);
             }
         }
 
