@@ -20,9 +20,8 @@ namespace Flow.Forms.Droid
         {
             base.OnElementChanged(e);
 
-            var btn = this.Control;
             // Shows button text as written instead of the Android default all-caps.
-            btn.SetAllCaps(false);
+            Control.SetAllCaps(false);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Flow.Forms.Droid
     {
         public Task<Result> Task { get { return Complete.Task; } }
 
-        private System.Threading.Tasks.TaskCompletionSource<Result> Complete = new System.Threading.Tasks.TaskCompletionSource<Result>();
+        private TaskCompletionSource<Result> Complete = new TaskCompletionSource<Result>();
 
         public ActivityResultListener(MainActivity activity)
         {
@@ -41,8 +41,7 @@ namespace Flow.Forms.Droid
 
         void OnActivityResult(int requestCode, Result resultCode, Intent data)
         {
-            var mainActivity = MainActivity.Instance;
-            mainActivity.ActivityResult -= OnActivityResult;
+            MainActivity.Instance.ActivityResult -= OnActivityResult;
             // TrySetResult does not throw if the task is already complete.
             Complete.TrySetResult(resultCode);
         }
