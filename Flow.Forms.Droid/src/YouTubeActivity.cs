@@ -75,9 +75,9 @@ namespace Flow.Forms.Droid
 
         #region IYouTubePlayerOnInitializedListener
 
-        public void OnInitializationFailure(IYouTubePlayerProvider p0, YouTubeInitializationResult p1)
+        public void OnInitializationFailure(IYouTubePlayerProvider provider, YouTubeInitializationResult errorReason)
         {
-            System.Console.WriteLine("YT OnInitializationFailure " + p1);
+            System.Console.WriteLine("YT OnInitializationFailure " + errorReason);
             // Nothing can play, so the activity ends and the caller gets Canceled, the result
             // unless the video ends.
             Finish();
@@ -113,12 +113,12 @@ namespace Flow.Forms.Droid
         {
         }
 
-        public void OnError(YouTubePlayerErrorReason p0)
+        public void OnError(YouTubePlayerErrorReason reason)
         {
-            System.Console.WriteLine(p0.ToString());
+            System.Console.WriteLine(reason.ToString());
         }
 
-        public void OnLoaded(string p0)
+        public void OnLoaded(string videoId)
         {
         }
 
@@ -130,7 +130,7 @@ namespace Flow.Forms.Droid
 
         #region IYouTubePlayerPlaybackEventListener
 
-        public void OnBuffering(bool p0)
+        public void OnBuffering(bool isBuffering)
         {
         }
 
@@ -161,7 +161,7 @@ namespace Flow.Forms.Droid
             videoSeekBar.SetProgress(progress, true);
         }
 
-        public void OnSeekTo(int p0)
+        public void OnSeekTo(int newPositionMillis)
         {
         }
 
