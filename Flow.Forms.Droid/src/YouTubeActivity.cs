@@ -9,8 +9,6 @@ using Android.Widget;
 using YouTube.Player;
 using View = Android.Views.View;
 
-#nullable disable
-
 namespace Flow.Forms.Droid
 {
     /// <summary>
