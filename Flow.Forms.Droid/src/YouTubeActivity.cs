@@ -182,7 +182,7 @@ namespace Flow.Forms.Droid
 
         #endregion IYouTubePlayerPlaybackEventListener
 
-        #region Contols
+        #region Controls
 
         #region IOnSeekBarChangeListener
 
@@ -236,6 +236,6 @@ namespace Flow.Forms.Droid
             base.OnBackPressed();
         }
 
-        #endregion Contols
+        #endregion Controls
     }
 }
