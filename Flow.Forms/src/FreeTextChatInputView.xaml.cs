@@ -77,9 +77,9 @@ namespace Flow.Forms
                 NeededHeight = 0;
                 // The text is copied into the model before the editor is cleared, otherwise an
                 // empty reply would be sent.
-                FreeTextResponseValueModel tVal = new FreeTextResponseValueModel {FreeText = TextInput.Text};
+                FreeTextResponseValueModel response = new FreeTextResponseValueModel {FreeText = TextInput.Text};
                 TextInput.Text = string.Empty;
-                NotifyOptionSelected(null, tVal);
+                NotifyOptionSelected(null, response);
                 
                 // Remove events
                 TextInput.TextChanged -= OnTextInputOnTextChanged;

@@ -23,9 +23,9 @@ namespace Flow.Forms
 
                 // Every child is cast to ChatBubbleViewContainer, so only containers may be added
                 // to this layout.
-                BubbleStackLayout.Children.ForEach(obj =>
+                BubbleStackLayout.Children.ForEach(child =>
                 {
-                    ((ChatBubbleViewContainer) obj).Bubble.Enabled = value;
+                    ((ChatBubbleViewContainer) child).Bubble.Enabled = value;
                 });
             }
         }

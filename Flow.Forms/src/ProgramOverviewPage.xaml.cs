@@ -97,16 +97,16 @@ namespace Flow.Forms
          {
             // This is the number of completed sessions, so the next session follows them. After 3
             // completed it gets 4, and with none it gets 1.
-            int y = 0;
+            int completedCount = 0;
             if (SessionGroups.Count > 0)
             {
                if (SessionGroups[0]?.Count != null)
                {
-                  y = SessionGroups[0].Count;
+                  completedCount = SessionGroups[0].Count;
                }
             }
 
-            var nextSession = new SessionStatusGroup(Lang.TreatmentOverviewPage_Next_session) {new ProgramOverviewSessionViewModel(userTreatmentProgram.NextSession, SessionCompletedState.Next, y + 1)};
+            var nextSession = new SessionStatusGroup(Lang.TreatmentOverviewPage_Next_session) {new ProgramOverviewSessionViewModel(userTreatmentProgram.NextSession, SessionCompletedState.Next, completedCount + 1)};
             SessionGroups.Add(nextSession);
          }
 

@@ -21,8 +21,8 @@ namespace Flow.Forms
 
                 // Every child is cast to ChatBubbleViewContainer, so only those containers may be
                 // added to BubbleStackLayout.
-                BubbleStackLayout.Children.ForEach(obj => { 
-                    ((ChatBubbleViewContainer)obj).Bubble.Enabled = value; 
+                BubbleStackLayout.Children.ForEach(child => { 
+                    ((ChatBubbleViewContainer)child).Bubble.Enabled = value; 
                 });
             }
         }

@@ -23,7 +23,7 @@ namespace Flow.Forms.Views.ChatInputViews
             set
             {
                 enabled = value;
-                ImagesStackLayout.Children.ForEach(obj => (obj as FFImageLoading.Forms.CachedImage).IsEnabled = value);
+                ImagesStackLayout.Children.ForEach(child => (child as FFImageLoading.Forms.CachedImage).IsEnabled = value);
             }
         }
         private bool enabled = true;
