@@ -70,11 +70,11 @@ namespace Flow.Forms
         {
             // A square preview keeps width 1; otherwise width becomes 4/3 of the layout, about
             // 1.33, and the centred overflow is clipped.
-            var height = cameraView.IsSupportingSquarePreview
+            var width = cameraView.IsSupportingSquarePreview
                 ? 1
                 : 4d / 3;
 
-            AbsoluteLayout.SetLayoutBounds(cameraView, new Rectangle(0.5f, 0.5f, height, 1f));
+            AbsoluteLayout.SetLayoutBounds(cameraView, new Rectangle(0.5f, 0.5f, width, 1f));
         }
 
         private static async Task<bool> CheckCameraPermissions()

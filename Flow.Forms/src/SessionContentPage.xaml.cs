@@ -46,8 +46,8 @@ namespace Flow.Forms
         private void SetSessionContent(IEnumerable<ActivityModel> programSessionActivities)
         {
             // Only activities flagged for the overview become steps in the indicator.
-            var occupationSteps = programSessionActivities.Where(activity => activity.DisplayInOverview).ToList();
-            StepsIndicatorContainer.Content = new SessionStepsIndicator(occupationSteps,
+            var overviewActivities = programSessionActivities.Where(activity => activity.DisplayInOverview).ToList();
+            StepsIndicatorContainer.Content = new SessionStepsIndicator(overviewActivities,
                                                                         35,
                                                                         9,
                                                                         Color.White.ToSKColor(),

@@ -70,8 +70,8 @@ namespace Flow.Forms.Views
             // stimulation countdown.
             if (!App.AppManager.SessionManager.CurrentSession.HasStartedStimulation)
             {
-                var timeLeftInSeconds = Math.Round(App.AppManager.SessionManager.CurrentSession.CalculateTimeLeft() / 60.0);
-                UpdateSessionTimeLeftLabel((int)timeLeftInSeconds);
+                var timeLeftInMinutes = Math.Round(App.AppManager.SessionManager.CurrentSession.CalculateTimeLeft() / 60.0);
+                UpdateSessionTimeLeftLabel((int)timeLeftInMinutes);
             }
 
             var parent = (AbsoluteLayout) Parent;

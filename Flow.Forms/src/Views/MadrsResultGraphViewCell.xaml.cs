@@ -52,15 +52,15 @@ namespace Flow.Forms.Views
 		void SetupChart () {
 			LinePlot = new BaseLinePlot ();
 
-			OxyColor Color = OxyColor.Parse ("#FF" + Theme.FlowBlueColor);
-			OxyColor Fill = OxyColor.Parse ("#FF" + Theme.FlowYellowLightColor);
+			OxyColor lineColor = OxyColor.Parse ("#FF" + Theme.FlowBlueColor);
+			OxyColor markerFill = OxyColor.Parse ("#FF" + Theme.FlowYellowLightColor);
 
 			DataSeries = new LineSeries {
 				MarkerType = MarkerType.Circle,
 				MarkerSize = 5,
 				MarkerStroke = OxyColors.White,
-				MarkerFill = Fill,
-				Color = Color,
+				MarkerFill = markerFill,
+				Color = lineColor,
 				InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline,
 			};
 

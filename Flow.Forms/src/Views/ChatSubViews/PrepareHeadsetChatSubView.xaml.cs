@@ -74,8 +74,8 @@ namespace Flow.Forms.Views.ChatSubViews
             // Check for the location permission needed to see the SSID name (Android only)
             if (Device.RuntimePlatform == Device.Android)
             {
-                var LocationHandler = Plugin.Permissions.CrossPermissions.Current;
-                var currentStatus = await LocationHandler.CheckPermissionStatusAsync(Permission.LocationWhenInUse);
+                var permissions = Plugin.Permissions.CrossPermissions.Current;
+                var currentStatus = await permissions.CheckPermissionStatusAsync(Permission.LocationWhenInUse);
                 
                 // A status of Denied gets an explanation first, then still falls through to a new
                 // request below. Any other non-granted status is requested without that alert.
@@ -86,7 +86,7 @@ namespace Flow.Forms.Views.ChatSubViews
 
                 if (currentStatus != PermissionStatus.Granted)
                 {
-                    var result = await LocationHandler.RequestPermissionsAsync(Permission.LocationWhenInUse);
+                    var result = await permissions.RequestPermissionsAsync(Permission.LocationWhenInUse);
                     // The request result is read back for this one permission; the second alert
                     // appears only when it is still not granted, and the flow carries on either
                     // way.
