@@ -37,7 +37,7 @@ namespace Flow.Forms
 			DependencyService.Register<INativePages>();
             DependencyService.Get<ILocalize>().SetSupportedLocale();
 			// Virtual devices get the mock headset.
-			var headsetBase = DeviceInfo.DeviceType != DeviceType.Virtual ? (BaseHeadset)(new CrossHeadset()) : (BaseHeadset)(new MockHeadset());
+			var headsetBase = DeviceInfo.DeviceType != DeviceType.Virtual ? (BaseHeadset)(new CrossHeadset()) : new MockHeadset();
 			var locale = CrossMultilingual.Current.CurrentCultureInfo.Name;
 			// The AppManager has to exist before the start page is chosen, because that choice
 			// reads its UserManager.

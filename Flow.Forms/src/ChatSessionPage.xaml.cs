@@ -140,7 +140,7 @@ namespace Flow.Forms
             if (!Math.Round(neededHeight, 1).Equals(currentHeight)) 
             {
                 var inputRow = ChatSubView.RowDefinitions[1];
-                var inputAnimation = new Animation(delegate (double d) { inputRow.Height = new GridLength((double)d, GridUnitType.Absolute); }, inputRow.Height.Value, neededHeight);
+                var inputAnimation = new Animation(delegate (double d) { inputRow.Height = new GridLength(d, GridUnitType.Absolute); }, inputRow.Height.Value, neededHeight);
                 try
                 {
                     System.Console.WriteLine("NeededHeightChanged animation start " + currentHeight.ToString() + "->" + (neededHeight).ToString());

@@ -29,7 +29,7 @@ namespace Flow.Forms
 
         async void CloseSessionButton_Clicked(object sender, EventArgs e)
         {
-            await ((ChatSessionPage)((PageController)((App)Application.Current).MainPage).CurrentPage).CloseSession();
+            await ((ChatSessionPage)((PageController)Application.Current.MainPage).CurrentPage).CloseSession();
         }
 
         void ContinueButton_Clicked(object sender, EventArgs e)

@@ -49,7 +49,7 @@ namespace Flow.Forms
             set
             {
                 base.IsEnabled = value;
-                ((VisualElement)InnerButton).IsEnabled = value;
+                InnerButton.IsEnabled = value;
                 base.BackgroundColor = value ? NormalBackgroundColor : DisabledBackgroundColor;
             }
         }

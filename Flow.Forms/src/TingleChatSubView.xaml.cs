@@ -32,7 +32,7 @@ namespace Flow.Forms
             {
                 response.Connected = true;
                 response.DeviceId = Headset.DeviceSerialNumber;
-                response.BatteryLevel = (int)Headset.BatteryLevel;
+                response.BatteryLevel = Headset.BatteryLevel;
             }
             else
             {

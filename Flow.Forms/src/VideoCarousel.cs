@@ -53,7 +53,7 @@ namespace Flow.Forms
 
         public void StopCurrentVideo()
         {
-            if (this.CurrentView as VideoCarouselItemView is VideoCarouselItemView carouselView)
+            if (this.CurrentView is VideoCarouselItemView carouselView)
                 carouselView?.StopVideo();
         }
 

@@ -51,7 +51,7 @@ namespace Flow.Forms
             // Timer ticks arrive off the UI thread, so the slider is set through the main thread.
             MainThread.BeginInvokeOnMainThread(()=>
             {
-                VideoSlider.Value = (double)YouTubePlayer.CurrentVideoPlaybackTimeInSeconds;
+                VideoSlider.Value = YouTubePlayer.CurrentVideoPlaybackTimeInSeconds;
             });
         }
 

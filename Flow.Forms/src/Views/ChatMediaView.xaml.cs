@@ -53,7 +53,7 @@ namespace Flow.Forms.Views
             var originalSize = e.ImageInformation.OriginalHeight;
             // Width follows the image's proportions at fixed height; a 400x300 image gives 1.333
             // and a width of 240.
-            double aspectRatio = (double)e.ImageInformation.OriginalWidth / (double)originalSize;
+            double aspectRatio = (double)e.ImageInformation.OriginalWidth / originalSize;
 			Image.WidthRequest = aspectRatio * MaxHeight;
         }
 

@@ -69,7 +69,7 @@ namespace Flow.Forms.Views
 			for (int i = 0; i < MadrsResults.Count; i++)
 			{
 				MadrsResultModel firstEntry = MadrsResults [i];
-				DataSeries.Points.Add (new DataPoint ((double)i, (double)firstEntry.TotalScore));
+				DataSeries.Points.Add (new DataPoint (i, firstEntry.TotalScore));
 			}
 
 			LinePlot.PlotModel.PlotMargins = new OxyThickness (40, 10, 5, 10);
