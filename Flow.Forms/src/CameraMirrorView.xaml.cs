@@ -93,9 +93,7 @@ namespace Flow.Forms
                 var results = await CrossPermissions.Current.RequestPermissionsAsync(Permission.Camera);
 
                 // Only an explicit Granted counts; any other result returns false.
-                var haveCameraPermission = results[Permission.Camera] == PermissionStatus.Granted;
-
-                return haveCameraPermission;
+                return results[Permission.Camera] == PermissionStatus.Granted;
             }
 
             return true;

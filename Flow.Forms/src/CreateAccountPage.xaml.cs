@@ -91,8 +91,7 @@ namespace Flow.Forms
 
         async System.Threading.Tasks.Task LoginUser()
         {
-            var user = await App.AppManager.UserManager.LoginUser(Email, Password);
-            switch (user)
+            switch (await App.AppManager.UserManager.LoginUser(Email, Password))
             {
                 case LoginUserResult.Success:
                     // Signup tracking and the agreement step happen only after sign-in succeeds,

@@ -44,12 +44,9 @@ namespace Flow.Forms
         /// <returns>The height of the largest element plus a small padding.</returns>
         private double CalcNeededHeight()
         {
-            double f1 = SendButton.Height; 
-            double f2 = TextInput.Height;
             // The editor spans both grid rows and grows with its text, so either it or the button
             // can be taller. For example, a 45 high button and a 120 high editor give 125.
-            double t = Math.Max(f1, f2);
-            return t + ExtraHeight; // Add small padding
+            return Math.Max(SendButton.Height, TextInput.Height) + ExtraHeight; // Add small padding
         }
 
         private void OnTextInputOnTextChanged(object? sender, TextChangedEventArgs? args)

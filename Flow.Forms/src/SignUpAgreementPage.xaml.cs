@@ -34,14 +34,12 @@ namespace Flow.Forms
 		/// </summary>
 		async void WebView_Navigated(object sender, WebNavigatedEventArgs e)
 		{
-			string result = await WebView.EvaluateJavaScriptAsync("document.title");
-			CheckBoxLabel.Text = result;
+			CheckBoxLabel.Text = await WebView.EvaluateJavaScriptAsync("document.title");
 		}
 
 		void OnCheckBoxLabelClicked(object sender, EventArgs e)
 		{
-			bool checkBoxState = AcceptPolicyCheckBox.IsChecked;
-			AcceptPolicyCheckBox.IsChecked = !checkBoxState;
+			AcceptPolicyCheckBox.IsChecked = !AcceptPolicyCheckBox.IsChecked;
 		}
 
 		async void NextButton_OnClicked(object sender, EventArgs e)

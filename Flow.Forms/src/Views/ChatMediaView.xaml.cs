@@ -50,10 +50,9 @@ namespace Flow.Forms.Views
 		private void Image_Success(object sender, FFImageLoading.Forms.CachedImageEvents.SuccessEventArgs e)
 		{
 			Console.WriteLine("Image_Success");
-            var originalSize = e.ImageInformation.OriginalHeight;
             // Width follows the image's proportions at fixed height; a 400x300 image gives 1.333
             // and a width of 240.
-            double aspectRatio = (double)e.ImageInformation.OriginalWidth / originalSize;
+            double aspectRatio = (double)e.ImageInformation.OriginalWidth / e.ImageInformation.OriginalHeight;
 			Image.WidthRequest = aspectRatio * MaxHeight;
         }
 

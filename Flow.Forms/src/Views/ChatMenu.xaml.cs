@@ -50,8 +50,7 @@ namespace Flow.Forms.Views
 
             // The slider is mirrored so that moving it right lowers the stored multiplier. With
             // Minimum 0.1 and Maximum 3, a saved multiplier of 1 puts the slider at 2.1.
-            var readingSpeedMultiplier = ReadingSpeedSlider.Minimum + ReadingSpeedSlider.Maximum - App.AppManager.UserManager.CurrentUserSettings.TextTimeoutMultiplier;
-            ReadingSpeedSlider.Value = readingSpeedMultiplier;
+            ReadingSpeedSlider.Value = ReadingSpeedSlider.Minimum + ReadingSpeedSlider.Maximum - App.AppManager.UserManager.CurrentUserSettings.TextTimeoutMultiplier;
         
             var activities = App.AppManager.SessionManager.CurrentSession.Activities.Where(activity => activity.DisplayInOverview).ToList();
             StepsIndicatorContainer.Content = new SessionStepsIndicator(activities, 30, 6, Color.White.ToSKColor(), (int)Theme.SessionOverviewItemFontSize);

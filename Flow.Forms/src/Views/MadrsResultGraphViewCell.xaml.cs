@@ -68,8 +68,7 @@ namespace Flow.Forms.Views
 			// list order.
 			for (int i = 0; i < MadrsResults.Count; i++)
 			{
-				MadrsResultModel firstEntry = MadrsResults [i];
-				DataSeries.Points.Add (new DataPoint (i, firstEntry.TotalScore));
+				DataSeries.Points.Add (new DataPoint (i, MadrsResults [i].TotalScore));
 			}
 
 			LinePlot.PlotModel.PlotMargins = new OxyThickness (40, 10, 5, 10);
