@@ -41,7 +41,7 @@ namespace Flow.Forms.Views
 		{
 			InitializeComponent ();
 
-			CornerRadius = 8f;
+			CornerRadius = ChatBubbleView.BubbleCornerRadius;
 			Image.HeightRequest = MaxHeight;
 			Image.WidthRequest = MaxHeight;
 			Image.Success += Image_Success;
